@@ -27,6 +27,8 @@ namespace GameHost
             Directory.CreateDirectory(Path.Combine(GameRoot, "UserData"));
             new HarmonyLib.Harmony("GameHost").UnpatchAll(null);
             StandInEngine.Reset();
+            StandInInput.Reset();
+            StandInGui.Reset();
             MelonLoaderStandIn.Reset();
             Il2CppScheduleOne.Console.Commands.Clear();
             Il2CppScheduleOne.Console.Output.Clear();
@@ -100,8 +102,7 @@ namespace GameHost
             StandInEngine.RunCoroutines();
             StandInEngine.LateUpdate();
             MelonLoaderStandIn.LateUpdate();
-            StandInEngine.OnGUI();
-            MelonLoaderStandIn.GUI();
+            StandInGui.RunPasses(() => { StandInEngine.OnGUI(); MelonLoaderStandIn.GUI(); });
             StandInEngine.EndFrame();
         }
 

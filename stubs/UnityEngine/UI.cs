@@ -44,7 +44,6 @@ namespace UnityEngine
         private float Alpha = 1f;
     }
 
-    public partial class Camera : Behaviour { }
 }
 
 namespace UnityEngine.UI
