@@ -29,7 +29,7 @@ namespace S1API.PhoneApp
         protected virtual void OnPhoneClosed() { }
 
         /// <summary>The app's panel under the phone's AppsCanvas (inactive until the icon is pressed).</summary>
-        public GameObject Container { get; private set; }
+        private GameObject Container;
 
         /// <summary>Creates the app on the phone: its panel (built by the app) and its icon on the home screen.</summary>
         internal void Install(Il2CppScheduleOne.UI.Phone.Phone phone, Transform appIcons)
@@ -63,29 +63,25 @@ namespace S1API.Phone
 {
     public static class PhoneApps
     {
-        /// <summary>The apps created on the current phone.</summary>
-        public static readonly List<PhoneApp.PhoneApp> Installed = new();
-
         /// <summary>Creates every concrete PhoneApp of the loaded mods on the game's phone; closing the phone reaches each app.</summary>
-        public static void InstallAll()
+        internal static void InstallAll()
         {
-            Installed.Clear();
             var phone = PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance;
             var home = PlayerSingleton<HomeScreen>.Instance;
             if (!phone || !home) return;
             var types = MelonBase.RegisteredMelons.Select(m => m.MelonAssembly.Assembly).Distinct()
                 .SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(PhoneApp.PhoneApp)) && !t.IsAbstract);
+            var apps = new List<PhoneApp.PhoneApp>();
             foreach (var type in types)
             {
                 try
                 {
                     var app = (PhoneApp.PhoneApp)Activator.CreateInstance(type, true);
                     app.Install(phone, home.transform.Find("AppIcons"));
-                    Installed.Add(app);
+                    apps.Add(app);
                 }
                 catch (Exception e) { MelonLogger.Error($"Failed to create phone app {type.Name}: {e}"); }
             }
-            var apps = Installed.ToArray();
             phone.onPhoneClosed += () => { foreach (var app in apps) app.PhoneClosed(); };
         }
     }
