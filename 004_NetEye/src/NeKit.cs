@@ -610,7 +610,7 @@ namespace NetEye
         }
 
         // ---------------------------------------------------------------- card / buttons / chips
-        internal enum Kind { Accent, Success, Danger, DangerOutline, Ghost, Warning, Disabled, Raised }
+        internal enum Kind { Accent, Success, Danger, DangerOutline, Ghost, Warning, Disabled, Raised, PrimaryOutline, Surface, Soft }
 
         internal static Color KindFill(Kind k)
         {
@@ -623,6 +623,8 @@ namespace NetEye
                 case Kind.Warning: return T.WarningFill;
                 case Kind.Disabled: return T.Disabled;
                 case Kind.Raised: return T.SurfaceRaised;
+                case Kind.Surface: return T.Surface;
+                case Kind.Soft: return T.AccentSoft;
                 // DangerOutline falls through to T.Bg; Btn adds its red outline.
                 default: return T.Bg;
             }
@@ -655,6 +657,7 @@ namespace NetEye
             // Button.
             Img(go, KindFill(kind), true, onClick != null);
             if (kind == Kind.DangerOutline) AddOutline(go.transform, T.Danger, 2f);
+            if (kind == Kind.PrimaryOutline) AddOutline(go.transform, T.Accent, 2f);
             if (onClick != null && kind != Kind.Disabled) Click(go, onClick, name);
             BtnContent(go.transform, w, h, text, KindText(kind), icon, size);
             return go;

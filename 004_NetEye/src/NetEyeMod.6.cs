@@ -6,7 +6,6 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using TMPro;
 using MelonLoader;
 using MelonLoader.Utils;
 

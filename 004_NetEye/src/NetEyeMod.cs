@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyX = HarmonyLib.Harmony;
 using MelonLoader;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -20,15 +19,11 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Building;
-using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.Interaction;
-using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.NPCs;
-using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.UI;
 using Il2CppUI = Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.Input;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.Police;
 using Avatar = Il2CppScheduleOne.AvatarFramework.Avatar;
@@ -285,52 +280,9 @@ namespace NetEye
         private InputField  _uiGroupField;
         private GameObject  _uiGroupPicksRow;
 
-        // Avatar animation un-cull
-        private readonly Dictionary<AvatarAnimation, bool> _animUnculled      = new();
-        private readonly HashSet<AvatarAnimation>         _animNearTick       = new();
-        private readonly Dictionary<Animator, int>        _animatorCullMode   = new();
-
-        // NPC visibility sweep near cameras
-        private readonly Dictionary<IntPtr, Avatar>       _sweepRevealed      = new();
-        private readonly HashSet<IntPtr>                  _sweepNearTick      = new();
-
-        private string _currentScreen;
-        private readonly List<NetEyeCamera> _cameras = new List<NetEyeCamera>();
-        /// <summary>
-        /// -1 means no camera is selected. Readers check that the index is at least 0 and below the
-        /// list count before indexing.
-        /// </summary>
-        private int _activeCameraIdx = -1;
-        private readonly Dictionary<NetEyeCamera, float> _snapDue = new Dictionary<NetEyeCamera, float>();
-        private readonly Dictionary<NetEyeCamera, BuildableItem> _camHosts = new Dictionary<NetEyeCamera, BuildableItem>();
-        private readonly List<InputField> _camInputs = new List<InputField>();
-        private readonly Dictionary<string, string> _vanillaCamNames = new Dictionary<string, string>();
-        private readonly Dictionary<string, string> _vanillaCamLocations = new Dictionary<string, string>();
-        private readonly Dictionary<string, (float pan, float tilt)> _vanillaCamPanTilt = new Dictionary<string, (float, float)>();
-        private readonly Dictionary<string, StorableItemDefinition> _camDefs = new Dictionary<string, StorableItemDefinition>();
-        private readonly HashSet<int> _vanillaCamGoIds = new HashSet<int>();
-        private readonly HashSet<int> _ghostWired = new HashSet<int>();
-        private float _identityWaitSince = -1f;
-
-        // ---------- Menu reopen state ----------
-        private string _uiReopenScreen = "dashboard";
-        private int _uiReopenAtFrame = -1;
-        private int _uiVanillaCloseFrame = -100;
-
-        // Positions of active cameras, republished once per frame.
-        internal static readonly List<Vector3> ActiveCamOrigins = new List<Vector3>();
-        // Camera positions kept while snapshots warm up.
-        internal static readonly List<Vector3> SnapshotWarmOrigins = new List<Vector3>();
-
-        private static readonly CamProduct[] CAM_PRODUCTS =
-        {
-        };
-
         private static CamProduct ProductForKind(string kind) =>
             CAM_PRODUCTS.FirstOrDefault(p => p.Kind == kind);
 
-        internal static readonly List<Avatar> _snapRevealAvatars = new List<Avatar>();
-        internal static readonly List<(Animator anim, int prev)> _snapRevealAnims = new List<(Animator, int)>();
 
         // =====================================================================
         // Lifecycle

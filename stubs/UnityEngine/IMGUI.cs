@@ -573,5 +573,6 @@ namespace UnityEngine
         public Vector3 MultiplyPoint3x4(Vector3 p) { var v = System.Numerics.Vector3.Transform(new System.Numerics.Vector3(p.x, p.y, p.z), M); return new Vector3(v.X, v.Y, v.Z); }
         public Vector3 MultiplyVector(Vector3 d) { var v = System.Numerics.Vector3.TransformNormal(new System.Numerics.Vector3(d.x, d.y, d.z), M); return new Vector3(v.X, v.Y, v.Z); }
         public bool isIdentity => M.IsIdentity;
+        public Vector4 GetColumn(int index) => index switch { 0 => new(M.M11, M.M12, M.M13, M.M14), 1 => new(M.M21, M.M22, M.M23, M.M24), 2 => new(M.M31, M.M32, M.M33, M.M34), _ => new(M.M41, M.M42, M.M43, M.M44) };
     }
 }

@@ -151,6 +151,7 @@ namespace UnityEngine
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
         public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
         public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
+        public float magnitude => MathF.Sqrt(x * x + y * y + z * z + w * w);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
     }
 
