@@ -29,6 +29,8 @@ namespace UnityEngine
         }
 
         internal static void Register(GameObject go) => Objects.Add(go);
+        /// <summary>Takes a hierarchy out of the scene: it stays an asset (a prefab) that only Instantiate copies in.</summary>
+        internal static void MakeAsset(GameObject go) { foreach (var g in Descendants(go, true).ToArray()) Objects.Remove(g); }
         public static IEnumerable<GameObject> AllGameObjects() => Objects.Where(g => g).ToArray();
         public static IEnumerable<GameObject> Roots() => AllGameObjects().Where(g => g.transform.parent == null);
         public static IEnumerable<GameObject> RootsOfScene(string scene) => Roots().Where(g => g.SceneName == scene);
