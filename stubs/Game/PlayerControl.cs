@@ -61,3 +61,9 @@ namespace Il2CppScheduleOne.UI.Phone
         public bool isOpenable => _isOpenable_k__BackingField;
     }
 }
+
+namespace Il2CppScheduleOne.Storage
+{
+    /// <summary>The game's storage namespace, imported by the arcade's TV view.</summary>
+    public partial class StorageEntity : UnityEngine.MonoBehaviour { }
+}
