@@ -1,4 +1,4 @@
-// Stand-in world for the arcade: money, movement, HUD, input, the NPC summon menu, the Arcade building's door and
+// Stand-in world for the arcade: the main camera on the player camera, money, movement, HUD, input, the NPC summon menu, the Arcade building's door and
 // knocker, an owned property with a tile grid and a wall surface, and the build manager.
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Building;
@@ -22,6 +22,13 @@ namespace GameStandIn
         private static void BuildPlayerControls()
         {
             if (Player.Local) Player.Local.gameObject.AddComponent<PlayerMovement>();
+            var eye = PlayerCamera.Instance;
+            if (eye && Camera.main == null)
+            {
+                eye.gameObject.AddComponent<Camera>();
+                eye.gameObject.tag = "MainCamera";
+                eye.transform.localPosition = new Vector3(0f, 0.7f, 0f);
+            }
             var money = Create<MoneyManager>("@Money");
             money.ChangeCashBalance(StartingCash, false, false);
             Create<GameInput>("GameInput").PlayerInput = Create<UnityEngine.InputSystem.PlayerInput>("PlayerInput");
