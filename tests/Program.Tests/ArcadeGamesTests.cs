@@ -109,7 +109,7 @@ public class ArcadeGamesTests
         var doom2 = (ExternalDoomArcadeGame)ActiveGame(t);
         Assert.True(doom2.InTestMode);
         Assert.Equal("ScheduleIDoom2TV.dll is missing or incomplete.", doom2.Detail);
-        Assert.Equal(80f, Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance);
+        Assert.Equal(480f, Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance);
         Assert.Equal(TestPatternArcadeGame.Width, Screen("ARCADE_SCREEN_02").Length / TestPatternArcadeGame.Height);
     }
 

@@ -255,7 +255,7 @@ public class ArcadeTests
         var standby = screen.material.GetTexture("_MainTex");
 
         Key(t, KeyCode.E);
-        Assert.Equal(90f, MoneyManager.Instance.cashBalance);
+        Assert.Equal(490f, MoneyManager.Instance.cashBalance);
         Assert.Equal("ScheduleIArcade_ArcadeTv", screen.material.GetTexture("_MainTex").name);
         Assert.False(PlayerMovement.Instance.CanMove);
         Assert.True(PlayerCamera.Instance.TransformOverridden);
@@ -273,7 +273,7 @@ public class ArcadeTests
     {
         using var t = Start(RawRoom);
         EnterViaSummonMenu(t);
-        MoneyManager.Instance.ChangeCashBalance(-95f);
+        MoneyManager.Instance.cashBalance = 5f;
         AimAt("ARCADE_SCREEN_PACMAN");
         Key(t, KeyCode.E);
         Assert.True(StandInGui.WasDrawn("NOT ENOUGH CASH — $5.00 AVAILABLE"));
@@ -293,7 +293,7 @@ public class ArcadeTests
 
         Assert.False(session.Start(cabinet));
         Assert.Equal("MACHINE COULD NOT START — $10 REFUNDED", session.LastStartFailure);
-        Assert.Equal(100f, MoneyManager.Instance.cashBalance);
+        Assert.Equal(500f, MoneyManager.Instance.cashBalance);
         Assert.False(cabinet.IsOccupied);
         Assert.False(session.Start(new ArcadeCabinet("10", cabinet.Root, null, "unknown")));
         Assert.Equal("MACHINE IS NOT READY", session.LastStartFailure);

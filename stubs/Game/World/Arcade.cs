@@ -1,11 +1,10 @@
-// Stand-in world for the arcade: the main camera on the player camera, money, movement, HUD, input, the NPC summon menu, the Arcade building's door and
+// Stand-in world for the arcade: movement, HUD, input, the NPC summon menu, the Arcade building's door and
 // knocker, an owned property with a tile grid and a wall surface, and the build manager.
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.Doors;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.Map;
-using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Tiles;
 using Il2CppScheduleOne.UI;
@@ -16,21 +15,10 @@ namespace GameStandIn
 {
     public static partial class World
     {
-        public static float StartingCash = 100f;
-
         [WorldBuilder("Main", -90)]
         private static void BuildPlayerControls()
         {
             if (Player.Local) Player.Local.gameObject.AddComponent<PlayerMovement>();
-            var eye = PlayerCamera.Instance;
-            if (eye && Camera.main == null)
-            {
-                eye.gameObject.AddComponent<Camera>();
-                eye.gameObject.tag = "MainCamera";
-                eye.transform.localPosition = new Vector3(0f, 0.7f, 0f);
-            }
-            var money = Create<MoneyManager>("@Money");
-            money.ChangeCashBalance(StartingCash, false, false);
             Create<GameInput>("GameInput").PlayerInput = Create<UnityEngine.InputSystem.PlayerInput>("PlayerInput");
             var hud = Create<HUD>("HUD");
             hud.HotbarContainer = new GameObject("HotbarContainer").AddComponent<RectTransform>();
