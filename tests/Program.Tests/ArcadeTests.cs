@@ -260,12 +260,32 @@ public class ArcadeTests
         Assert.False(PlayerMovement.Instance.CanMove);
         Assert.True(PlayerCamera.Instance.TransformOverridden);
         Assert.True(StandInGui.WasDrawn("ARROWS PLAY  •  TAB MENU  •  ESC EXIT"));
+        var hotbar = Singleton<HUD>.Instance.HotbarContainer.gameObject;
+        var input = Object.FindObjectOfType<UnityEngine.InputSystem.PlayerInput>();
+        Assert.False(hotbar.activeSelf);
+        Assert.False(input.inputIsActive);
 
         Key(t, KeyCode.Escape);
         Assert.True(t.Logged("Arcade session ended."));
         Assert.Same(standby, screen.material.GetTexture("_MainTex"));
         Assert.True(PlayerMovement.Instance.CanMove);
         Assert.False(PlayerCamera.Instance.TransformOverridden);
+        Assert.True(hotbar.activeSelf);
+        Assert.True(input.inputIsActive);
+    }
+
+    [Fact]
+    public void LeavingToTheMenu_DisposesTheWorld_MainBuildsItAgain()
+    {
+        using var t = Start(RawRoom);
+        var interacted = typeof(StaticDoor).GetMethod(nameof(StaticDoor.Interacted));
+        Assert.Single(HarmonyLib.Harmony.GetPatchInfo(interacted).Postfixes);
+        t.Host.LoadScene("Menu");
+        Assert.Empty(HarmonyLib.Harmony.GetPatchInfo(interacted).Postfixes);
+        t.Host.LoadScene("Main");
+        Assert.NotNull(Find("ScheduleIArcade_RawImportedRoom"));
+        EnterViaSummonMenu(t);
+        Assert.True(At(PlayerPosition, Find("ARCADE_SPAWN").position));
     }
 
     [Fact]

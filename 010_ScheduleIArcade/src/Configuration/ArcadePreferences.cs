@@ -26,7 +26,7 @@ internal sealed class ArcadePreferences
     }
 
     public bool AmbienceEnabled => _ambienceEnabled.Value;
-    public float AmbienceVolume => Mathf.Clamp01(_ambienceVolume.Value);
+    public float AmbienceVolume => _ambienceVolume.Value;
     public bool DebugLogs => _debugLogs.Value;
     public Vector3 RoomPosition => new(_roomX.Value, _roomY.Value, _roomZ.Value);
 }
