@@ -33,10 +33,10 @@ public static class Safehouse
         var level = crimeData.CurrentPursuitLevel;
         // Once the level is already clear, the check stops here, so the sound and log don't repeat
         // every half second.
-        if (level == PlayerCrimeData.EPursuitLevel.NonHostile) return;
+        if (level == PlayerCrimeData.EPursuitLevel.None) return;
         if (!Casino.CasinoLocator.Area.Contains(player.transform.position)) return;
 
-        crimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.NonHostile);
+        crimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.None);
         crimeData.ClearCrimes();
         crimeData.BodySearchPending = false;
 

@@ -1,0 +1,13 @@
+// Stand-in for the game's money manager (Il2CppScheduleOne.Money): amount formatting.
+using System.Globalization;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.Money
+{
+    public partial class MoneyManager : MonoBehaviour
+    {
+        /// <summary>"$1,234", or "$1,234.50" with decimals.</summary>
+        public static string FormatAmount(float amount, bool showDecimals = false, bool includeColor = false)
+            => (amount < 0 ? "-$" : "$") + System.Math.Abs(amount).ToString(showDecimals ? "#,##0.00" : "#,##0", CultureInfo.InvariantCulture);
+    }
+}
