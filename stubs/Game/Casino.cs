@@ -105,7 +105,8 @@ namespace Il2CppScheduleOne.Map
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool GetIsOpen()
         {
-            var now = GameTime.TimeManager.Instance != null ? GameTime.TimeManager.Instance.CurrentTime : 1200;
+            var clock = DevUtilities.NetworkSingleton<GameTime.TimeManager>.Instance;
+            var now = clock != null ? clock.CurrentTime : 1200;
             return OpenTime <= CloseTime ? now >= OpenTime && now < CloseTime : now >= OpenTime || now < CloseTime;
         }
     }

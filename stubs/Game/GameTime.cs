@@ -1,14 +1,10 @@
 // Stand-in for the game's clock (Il2CppScheduleOne.GameTime.TimeManager): the time of day as hhmm.
-using UnityEngine;
+using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.GameTime
 {
-    public partial class TimeManager : MonoBehaviour
+    public partial class TimeManager : NetworkSingleton<TimeManager>
     {
-        public static TimeManager Instance { get; private set; }
         public int CurrentTime = 1200;
-
-        private void Awake() => Instance = this;
-        private void OnDestroy() { if (Instance == this) Instance = null; }
     }
 }
