@@ -62,7 +62,7 @@ public sealed class Setting<T> : ISetting
         _entry = _cat.CreateEntry(
             Key,
             DefaultValue,
-            displayName: DisplayName,
+            display_name: DisplayName,
             description: Description
         );
     }

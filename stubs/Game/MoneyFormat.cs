@@ -1,10 +1,10 @@
-// Stand-in for the game's money manager (Il2CppScheduleOne.Money): amount formatting.
+// Stand-in for the game's money manager (Il2CppScheduleOne.Money.MoneyManager): amount formatting.
 using System.Globalization;
-using UnityEngine;
+using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.Money
 {
-    public partial class MoneyManager : MonoBehaviour
+    public partial class MoneyManager : NetworkSingleton<MoneyManager>
     {
         /// <summary>"$1,234", or "$1,234.50" with decimals.</summary>
         public static string FormatAmount(float amount, bool showDecimals = false, bool includeColor = false)

@@ -1,0 +1,34 @@
+// Stand-in for the game's input layer (Il2CppScheduleOne.GameInput) and interactable objects: buttons read from the host's input state.
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace Il2CppScheduleOne
+{
+    public partial class GameInput : MonoBehaviour
+    {
+        public enum ButtonCode { SecondaryClick, Interact, Reload, Escape, Back }
+
+        /// <summary>Raised when the player backs out of a screen (Escape).</summary>
+        public static event Action Exited;
+
+        /// <summary>The button of that name in the host's input state (StandInInput.Button).</summary>
+        public static bool GetButtonDown(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Down;
+        public static bool GetButton(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Pressed;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Exit() => Exited?.Invoke();
+    }
+}
+
+namespace Il2CppScheduleOne.Interaction
+{
+    public partial class InteractableObject : MonoBehaviour
+    {
+        public UnityEvent onInteractStart = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void StartInteract() => onInteractStart.Invoke();
+    }
+}
