@@ -178,7 +178,10 @@ public class ModHubCoreTests
     [Fact]
     public async Task Http_helpers_send_json_with_the_bearer_token_and_report_errors()
     {
-        var port = new Random().Next(40000, 60000);
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
