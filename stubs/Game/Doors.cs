@@ -1,22 +1,16 @@
-// Stand-in for the game's doors: interactable objects, static doors of NPC buildings, door knockers and the NPC summon menu.
+// Stand-in for the game's doors: interactable object states, static doors of NPC buildings, door knockers and the NPC summon menu.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Map;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace Il2CppScheduleOne.Interaction
 {
     public enum EInteractableState { Default, Invalid, Disabled, Label }
 
-    public partial class InteractableObject : MonoBehaviour
+    public partial class InteractableObject
     {
         public EInteractableState State;
-        public UnityEvent onInteractStart = new();
-
-        /// <summary>The player starts interacting (the game's raycast interface calls this).</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartInteract() => onInteractStart.Invoke();
 
         public void SetInteractableState(EInteractableState state) => State = state;
     }

@@ -39,7 +39,7 @@ namespace UnityEngine.InputSystem
 
 namespace Il2CppScheduleOne
 {
-    public partial class GameInput : DevUtilities.PersistentSingleton<GameInput>
+    public partial class GameInput
     {
         public UnityEngine.InputSystem.PlayerInput PlayerInput;
     }
