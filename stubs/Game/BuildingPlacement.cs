@@ -26,7 +26,7 @@ namespace Il2CppScheduleOne.EntityFramework
     /// <summary>A buildable that sits on a surface of the allowed types.</summary>
     public partial class SurfaceItem : BuildableItem
     {
-        public Il2CppSystem.Collections.Generic.List<Building.Surface.ESurfaceType> ValidSurfaceTypes = new();
+        public Il2CppSystem.Collections.Generic.List<Building.ESurfaceType> ValidSurfaceTypes = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InitializeSurfaceItem(ItemInstance instance) { ItemInstance = instance; Initialized = true; }
@@ -35,12 +35,8 @@ namespace Il2CppScheduleOne.EntityFramework
 
 namespace Il2CppScheduleOne.Building
 {
-    /// <summary>A surface items can be placed on (wall, floor, ...).</summary>
     public partial class Surface : MonoBehaviour
     {
-        public enum ESurfaceType { Wall, Roof }
-        public ESurfaceType SurfaceType;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsPointValid(Vector3 point, ref string reason) { reason = ""; return true; }
     }

@@ -5,10 +5,9 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.GameTime
 {
-    /// <summary>The game clock as HHMM (e.g. 2130) and the days since the start; set by the world or a test.</summary>
+    /// <summary>The days since the start (the clock, CurrentTime as hhmm, is in GameTime.cs).</summary>
     public partial class TimeManager : NetworkSingleton<TimeManager>
     {
-        public int CurrentTime = 900;
         public int ElapsedDays;
     }
 }

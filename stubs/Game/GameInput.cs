@@ -1,27 +1,34 @@
-// Stand-in for the game's input layer (Il2CppScheduleOne.GameInput): buttons read from the host's input state, typing flag, Exit.
+// Stand-in for the game's input layer (Il2CppScheduleOne.GameInput) and interactable objects: buttons read from the host's input state.
+using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace Il2CppScheduleOne
 {
     public partial class GameInput : MonoBehaviour
     {
-        public enum ButtonCode { PrimaryClick, SecondaryClick, Escape }
-        public enum ExitType { Escape, RightClick }
+        public enum ButtonCode { SecondaryClick, Interact, Reload, Escape, Back }
 
-        public static bool IsTyping;
-        public int ExitCount;
+        /// <summary>Raised when the player backs out of a screen (Escape).</summary>
+        public static event Action Exited;
 
-        /// <summary>Clicks are the mouse buttons; other buttons come from StandInInput.Button(name).</summary>
-        public static bool GetButton(ButtonCode buttonCode) => buttonCode switch
-        {
-            ButtonCode.PrimaryClick => Input.GetMouseButton(0),
-            ButtonCode.SecondaryClick => Input.GetMouseButton(1),
-            _ => StandInInput.Button(buttonCode.ToString()).Pressed,
-        };
+        /// <summary>The button of that name in the host's input state (StandInInput.Button).</summary>
+        public static bool GetButtonDown(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Down;
+        public static bool GetButton(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Pressed;
 
-        /// <summary>The player backs out (Escape): counted; the game's screens react to it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Exit(ExitType type) => ExitCount++;
+        public static void Exit() => Exited?.Invoke();
+    }
+}
+
+namespace Il2CppScheduleOne.Interaction
+{
+    public partial class InteractableObject : MonoBehaviour
+    {
+        public UnityEvent onInteractStart = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void StartInteract() => onInteractStart.Invoke();
     }
 }

@@ -116,6 +116,4 @@ namespace Il2CppScheduleOne.Interaction
         public bool CanDestroy = true;
     }
 
-    /// <summary>Something the player can interact with (look at and press).</summary>
-    public partial class InteractableObject : MonoBehaviour { }
 }

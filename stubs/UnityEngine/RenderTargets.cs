@@ -1,4 +1,4 @@
-// Stand-in for Unity render targets, lights and render settings (RenderTexture, RenderPipelineManager, Light, RenderSettings): values only, nothing is drawn.
+// Stand-in for Unity render targets, lights and render settings (RenderTexture, RenderPipelineManager, RenderSettings): values only, nothing is drawn.
 using System;
 using UnityEngine.Rendering;
 
@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
     public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum LightType { Spot, Directional, Point }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
 
     public partial class RenderTexture : Texture
@@ -34,13 +33,6 @@ namespace UnityEngine
     {
         /// <summary>Reads from the active render target: nothing is rendered, so the pixels are left as they are.</summary>
         public void ReadPixels(Rect source, int destX, int destY) { }
-    }
-
-    public partial class Light : Behaviour
-    {
-        public LightType type { get; set; } = LightType.Point;
-        public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
     }
 
     public static partial class RenderSettings

@@ -97,12 +97,6 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; }
     }
 
-    public partial class LayoutElement
-    {
-        public float minHeight { get; set; } = -1;
-        public float minWidth { get; set; } = -1;
-    }
-
     public static partial class LayoutRebuilder
     {
         /// <summary>Layout is not computed by the stand-in: nothing to rebuild.</summary>
