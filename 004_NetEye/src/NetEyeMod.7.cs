@@ -666,7 +666,7 @@ public sealed partial class NetEyeMod : MelonMod
     }
     private Sprite GetNotifIcon()
     {
-        try { if (_brandSprite != null) return _brandSprite; } catch { }
+        try { if (_uiBrandSprite != null) return _uiBrandSprite; } catch { }
         if (_featNotifIcon != null) return _featNotifIcon;
         // Loading is attempted only once; after that, a failed load returns whatever is cached,
         // possibly null.

@@ -88,6 +88,7 @@ namespace Il2CppScheduleOne.Building
             var def = update?.ItemInstance?.Definition as BuildableItemDefinition;
             if (def?.BuiltItem == null) return null;
             var placed = Instantiate(def.BuiltItem, position, rotation);
+            placed.gameObject.SetActive(true);
             var instance = update.ItemInstance;
             StopBuilding();
             if (placed is EntityFramework.SurfaceItem si) si.InitializeSurfaceItem(instance); else { placed.ItemInstance = instance; placed.Initialized = true; }

@@ -1,0 +1,76 @@
+// Stand-in world for NetEye: item registry with a wall-mounted sign buildable, the hardware store, the player's
+// inventory, save session (folder, seed, organisation), HUD crosshair text and the owned property list.
+using System.IO;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Building;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Shop;
+using UnityEngine;
+
+namespace GameStandIn
+{
+    public static partial class World
+    {
+        [WorldBuilder("Persistent")]
+        private static void BuildRegistryAndSaving()
+        {
+            Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry.Clear();
+            Il2CppScheduleOne.Police.PoliceOfficer.Officers.Clear();
+            Player.PlayerList.Clear();
+            Il2CppScheduleOne.Property.Property.OwnedProperties.Clear();
+            Il2CppScheduleOne.UI.Phone.Phone.ActiveApp = null;
+            Il2CppSteamworks.SteamNetworking.Reset();
+            GameInput.IsTyping = false;
+            Create<Registry>("Registry", Persistent.transform);
+            Create<SaveManager>("SaveManager", Persistent.transform);
+        }
+
+        [WorldBuilder("Main", -80)]
+        private static void BuildSession()
+        {
+            if (Player.Local) Player.Local.gameObject.AddComponent<PlayerInventory>();
+            var gm = Create<GameManager>("GameManager");
+            gm.seed = 4242;
+            gm.OrganisationName = "Westville Crew";
+            LoadManager.Instance.LoadedGameFolderPath = Path.Combine(Application.GameRoot ?? ".", "Saves", "SaveGame_1");
+        }
+
+        /// <summary>A sign that hangs on walls (the buildable NetEye's camera item is cloned from), a trash bag, and the hardware store selling both.</summary>
+        [WorldBuilder("Main")]
+        private static void BuildHardwareStore()
+        {
+            var signPrefab = new GameObject("Sign_Built");
+            signPrefab.SetActive(false);
+            var item = signPrefab.AddComponent<SurfaceItem>();
+            item.ValidSurfaceTypes.Add(ESurfaceType.Wall);
+            signPrefab.AddComponent<MeshRenderer>();
+            var sign = ScriptableObject.CreateInstance<BuildableItemDefinition>();
+            sign.ID = "woodsign"; sign.Name = "Wooden Sign"; sign.BasePurchasePrice = 20f; sign.BuiltItem = item;
+            sign.Equippable = new GameObject("Sign_Equippable");
+            sign.ShopCategories.Add("Furniture");
+            var bag = ScriptableObject.CreateInstance<StorableItemDefinition>();
+            bag.ID = "trashbag"; bag.Name = "Trash Bag"; bag.BasePurchasePrice = 2f;
+            bag.ShopCategories.Add("Tools");
+            Registry.Instance.AddToRegistry(sign);
+            Registry.Instance.AddToRegistry(bag);
+
+            var shop = Create<ShopInterface>("HardwareStoreInterface");
+            shop.ShopName = "Hardware Store";
+            shop.SaveFolderName = "HardwareStore";
+            shop.Listings.Add(new ShopListing { name = bag.Name, Item = bag });
+            shop.Listings.Add(new ShopListing { name = sign.Name, Item = sign });
+            var other = Create<ShopInterface>("PawnShopInterface");
+            other.ShopName = "Pawn Shop";
+
+            var hud = Singleton<HUD>.Instance;
+            if (hud) hud.CrosshairText = Create<CrosshairText>("CrosshairText", hud.transform);
+            foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
+                if (p.IsOwned) Il2CppScheduleOne.Property.Property.OwnedProperties.Add(p);
+        }
+    }
+}
