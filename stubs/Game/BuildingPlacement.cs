@@ -81,7 +81,7 @@ namespace Il2CppScheduleOne.Building
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopBuilding() { if (currentBuildHandler) Destroy(currentBuildHandler); currentBuildHandler = null; }
 
-        /// <summary>Places the item being built at a spot: the built item is made there and initialised.</summary>
+        /// <summary>Places the item being built at a spot: the held item is used up, the built item is made there and initialised.</summary>
         public EntityFramework.BuildableItem Place(Vector3 position, Quaternion rotation)
         {
             var update = currentBuildHandler ? currentBuildHandler.GetComponent<BuildUpdate_Surface>() : null;
@@ -91,6 +91,7 @@ namespace Il2CppScheduleOne.Building
             placed.gameObject.SetActive(true);
             var instance = update.ItemInstance;
             StopBuilding();
+            PlayerSingleton<PlayerScripts.PlayerInventory>.Instance?.RemoveAmountOfItem(def.ID, 1);
             if (placed is EntityFramework.SurfaceItem si) si.InitializeSurfaceItem(instance); else { placed.ItemInstance = instance; placed.Initialized = true; }
             return placed;
         }

@@ -42,9 +42,10 @@ namespace UnityEngine
         public static float ambientIntensity { get; set; } = 1f;
     }
 
+    /// <summary>Unity's built-in layers and the game's own (Invisible: the local player's body; Overlay: the held phone and items).</summary>
     public static partial class LayerMask
     {
-        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Invisible", "Overlay" };
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
     }
 

@@ -59,18 +59,75 @@ namespace GameStandIn
             Registry.Instance.AddToRegistry(sign);
             Registry.Instance.AddToRegistry(bag);
 
-            var shop = Create<ShopInterface>("HardwareStoreInterface");
+            // Shops wake with their fields set, as prefabs do.
+            var store = new GameObject("HardwareStoreInterface");
+            store.SetActive(false);
+            var shop = store.AddComponent<ShopInterface>();
             shop.ShopName = "Hardware Store";
             shop.SaveFolderName = "HardwareStore";
             shop.Listings.Add(new ShopListing { name = bag.Name, Item = bag });
             shop.Listings.Add(new ShopListing { name = sign.Name, Item = sign });
-            var other = Create<ShopInterface>("PawnShopInterface");
-            other.ShopName = "Pawn Shop";
+            store.SetActive(true);
+            var pawn = new GameObject("PawnShopInterface");
+            pawn.SetActive(false);
+            pawn.AddComponent<ShopInterface>().ShopName = "Pawn Shop";
+            pawn.SetActive(true);
 
             var hud = Singleton<HUD>.Instance;
             if (hud) hud.CrosshairText = Create<CrosshairText>("CrosshairText", hud.transform);
             foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
                 if (p.IsOwned) Il2CppScheduleOne.Property.Property.OwnedProperties.Add(p);
+        }
+    }
+}
+
+namespace GameStandIn
+{
+    public static partial class World
+    {
+        /// <summary>The phone as the game lays it out: Players/Player_Local/CameraContainer/Camera/OverlayCamera/GameplayMenu/Phone,
+        /// its model "phone" holding the home screen (with at least one app icon), the app canvas and the home button.</summary>
+        [WorldBuilder("Main", 20)]
+        private static void BuildPhoneModel()
+        {
+            var phone = Il2CppScheduleOne.UI.Phone.Phone.Instance;
+            if (!phone || !Player.Local) return;
+            // The local player sits under a scene root, as the game spawns it.
+            if (Player.Local.transform.parent == null) Player.Local.transform.SetParent(new GameObject("Players").transform, true);
+            Transform menu = Player.Local.transform;
+            foreach (var part in "CameraContainer/Camera/OverlayCamera/GameplayMenu".Split('/'))
+            {
+                var next = menu.Find(part);
+                if (next == null) { next = new GameObject(part).transform; next.SetParent(menu, false); }
+                menu = next;
+            }
+            if (phone.transform.parent != menu) phone.transform.SetParent(menu, false);
+            var model = phone.transform.Find("phone");
+            if (model == null) { model = new GameObject("phone", typeof(RectTransform)).transform; model.SetParent(phone.transform, false); }
+            foreach (var name in new[] { "HomeScreen", "AppsCanvas" })
+            {
+                var t = phone.transform.Find(name);
+                if (t != null) t.SetParent(model, false);
+            }
+            if (model.Find("Button") == null) new GameObject("Button").transform.SetParent(model, false);
+            var home = model.Find("HomeScreen");
+            var apps = model.Find("AppsCanvas");
+            if (home && !home.GetComponent<Canvas>()) home.gameObject.AddComponent<Canvas>();
+            if (apps)
+            {
+                if (!apps.GetComponent<Canvas>()) apps.gameObject.AddComponent<Canvas>().enabled = false;
+                if (!apps.GetComponent<Il2CppScheduleOne.UI.Phone.AppsCanvas>()) apps.gameObject.AddComponent<Il2CppScheduleOne.UI.Phone.AppsCanvas>();
+            }
+            var icons = home ? home.Find("AppIcons") : null;
+            if (icons && icons.childCount == 0)
+            {
+                var icon = new GameObject("Messages", typeof(RectTransform));
+                icon.transform.SetParent(icons, false);
+                icon.AddComponent<UnityEngine.UI.Button>().image = icon.AddComponent<UnityEngine.UI.Image>();
+                var label = new GameObject("Label", typeof(RectTransform));
+                label.transform.SetParent(icon.transform, false);
+                label.AddComponent<UnityEngine.UI.Text>().text = "Messages";
+            }
         }
     }
 }
