@@ -185,7 +185,7 @@ namespace UnityEngine
     public partial class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source?.shader; color = source?.color ?? Color.white; }
+        public Material(Material source) { shader = source?.shader; color = source?.color ?? Color.white; CopyProperties(source); }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
     }

@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.Random: a seeded System.Random behind Unity's calls.
+namespace UnityEngine
+{
+    public static partial class Random
+    {
+        private static System.Random _rng = new(12345);
+
+        public static void InitState(int seed) => _rng = new System.Random(seed);
+        public static float value => (float)_rng.NextDouble();
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _rng.Next(minInclusive, maxExclusive);
+        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
+        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
+    }
+}
