@@ -1,6 +1,6 @@
 using System.Text.Json;
 using MelonLoader;
-using TMPro;
+using Il2CppTMPro;
 using UnityEngine;
 
 // Optasia (formerly Mods/ShaderPacks). Every visual change is a pack: a folder
@@ -83,10 +83,10 @@ public sealed class OptasiaMod : MelonMod
   {
     try
     {
-      var old = MelonPreferences.GetCategory("ShaderPacks");
+      var old = MelonPreferences.CreateCategory("ShaderPacks");
       if (old == null) return;
-      var a = old.GetEntry<string>("ActivePack");
-      var s = old.GetEntry<float>("Strength");
+      var a = old.CreateEntry("ActivePack", "");
+      var s = old.CreateEntry("Strength", 1f);
       if (a != null && _active.Value.Length == 0) _active.Value = a.Value;
       if (s != null && Math.Abs(_strength.Value - 1f) < 0.001f) _strength.Value = s.Value;
     }

@@ -26,6 +26,7 @@ namespace Il2CppInterop.Runtime
     public static class Il2CppType
     {
         public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.From(typeof(T));
+        public static Il2CppSystem.Type From(Type type) => Il2CppSystem.Type.From(type);
         public static Il2CppSystem.Type TypeFromPointer(IntPtr pointer) => null;
     }
 }

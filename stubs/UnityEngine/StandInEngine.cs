@@ -23,7 +23,7 @@ namespace UnityEngine
         /// <summary>Forgets every object, component and coroutine (a fresh process for the next host).</summary>
         public static void Reset()
         {
-            foreach (var go in Objects.ToArray()) if (go) go.WasCollected = true;
+            foreach (var go in Objects.ToArray()) if (go) { go.WasCollected = true; foreach (var c in go.Components) c.WasCollected = true; }
             Objects.Clear(); Awoken.Clear(); Started.Clear(); PendingDestroy.Clear(); Routines.Clear();
             Time.Reset();
         }

@@ -183,7 +183,7 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { this.shader = shader; DeclareProperties(shader?.PropertyNames ?? new string[0]); }
         public Material(Material source) { shader = source?.shader; color = source?.color ?? Color.white; CopyProperties(source); }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;

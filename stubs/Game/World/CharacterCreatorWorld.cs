@@ -39,6 +39,7 @@ namespace GameStandIn
             var window = Create<GameSettingsWindow>("GameSettingsWindow", screen.transform);
             window.Blocker = new GameObject("Blocker");
             window.Blocker.transform.SetParent(window.transform, false);
+            BuildSettingsCategories(settings);
             screen.SetActive(true);
             return settings;
         }

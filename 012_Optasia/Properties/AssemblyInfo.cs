@@ -1,0 +1,5 @@
+using MelonLoader;
+
+[assembly: MelonInfo(typeof(Optasia.OptasiaMod), "Optasia", Optasia.OptasiaMod.Version, "Optasia")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Program.Tests")]
