@@ -1,20 +1,23 @@
-// Stand-in for the player's phone (Il2CppScheduleOne.UI.Phone.Phone): open/closed and the open app.
+// Stand-in for the game's phone (Il2CppScheduleOne.UI.Phone): opens and closes, holds the home screen and the app panels.
+using System;
 using Il2CppScheduleOne.DevUtilities;
-using UnityEngine;
 
 namespace Il2CppScheduleOne.UI.Phone
 {
     public partial class Phone : PlayerSingleton<Phone>
     {
         public bool IsOpen;
-        /// <summary>The app panel shown on the phone, if any.</summary>
-        public GameObject ActiveApp;
+        public Action onPhoneOpened;
+        public Action onPhoneClosed;
 
-        public void SetIsOpen(bool open) => IsOpen = open;
-        public void RequestCloseApp()
+        public void SetIsOpen(bool o)
         {
-            if (ActiveApp) ActiveApp.SetActive(false);
-            ActiveApp = null;
+            if (IsOpen == o) return;
+            IsOpen = o;
+            (o ? onPhoneOpened : onPhoneClosed)?.Invoke();
         }
     }
+
+    /// <summary>The phone's home screen; app icons sit under its child "AppIcons".</summary>
+    public partial class HomeScreen : PlayerSingleton<HomeScreen> { }
 }

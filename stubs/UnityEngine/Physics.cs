@@ -1,10 +1,24 @@
-// Stand-in for Unity's physics: Rigidbody (forces change velocities), colliders with world bounds, wheel colliders, Physics queries over collider bounds (no simulation).
+// Stand-in for Unity's physics: colliders as box volumes in world space, Rigidbody (forces change velocities), wheel colliders, Physics queries over collider bounds (no simulation).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
+    public partial class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public virtual Bounds bounds => new(transform.position, Vector3.zero);
+    }
+
+    public partial class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => new(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
+    }
+
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
@@ -36,31 +50,9 @@ namespace UnityEngine
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
     }
 
-    public partial class Collider : Component
+    public partial class Collider
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        public virtual Bounds bounds => new(transform.position, Vector3.zero);
-    }
-
-    public partial class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-
-        /// <summary>The world-aligned box around the rotated, scaled collider box.</summary>
-        public override Bounds bounds
-        {
-            get
-            {
-                var b = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                var h = size * 0.5f;
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
-                return b;
-            }
-        }
     }
 
     public partial class SphereCollider : Collider

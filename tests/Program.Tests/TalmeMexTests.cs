@@ -42,7 +42,7 @@ public class TalmeMexTests
 
     private static Text Press(string path)
     {
-        var status = GameObject.Find("Phone/AppsCanvas/Vehicles App/Status")?.GetComponent<Text>();
+        var status = GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App/Status")?.GetComponent<Text>();
         GameObject.Find(path).GetComponent<Button>().Press();
         return status;
     }
@@ -242,17 +242,17 @@ public class TalmeMexTests
         Assert.Single(CompassManager.Instance.Elements, e => e.Transform == car.transform);
         Assert.Null(Car("Veeper").GetComponentInChildren<POI>());
 
-        Press("Phone/HomeScreen/AppIcons/Vehicles");
-        var app = GameObject.Find("Phone/AppsCanvas/Vehicles App");
+        Press("Player_Local/Phone/HomeScreen/AppIcons/Vehicles");
+        var app = GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App");
         Assert.True(app.activeInHierarchy);
         t.Host.Frame();
         Assert.Single(app.transform.Find("List").Cast<Transform>());
         Assert.StartsWith("Shitbox - 42 m", app.transform.Find("List/Row/Name").GetComponent<Text>().text);
 
-        Assert.Equal("Shitbox is on its way.", Press("Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
+        Assert.Equal("Shitbox is on its way.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
         Near(new Vector3(0, 0.8f, 6f), car.transform.position);
         car.LocalPlayerIsInVehicle = true;
-        Assert.Equal("Can't recall: you're in it.", Press("Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
+        Assert.Equal("Can't recall: you're in it.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
     }
 
     [Fact]
@@ -260,10 +260,10 @@ public class TalmeMexTests
     {
         using var t = Start();
         var car = Car("Shitbox");
-        Press("Phone/HomeScreen/AppIcons/Vehicles");
+        Press("Player_Local/Phone/HomeScreen/AppIcons/Vehicles");
         t.Host.Frame();
-        Assert.Equal("Place it with left click.", Press("Phone/AppsCanvas/Vehicles App/List/Row/Place").text);
-        Assert.False(GameObject.Find("Phone/AppsCanvas/Vehicles App"));
+        Assert.Equal("Place it with left click.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Place").text);
+        Assert.False(GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App"));
         Assert.StartsWith("Left click: place", GameObject.Find("TalmeMex PlacementHint/Hint").GetComponent<Text>().text);
         t.Host.Frames(20);
         Assert.True(Graphics.DrawMeshCalls > 0);

@@ -1,5 +1,5 @@
-// Stand-in for the game's render setup: the URP asset and its renderer, the game's own global volume, the main camera with an
-// overlay UI camera stacked on it, and the render loop that runs the pipeline's per-camera hook every frame.
+// Stand-in for the game's render setup: the URP asset and its renderer, the game's own global volume, the main camera's URP data with
+// an overlay UI camera stacked on it, and the render loop that runs the pipeline's per-camera hook every frame.
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -29,8 +29,8 @@ namespace GameStandIn
         private static void BuildMainLook()
         {
             GameVolume(10f);
-            var main = Create<Camera>("Main Camera", Player.Local != null ? Player.Local.transform : null);
-            main.tag = "MainCamera";
+            var main = Camera.main;
+            if (main == null) return;
             var ui = Create<Camera>("UI Camera", main.transform);
             ui.depth = 1f;
             ui.gameObject.AddComponent<UniversalAdditionalCameraData>().renderType = CameraRenderType.Overlay;

@@ -1,4 +1,4 @@
-// Stand-in for the game's streets: ground, the player's car and another car, a pedestrian, street props, the phone, map and compass ("Main").
+// Stand-in for the game's streets: ground, the player's car and another car, a pedestrian, street props, the compass, a clock on the phone ("Main").
 using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Compass;
@@ -45,18 +45,7 @@ namespace GameStandIn
             Box(crate.gameObject, Vector3.one * 0.8f, new Vector3(0f, 0.4f, 0f));
 
             Create<CompassManager>("Compass");
-            BuildPhone();
-        }
-
-        private static void BuildPhone()
-        {
-            var phone = Create<Phone>("Phone");
-            new GameObject("HomeScreen").transform.SetParent(phone.transform, false);
-            new GameObject("AppIcons").transform.SetParent(phone.transform.Find("HomeScreen"), false);
-            new GameObject("AppsCanvas").transform.SetParent(phone.transform, false);
-            var clock = Create<Text>("Clock", phone.transform.Find("HomeScreen"));
-            clock.font = new Font("Arial");
-            clock.text = "12:00";
+            if (HomeScreen.InstanceExists) Create<Text>("Clock", HomeScreen.Instance.transform).font = new Font("Arial");
         }
 
         private static LandVehicle BuildCar(string name, string code, Vector3 at, bool owned)
