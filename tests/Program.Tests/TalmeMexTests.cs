@@ -246,7 +246,7 @@ public class TalmeMexTests
         var app = GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App");
         Assert.True(app.activeInHierarchy);
         t.Host.Frame();
-        Assert.Single(app.transform.Find("List").Cast<Transform>());
+        Assert.Equal(1, app.transform.Find("List").childCount);
         Assert.StartsWith("Shitbox - 42 m", app.transform.Find("List/Row/Name").GetComponent<Text>().text);
 
         Assert.Equal("Shitbox is on its way.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
