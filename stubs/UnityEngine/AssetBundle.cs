@@ -1,5 +1,5 @@
-// Stand-in for Unity's AssetBundle: reads the stand-in bundle file (JSON: {"standInBundle": 1, "assets": [...]}, see
-// stubs/README.md) and gives its assets back; any other file is not a bundle (null).
+// Stand-in for Unity's AssetBundle: a bundle file opens with the assets the host registered for its path, or else with the
+// assets a stand-in bundle file lists (JSON {"standInBundle": 1, "assets": [...]}, see stubs/README.md); any other file is not a bundle.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,23 +11,37 @@ namespace UnityEngine
 {
     public partial class AssetBundle : Object
     {
-        private readonly List<Object> _loaded = new();
+        private static readonly Dictionary<string, Dictionary<string, Object>> Registered = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, Object> _assets = new(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Null when the file is missing or is not a stand-in bundle.</summary>
+        /// <summary>
+        /// Host side: the assets a bundle file holds (a real bundle's contents cannot be read here). A GameObject
+        /// becomes a prefab: it leaves the scene and is only reached through the bundle.
+        /// </summary>
+        public static void RegisterStandIn(string path, string assetName, Object asset)
+        {
+            var key = Path.GetFullPath(path);
+            if (!Registered.TryGetValue(key, out var assets)) Registered[key] = assets = new(StringComparer.OrdinalIgnoreCase);
+            assets[assetName] = asset;
+            if (asset is GameObject go) StandInEngine.MakeAsset(go);
+        }
+
+        public static void ClearStandIn() => Registered.Clear();
+
+        /// <summary>Null when the file is missing or is neither a bundle the host knows nor a stand-in bundle file.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
+            if (!File.Exists(path)) return null;
+            if (Registered.TryGetValue(Path.GetFullPath(path), out var assets)) return new AssetBundle { name = Path.GetFileName(path), _assets = assets };
             try
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));
                 var root = doc.RootElement;
                 if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("standInBundle", out _)) return null;
                 var bundle = new AssetBundle { name = Path.GetFileName(path) };
-                if (root.TryGetProperty("assets", out var assets))
-                    foreach (var a in assets.EnumerateArray())
-                    {
-                        var asset = Read(a);
-                        if (asset != null) bundle._loaded.Add(asset);
-                    }
+                if (root.TryGetProperty("assets", out var list))
+                    foreach (var a in list.EnumerateArray())
+                        if (Read(a) is Object asset) bundle._assets[asset.name] = asset;
                 return bundle;
             }
             catch (Exception) { return null; }
@@ -37,32 +51,30 @@ namespace UnityEngine
         {
             string type = a.TryGetProperty("type", out var t) ? t.GetString() : null;
             string name = a.TryGetProperty("name", out var n) ? n.GetString() : "";
-            switch (type)
+            return type switch
             {
-                case "Shader":
-                    return new Shader
-                    {
-                        name = name,
-                        PropertyNames = a.TryGetProperty("properties", out var p) ? p.EnumerateArray().Select(x => x.GetString()).ToArray() : new string[0],
-                        isSupported = !a.TryGetProperty("supported", out var s) || s.GetBoolean(),
-                    };
-                default: return null;
-            }
+                "Shader" => new Shader
+                {
+                    name = name,
+                    PropertyNames = a.TryGetProperty("properties", out var p) ? p.EnumerateArray().Select(x => x.GetString()).ToArray() : new string[0],
+                    isSupported = !a.TryGetProperty("supported", out var s) || s.GetBoolean(),
+                },
+                _ => null,
+            };
         }
 
-        public Il2CppReferenceArray<Object> LoadAllAssets(Il2CppSystem.Type type) => _loaded.Where(o => type.ManagedType.IsInstanceOfType(o)).ToArray();
-        public T[] LoadAllAssets<T>() where T : Object => _loaded.OfType<T>().ToArray();
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (var o in _loaded) Destroy(o);
-            Destroy(this);
-        }
+        public string[] GetAllAssetNames() => _assets.Keys.Select(k => k.ToLowerInvariant()).ToArray();
+        public bool Contains(string name) => _assets.ContainsKey(name);
+        public T LoadAsset<T>(string name) where T : Object => _assets.TryGetValue(name, out var a) ? a as T : null;
+        public Object LoadAsset(string name) => _assets.TryGetValue(name, out var a) ? a : null;
+        public Il2CppReferenceArray<Object> LoadAllAssets(Il2CppSystem.Type type) => _assets.Values.Where(o => type.ManagedType.IsInstanceOfType(o)).ToArray();
+        public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
     }
 
     public partial class Shader
     {
-        /// <summary>The material properties the shader declares (a bundle lists them).</summary>
-        public string[] PropertyNames = new string[0];
+        /// <summary>The material properties a shader from a stand-in bundle declares.</summary>
+        public string[] PropertyNames;
         public bool isSupported { get; set; } = true;
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the game's render setup: the URP asset and its renderer, the game's own global volume, the main camera's URP data with
 // an overlay UI camera stacked on it, and the render loop that runs the pipeline's per-camera hook every frame.
-using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
@@ -35,7 +34,6 @@ namespace GameStandIn
             ui.depth = 1f;
             ui.gameObject.AddComponent<UniversalAdditionalCameraData>().renderType = CameraRenderType.Overlay;
             main.gameObject.AddComponent<UniversalAdditionalCameraData>().cameraStack.Add(ui);
-            Create<PlayerMovement>("PlayerMovement", Player.Local != null ? Player.Local.transform : null);
         }
 
         private static void GameVolume(float priority)
