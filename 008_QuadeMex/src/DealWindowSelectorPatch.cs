@@ -66,7 +66,7 @@ namespace QuadeMex
 
                 // Settings checks come first; returning true in any of these SKIP cases leaves the
                 // vanilla ButtonClicked fully in charge.
-                if (Main.CurrentMode == Main.OperationMode.Random) {
+                if (Main.CurrentMode == Main.DealMode.Random) {
                     Main.DebugLog("[DealWindowSelectorPatch] SKIP: mode is Random");
                     return true;
                 }

@@ -274,7 +274,7 @@ namespace QuadeMex
 
                     Main.DebugLog($"[ACCEPT-MANUAL] Player accepted contract from {NPCHelper.ShortGuid(guidStr)}");
 
-                    if (Main.CurrentMode == Main.RedirectMode.None)
+                    if (Main.CurrentMode == Main.DealMode.Random)
                         return true;
 
                     // This checks the set already loaded. TryOpen refreshes the locations and
@@ -353,7 +353,7 @@ namespace QuadeMex
                     {
                         string targetLocation = LocationResolver.Resolve(player.transform.position);
                         if (targetLocation != null)
-                            DeliveryRedirectAuthority.SubmitRedirectRequest(__instance, window, isManual: true, locationOverride: targetLocation);
+                            DeliveryRedirectAuthority.SubmitRedirectRequest(__instance, window, true, targetLocation);
                     }
                 }
                 catch (Exception ex)
@@ -767,7 +767,7 @@ namespace QuadeMex
                 // On a client the choice is also submitted to the host as a manual redirect
                 // request.
                 if (_pendingCustomer != null && !_pendingCustomer.IsServer)
-                    DeliveryRedirectAuthority.SubmitRedirectRequest(_pendingCustomer, _pendingWindow, isManual: true, locationOverride: locationName);
+                    DeliveryRedirectAuthority.SubmitRedirectRequest(_pendingCustomer, _pendingWindow, true, locationName);
             }
             catch (Exception ex) { Main.LogError($"[LocationPicker] ApplyRedirect error: {ex}"); }
         }

@@ -115,9 +115,9 @@ namespace QuadeMex
             try
             {
                 if (!NPCHelper.TryGetInfo(customer?.NPC, out string? npcGuid, out string? cleanName)) return;
-                // In Normal mode nothing is marked or redirected. The mark comes before the player
+                // In Random mode nothing is marked or redirected. The mark comes before the player
                 // lookup, so it is recorded even when no player is found.
-                if (Main.CurrentMode == Main.DealMode.Normal) return;
+                if (Main.CurrentMode == Main.DealMode.Random) return;
 
                 ContractTracking.MarkHighBallerAccepted(npcGuid!);
 

@@ -90,6 +90,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
         public static implicit operator T[](Il2CppArrayBase<T> array) => array?.Items;
+        public static implicit operator Il2CppArrayBase<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
