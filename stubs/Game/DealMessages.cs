@@ -1,6 +1,5 @@
-// Stand-in for the phone's messages app and its deal window selector (where a deal is accepted), and the phone itself.
+// Stand-in for the phone's messages app and its deal window selector (where a deal is accepted).
 using System.Runtime.CompilerServices;
-using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Messaging;
 using Il2CppScheduleOne.NPCs;
@@ -46,16 +45,5 @@ namespace Il2CppScheduleOne.UI.Phone.Messages
             SetIsOpen(false);
             cb?.Invoke(window);
         }
-    }
-}
-
-namespace Il2CppScheduleOne.UI.Phone
-{
-    public partial class Phone : PlayerSingleton<Phone>
-    {
-        public bool IsOpen;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetIsOpen(bool o) => IsOpen = o;
     }
 }

@@ -10,6 +10,7 @@ namespace Il2CppScheduleOne.UI.Phone
         public Action onPhoneOpened;
         public Action onPhoneClosed;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SetIsOpen(bool o)
         {
             if (IsOpen == o) return;

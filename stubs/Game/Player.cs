@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.PlayerScripts
 {
-    public partial class Player : MonoBehaviour
+    public partial class Player : Il2CppFishNet.Object.NetworkBehaviour
     {
         public static Player Local { get; set; }
         public PlayerAppearance CurrentAppearance;

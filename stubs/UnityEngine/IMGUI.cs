@@ -224,7 +224,7 @@ namespace UnityEngine
         {
             GUI.ResetState();
             GUI.ScreenMouse = pos;
-            Event.current = new Event { type = type, rawType = type, mousePosition = pos, button = button, keyCode = key, delta = delta };
+            Event.current = new Event { type = type, rawType = type, mousePosition = pos, button = button, keyCode = key, delta = delta, character = key >= KeyCode.Space && key < KeyCode.Delete ? (char)key : '\0' };
             onGui();
         }
     }
@@ -345,16 +345,18 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
             StandInGui.Record("Window", clientRect, text);
+            _windowId = id; _windowMove = Vector2.zero;
             PushOffset(clientRect.position);
             SyncEventMouse();
             GUILayout.PushArea(new Rect(0, 0, clientRect.width, clientRect.height));
             try { func?.Invoke(id); }
-            finally { GUILayout.PopArea(); PopOffset(); SyncEventMouse(); }
+            finally { GUILayout.PopArea(); PopOffset(); SyncEventMouse(); _windowId = -1; }
+            clientRect.position += _windowMove;
             return clientRect;
         }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content?.text);
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
+        public static void DragWindow() => Drag(new Rect(0, 0, 10000, 10000));
+        public static void DragWindow(Rect position) => Drag(position);
         public static void BringWindowToFront(int windowID) { }
         public static void FocusWindow(int windowID) { }
 

@@ -27,6 +27,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5, JoystickButton6,
         JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11, JoystickButton12, JoystickButton13,
+        Joystick1Button0 = 350, Joystick8Button19 = 509,
     }
 
     /// <summary>A button's state with the frame it last changed (a press between frames counts for the next frame).</summary>
@@ -81,20 +82,20 @@ namespace UnityEngine
 
     public static partial class Input
     {
-        public static bool GetKey(KeyCode key) => StandInInput.Key(key).Pressed;
-        public static bool GetKeyDown(KeyCode key) => StandInInput.Key(key).Down;
-        public static bool GetKeyUp(KeyCode key) => StandInInput.Key(key).Up;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetKey(KeyCode key) => StandInInput.Key(key).Pressed;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetKeyDown(KeyCode key) => StandInInput.Key(key).Down;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetKeyUp(KeyCode key) => StandInInput.Key(key).Up;
         public static bool GetKey(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
         public static bool GetKeyUp(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyUp(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool GetButton(string buttonName) => StandInInput.Button(buttonName).Pressed;
-        public static bool GetButtonDown(string buttonName) => StandInInput.Button(buttonName).Down;
-        public static bool GetButtonUp(string buttonName) => StandInInput.Button(buttonName).Up;
-        public static float GetAxis(string axisName) => StandInInput.Axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => StandInInput.Axes.TryGetValue(axisName, out var v) ? Mathf.Sign(v) * Mathf.Ceil(Mathf.Abs(v)) : 0f;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetButton(string buttonName) => StandInInput.Button(buttonName).Pressed;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetButtonDown(string buttonName) => StandInInput.Button(buttonName).Down;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetButtonUp(string buttonName) => StandInInput.Button(buttonName).Up;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static float GetAxis(string axisName) => StandInInput.Axes.TryGetValue(axisName, out var v) ? v : 0f;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static float GetAxisRaw(string axisName) => StandInInput.Axes.TryGetValue(axisName, out var v) ? Mathf.Sign(v) * Mathf.Ceil(Mathf.Abs(v)) : 0f;
         public static string[] GetJoystickNames() => InputSystem.Gamepad.AllPads.Select(p => "Gamepad").ToArray();
         public static Vector3 mousePosition => StandInInput.MousePosition;
         public static Vector2 mouseScrollDelta => StandInInput.MouseScroll;
@@ -242,7 +243,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Utilities
 {
-    public readonly struct ReadOnlyArray<T> : IEnumerable<T>
+    public sealed class ReadOnlyArray<T> : IEnumerable<T>
     {
         private readonly T[] _items;
         public ReadOnlyArray(T[] items) { _items = items ?? Array.Empty<T>(); }

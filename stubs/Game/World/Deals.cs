@@ -9,7 +9,6 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Properties;
 using Il2CppScheduleOne.Quests;
-using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using UnityEngine;
 
@@ -56,8 +55,7 @@ namespace GameStandIn
 
             Player.PlayerList.Clear();
             if (Player.Local) Player.PlayerList.Add(Player.Local);
-            var phone = Create<Phone>("Phone");
-            var messages = Create<MessagesApp>("MessagesApp", phone.transform);
+            var messages = Create<MessagesApp>("MessagesApp");
             messages.DealWindowSelector = Create<DealWindowSelector>("DealWindowSelector", messages.transform);
             Create<GameInput>("GameInput");
             Create<UIScreenManager>("UIScreenManager");
