@@ -44,7 +44,7 @@ namespace GameStandIn
             Customer.UnlockedCustomers.Clear();
             foreach (var name in CustomerNames)
             {
-                var npc = Create<NPC>(name, map);
+                var npc = Create<NPC>(name);
                 var customer = npc.gameObject.AddComponent<Customer>();
                 customer.NPC = npc;
                 customer.awaitingDealGreeting = ScriptableObject.CreateInstance<DialogueContainer>();
