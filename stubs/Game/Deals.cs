@@ -146,7 +146,7 @@ namespace Il2CppScheduleOne.Product
 
     public partial class PropertyItemDefinition : ScriptableObject
     {
-        public Il2CppSystem.Collections.Generic.List<Property> Properties = new();
+        public Il2CppSystem.Collections.Generic.List<Properties.Property> Properties = new();
     }
 
     public partial class ProductDefinition : PropertyItemDefinition
