@@ -158,7 +158,7 @@ public class TalmeMexTests
     {
         using var t = Start();
         var car = Drive(t, "Shitbox", new Vector3(0, 0, 15));
-        var npc = Object.FindObjectOfType<NPC>();
+        var npc = GameObject.Find("Pedestrian").GetComponent<NPC>();
         car.OnCollisionEnter(new Collision(npc.GetComponent<Collider>()));
         Assert.True(npc.Avatar.Ragdolled);
         Assert.Equal(15f * 0.95f, car.Rb.velocity.z, 3);
