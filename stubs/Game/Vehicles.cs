@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.Vehicles
 {
-    public partial class LandVehicle : MonoBehaviour
+    public partial class LandVehicle : Il2CppFishNet.Object.NetworkBehaviour
     {
         public string vehicleCode = "shitbox";
         public string VehicleName = "Shitbox";
