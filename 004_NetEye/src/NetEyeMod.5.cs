@@ -417,7 +417,7 @@ namespace NetEye
                 // The seed suffix is added only when non-zero. Invariant formatting keeps folder
                 // names stable across locales. Example: host 123 and seed 42 give client_123_42;
                 // no host and no seed give client_local.
-                string gameSeed = ""; try { int s = Il2Cpp.DevUtilities.GameManager.Seed; if (s != 0) gameSeed = "_" + s.ToString(INV); } catch { }
+                string gameSeed = ""; try { int s = Il2CppScheduleOne.DevUtilities.GameManager.Seed; if (s != 0) gameSeed = "_" + s.ToString(INV); } catch { }
                 string leaf = "client_" + (hostId != 0 ? hostId.ToString(INV) : "local") + gameSeed;
                 // The client: prefix keeps client folder names distinct from save paths, so
                 // switching between hosting and joining forces a reload.

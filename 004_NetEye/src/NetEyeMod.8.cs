@@ -91,7 +91,7 @@ namespace NetEye
         private static GameObject UiActiveApp()
         {
             // Any failure reads as "no active app".
-            try { return Phone.ActiveApp; } catch { return null; }
+            try { return Phone.Instance.ActiveApp; } catch { return null; }
         }
 
         private bool UiActiveAppIsForeign()
@@ -135,7 +135,7 @@ namespace NetEye
             try { if (_uiHome != null) _uiHome.SetIsOpen(false); }
             catch (Exception e) { if (_dbg) MelonLogger.Warning("[NetEye] HomeScreen.SetIsOpen: " + e.Message); }
             // _uiRegistered is set only if the ActiveApp assignment itself succeeded.
-            try { Phone.ActiveApp = _panel; _uiRegistered = true; }
+            try { Phone.Instance.ActiveApp = _panel; _uiRegistered = true; }
             catch (Exception e) { if (_dbg) MelonLogger.Warning("[NetEye] ActiveApp: " + e.Message); }
             // Fallbacks only for builds where those typed getters failed.
             if (_uiHome == null && _homeScreenCanvas != null) _homeScreenCanvas.enabled = false;
@@ -155,7 +155,7 @@ namespace NetEye
             // as it set them.
             if (foreign) return;
             UiResolvePhone();
-            try { Phone.ActiveApp = null; } catch { }
+            try { Phone.Instance.ActiveApp = null; } catch { }
             // Restore the phone to its vertical "home" pose.
             try
             {

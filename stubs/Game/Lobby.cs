@@ -13,12 +13,10 @@ namespace Il2CppScheduleOne.Networking
         public CSteamID _lobbySteamID;
     }
 
-    /// <summary>The Steam lobby the game is in (none by default).</summary>
+    /// <summary>The lobby's service (Steam); IsInLobby and IsHost are in GameInputHandlers.cs.</summary>
     public partial class Lobby : Singleton<Lobby>
     {
         public ILobbyService _lobbyService;
-        public bool IsInLobby;
-        public bool IsHost;
     }
 }
 

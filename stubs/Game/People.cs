@@ -7,15 +7,15 @@ using UnityEngine;
 namespace Il2CppScheduleOne.NPCs
 {
     /// <summary>A character of the world; registers itself in NPCManager.NPCRegistry.</summary>
-    public partial class NPC : Il2CppFishNet.Object.NetworkBehaviour
+    public partial class NPC
     {
         public string FirstName = "";
         public string LastName = "";
         public string FullName => (FirstName + " " + LastName).Trim();
-        public AvatarFramework.Avatar Avatar;
         public bool isVisible = true;
         public bool isInBuilding;
         public bool IsConscious = true;
+        public Il2CppFishNet.Object.NetworkObject NetworkObject => GetComponent<Il2CppFishNet.Object.NetworkObject>() ?? gameObject.AddComponent<Il2CppFishNet.Object.NetworkObject>();
 
         public void SetVisible(bool visible, bool network = false) { isVisible = visible; if (Avatar) Avatar.SetVisible(visible); }
 
@@ -44,7 +44,6 @@ namespace Il2CppScheduleOne.PlayerScripts
 {
     public partial class Player
     {
-        public static Il2CppSystem.Collections.Generic.List<Player> PlayerList = new();
         public string PlayerName = "Player";
         public AvatarFramework.Avatar Avatar;
         public Il2CppFishNet.Object.NetworkObject NetworkObject => GetComponent<Il2CppFishNet.Object.NetworkObject>() ?? gameObject.AddComponent<Il2CppFishNet.Object.NetworkObject>();

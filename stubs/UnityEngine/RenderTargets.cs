@@ -23,7 +23,6 @@ namespace UnityEngine
 
     public partial class Camera
     {
-        public RenderTexture targetTexture { get; set; }
         public bool allowMSAA { get; set; } = true;
         public bool allowHDR { get; set; } = true;
         public DepthTextureMode depthTextureMode { get; set; }
@@ -112,12 +111,9 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 
-    public partial struct ScriptableRenderContext { }
-
-    /// <summary>Camera render callbacks; the stand-in renders nothing, <see cref="RenderCamera"/> raises them for one camera.</summary>
+    /// <summary>The end-of-camera callback; RenderCamera raises begin and end for one camera (as a feed render would).</summary>
     public static partial class RenderPipelineManager
     {
-        public static Il2CppSystem.Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static Il2CppSystem.Action<ScriptableRenderContext, Camera> endCameraRendering;
 
         public static void RenderCamera(Camera camera)

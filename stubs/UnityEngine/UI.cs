@@ -183,7 +183,7 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; DeclareProperties(Shader.PropertiesOf(shader?.name)); }
+        public Material(Shader shader) { this.shader = shader; DeclareProperties(shader?.PropertyNames ?? Shader.PropertiesOf(shader?.name)); }
         public Material(Material source) { shader = source?.shader; color = source?.color ?? Color.white; CopyProperties(source); }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;

@@ -64,9 +64,6 @@ namespace UnityEngine.UI
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public partial class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        private Vector2 _normalizedPosition = new(0f, 1f);
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
@@ -75,8 +72,6 @@ namespace UnityEngine.UI
         public Scrollbar verticalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Vector2 normalizedPosition { get => _normalizedPosition; set { _normalizedPosition = value; onValueChanged.Invoke(value); } }
-        public float verticalNormalizedPosition { get => _normalizedPosition.y; set => normalizedPosition = new Vector2(_normalizedPosition.x, value); }
     }
 
     public partial class Mask : EventSystems.UIBehaviour

@@ -1,6 +1,7 @@
 // Stand-in world for NetEye: item registry with a wall-mounted sign buildable, the hardware store, the player's
 // inventory, save session (folder, seed, organisation), HUD crosshair text and the owned property list.
 using System.IO;
+using System.Linq;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.DevUtilities;
@@ -23,7 +24,6 @@ namespace GameStandIn
             Il2CppScheduleOne.Police.PoliceOfficer.Officers.Clear();
             Player.PlayerList.Clear();
             Il2CppScheduleOne.Property.Property.OwnedProperties.Clear();
-            Il2CppScheduleOne.UI.Phone.Phone.ActiveApp = null;
             Il2CppSteamworks.SteamNetworking.Reset();
             GameInput.IsTyping = false;
             Create<Registry>("Registry", Persistent.transform);
@@ -85,40 +85,22 @@ namespace GameStandIn
 {
     public static partial class World
     {
-        /// <summary>The phone as the game lays it out: Players/Player_Local/CameraContainer/Camera/OverlayCamera/GameplayMenu/Phone,
-        /// its model "phone" holding the home screen (with at least one app icon), the app canvas and the home button.</summary>
+        /// <summary>The phone's canvases (home screen, app canvas with its AppsCanvas), its home button, and an app icon on the home screen.</summary>
         [WorldBuilder("Main", 20)]
-        private static void BuildPhoneModel()
+        private static void BuildPhoneCanvases()
         {
             var phone = Il2CppScheduleOne.UI.Phone.Phone.Instance;
-            if (!phone || !Player.Local) return;
-            // The local player sits under a scene root, as the game spawns it.
-            if (Player.Local.transform.parent == null) Player.Local.transform.SetParent(new GameObject("Players").transform, true);
-            Transform menu = Player.Local.transform;
-            foreach (var part in "CameraContainer/Camera/OverlayCamera/GameplayMenu".Split('/'))
-            {
-                var next = menu.Find(part);
-                if (next == null) { next = new GameObject(part).transform; next.SetParent(menu, false); }
-                menu = next;
-            }
-            if (phone.transform.parent != menu) phone.transform.SetParent(menu, false);
-            var model = phone.transform.Find("phone");
-            if (model == null) { model = new GameObject("phone", typeof(RectTransform)).transform; model.SetParent(phone.transform, false); }
-            foreach (var name in new[] { "HomeScreen", "AppsCanvas" })
-            {
-                var t = phone.transform.Find(name);
-                if (t != null) t.SetParent(model, false);
-            }
-            if (model.Find("Button") == null) new GameObject("Button").transform.SetParent(model, false);
-            var home = model.Find("HomeScreen");
-            var apps = model.Find("AppsCanvas");
+            if (!phone) return;
+            var home = Il2CppScheduleOne.UI.Phone.HomeScreen.Instance;
+            var apps = phone.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "AppsCanvas");
             if (home && !home.GetComponent<Canvas>()) home.gameObject.AddComponent<Canvas>();
             if (apps)
             {
                 if (!apps.GetComponent<Canvas>()) apps.gameObject.AddComponent<Canvas>().enabled = false;
                 if (!apps.GetComponent<Il2CppScheduleOne.UI.Phone.AppsCanvas>()) apps.gameObject.AddComponent<Il2CppScheduleOne.UI.Phone.AppsCanvas>();
             }
-            var icons = home ? home.Find("AppIcons") : null;
+            if (phone.transform.Find("Button") == null) new GameObject("Button").transform.SetParent(phone.transform, false);
+            var icons = home ? home.transform.Find("AppIcons") : null;
             if (icons && icons.childCount == 0)
             {
                 var icon = new GameObject("Messages", typeof(RectTransform));
