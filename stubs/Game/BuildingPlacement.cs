@@ -18,8 +18,9 @@ namespace Il2CppScheduleOne.EntityFramework
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PickupItem()
         {
-            PlayerSingleton<PlayerScripts.PlayerInventory>.Instance?.AddItemToInventory(ItemInstance);
-            Destroy(gameObject);
+            if (ItemInstance?.Definition != null) PlayerSingleton<PlayerScripts.PlayerInventory>.Instance?.AddItemToInventory(ItemInstance.Definition.GetDefaultInstance(1));
+            // Gone after this frame, as the engine's Destroy works (handlers of the pickup still see it).
+            Destroy(gameObject, 0.001f);
         }
     }
 

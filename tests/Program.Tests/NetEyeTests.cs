@@ -176,4 +176,174 @@ public class NetEyeCameraTests
         t.Host.Frames(80);
         Assert.False(Get<bool>("_freePlaceReady"));
     }
+
+    [Fact]
+    public void MotionAndPoliceRaiseANotificationAnAlertAndTheBadgeAtMostOnceAMinutePerCamera()
+    {
+        using var t = NetEyeTests.Start();
+        var cam = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        cam.MotionAlert = true;
+        cam.PoliceAlert = true;
+        var shown = Singleton<Il2CppScheduleOne.UI.NotificationsManager>.Instance.Shown;
+        var npc = SpawnNpc(new Vector3(100f, 0f, -50f));
+        t.Host.RunFor(1.2f);
+        var ev = Assert.Single(M.Events);
+        Assert.Equal(NetEyeEventKind.Motion, ev.Kind);
+        Assert.Equal("Kyle Cooley in view", ev.Text);
+        Assert.Equal("Motion: Cam 01", shown.Last().Subtitle);
+        Assert.Equal(1, M.UnseenEvents);
+        Assert.True(cam.AlertActive);
+        // Out of view and back within the minute: no second alert; after the minute it comes.
+        npc.transform.position = new Vector3(100f, 0f, -20f);
+        t.Host.RunFor(2f);
+        Assert.False(cam.AlertActive);
+        npc.transform.position = new Vector3(100f, 0f, -50f);
+        t.Host.RunFor(2f);
+        Assert.Single(M.Events);
+        t.Host.RunFor(57f);
+        Assert.Equal(2, M.Events.Count);
+        // Police count within 25 m, even behind the camera.
+        SpawnNpc(new Vector3(100f, 0f, -70f), "Officer", police: true);
+        t.Host.RunFor(1.2f);
+        Assert.Equal(NetEyeEventKind.Police, M.Events[0].Kind);
+        Assert.Equal("Police nearby: Officer Cooley", M.Events[0].Text);
+        Assert.Equal("Police near Cam 01", shown.Last().Subtitle);
+        Assert.Equal(3, M.UnseenEvents);
+    }
+
+    [Fact]
+    public void TheAlertListKeepsTheNewestFortyEvents()
+    {
+        using var t = NetEyeTests.Start();
+        var cam = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        for (int i = 0; i < 45; i++) Call("RaiseEvent", cam, NetEyeEventKind.Motion, null, (float)i);
+        Assert.Equal(40, M.Events.Count);
+        Assert.Equal(44f, M.Events[0].RealTime);
+        Assert.Equal(45, M.UnseenEvents);
+    }
+
+    [Fact]
+    public void PatrolSweepsAroundItsCentreAndNightVisionFollowsTheClockFrom2100To0459()
+    {
+        using var t = NetEyeTests.Start();
+        var cam = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        cam.PatrolRange = 60f;
+        cam.PatrolSpeed = 30f;
+        cam.Patrol = true;
+        t.Host.RunFor(1f);
+        float centre = cam.PatrolCenter, min = float.MaxValue, max = float.MinValue;
+        for (int i = 0; i < 30; i++) { t.Host.RunFor(0.1f); min = Math.Min(min, cam.PanDeg); max = Math.Max(max, cam.PanDeg); }
+        Assert.InRange(min, centre - 30.01f, centre);
+        Assert.InRange(max, centre, centre + 30.01f);
+        Assert.True(max - min > 40f);
+
+        var clock = NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
+        cam.NightMode = 0; // follows the clock
+        foreach (var (time, night) in new[] { (2059, false), (2100, true), (459, true), (500, false) })
+        {
+            clock.CurrentTime = time;
+            t.Host.RunFor(0.6f);
+            Assert.Equal(night, M.IsNightVision(cam));
+        }
+        cam.NightMode = 1;
+        Assert.True(M.IsNightVision(cam));
+        clock.CurrentTime = 2300;
+        cam.NightMode = 2;
+        t.Host.RunFor(0.6f);
+        Assert.False(M.IsNightVision(cam));
+    }
+
+    [Fact]
+    public void PeopleAndPropertyContentsNearAWatchedCameraStayVisible()
+    {
+        using var t = NetEyeTests.Start();
+        var cam = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        var npc = SpawnNpc(new Vector3(101f, 0f, -52f));
+        var body = new GameObject("Body");
+        body.transform.SetParent(npc.transform, false);
+        body.AddComponent<MeshRenderer>();
+        var avatar = new GameObject("Avatar").AddComponent<Il2CppScheduleOne.AvatarFramework.Avatar>();
+        avatar.transform.SetParent(npc.transform, false);
+        avatar.BodyContainer = body.transform;
+        avatar._impostor = new GameObject("Impostor").AddComponent<Il2CppScheduleOne.Avatar.Impostors.AvatarImpostor>();
+        avatar._impostor.transform.SetParent(avatar.transform, false);
+        avatar._impostor.gameObject.SetActive(false);
+        avatar.Animation = avatar.gameObject.AddComponent<Il2CppScheduleOne.AvatarFramework.Animation.AvatarAnimation>();
+        avatar.Animation.avatar = avatar;
+        avatar.Animation._animator = avatar.gameObject.AddComponent<Animator>();
+        npc.Avatar = avatar;
+        avatar.Cull();
+        Assert.False(body.activeSelf);
+
+        PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.SetIsOpen(true);
+        M.OpenPanelTo("live");
+        t.Host.RunFor(0.5f);
+        Assert.Contains(cam.Root.transform.position, NetEyeMod.ActiveCamOrigins);
+        Assert.True(body.activeSelf);
+        Assert.False(avatar._impostor.gameObject.activeSelf);
+        Assert.Equal(AnimatorCullingMode.AlwaysAnimate, avatar.Animation._animator.cullingMode);
+        npc.NetworkObject.SetRenderersVisible(false);
+        Assert.True(body.GetComponent<MeshRenderer>().enabled);
+        var property = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
+        property.SetContentCulled(true);
+        Assert.False(property.ContentCulled);
+
+        // The local player's body (Invisible layer) shows on the feed for its render only.
+        var mine = new GameObject("LocalBody");
+        mine.transform.SetParent(Player.Local.transform, false);
+        mine.layer = LayerMask.NameToLayer("Invisible");
+        int during = -1;
+        UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += new Action<UnityEngine.Rendering.ScriptableRenderContext, Camera>((_, c) => during = mine.layer);
+        UnityEngine.Rendering.RenderPipelineManager.RenderCamera(cam.UnityCam);
+        Assert.Equal(0, during);
+        Assert.Equal(LayerMask.NameToLayer("Invisible"), mine.layer);
+
+        M.CloseAndShowHome();
+        t.Host.RunFor(0.5f);
+        Assert.Empty(NetEyeMod.ActiveCamOrigins);
+        Assert.False(body.activeSelf);
+        Assert.True(avatar._impostor.gameObject.activeSelf);
+        Assert.Equal(AnimatorCullingMode.CullUpdateTransforms, avatar.Animation._animator.cullingMode);
+        npc.NetworkObject.SetRenderersVisible(false);
+        Assert.False(body.GetComponent<MeshRenderer>().enabled);
+        property.SetContentCulled(true);
+        Assert.True(property.ContentCulled);
+    }
+
+    [Fact]
+    public void CamerasAreRemovedFromTheEditScreenWithin30mOrByHoldingRightClickWithin5m()
+    {
+        using var t = NetEyeTests.Start();
+        var vanilla = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        Player.Local.transform.position = new Vector3(100f, 0f, 0f);
+        Assert.False(M.RemoveCamera(vanilla, out string reason));
+        Assert.Equal("Get closer", reason);
+        Player.Local.transform.position = new Vector3(100f, 0f, -40f);
+        Assert.True(M.RemoveCamera(vanilla, out _));
+        t.Host.Frames(2);
+        Assert.Empty(Cams);
+        Assert.True(HasCamItem);
+
+        // A mod-local camera 3 m ahead: a held right click picks it up; at 8 m nothing happens.
+        var local = NetEyeCamera.Create("Gate", new Vector3(100f, 1.7f, -37f), Quaternion.Euler(0f, 180f, 0f), 64, 64, null);
+        Cams.Add(local);
+        StandInInput.Button("SecondaryClick").Set(true);
+        Player.Local.transform.position = new Vector3(100f, 0f, -45f);
+        t.Host.RunFor(1f);
+        Assert.Single(Cams);
+        Player.Local.transform.position = new Vector3(100f, 0f, -40f);
+        t.Host.RunFor(1f);
+        StandInInput.Button("SecondaryClick").Set(false);
+        Assert.Empty(Cams);
+        Assert.Equal(2, Inventory.GetAmountOfItem("NetEye_Camera_Classic"));
+
+        // A host picked up by the game takes its camera with it.
+        var again = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        var host = again.Root.transform.parent.GetComponent<BuildableItem>();
+        host.PickupItem();
+        t.Host.Frames(2);
+        Assert.Empty(Cams);
+        Assert.Empty(t.Host.Errors);
+    }
 }
+

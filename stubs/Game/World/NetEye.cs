@@ -75,8 +75,6 @@ namespace GameStandIn
 
             var hud = Singleton<HUD>.Instance;
             if (hud) hud.CrosshairText = Create<CrosshairText>("CrosshairText", hud.transform);
-            foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
-                if (p.IsOwned) Il2CppScheduleOne.Property.Property.OwnedProperties.Add(p);
         }
     }
 }
@@ -85,7 +83,7 @@ namespace GameStandIn
 {
     public static partial class World
     {
-        /// <summary>The phone's canvases (home screen, app canvas with its AppsCanvas), its home button, and an app icon on the home screen.</summary>
+        /// <summary>The owned properties; the phone's canvases (home screen, app canvas with its AppsCanvas), its home button, and an app icon on the home screen.</summary>
         [WorldBuilder("Main", 20)]
         private static void BuildPhoneCanvases()
         {
@@ -99,6 +97,8 @@ namespace GameStandIn
                 if (!apps.GetComponent<Canvas>()) apps.gameObject.AddComponent<Canvas>().enabled = false;
                 if (!apps.GetComponent<Il2CppScheduleOne.UI.Phone.AppsCanvas>()) apps.gameObject.AddComponent<Il2CppScheduleOne.UI.Phone.AppsCanvas>();
             }
+            foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
+                if (p.IsOwned) Il2CppScheduleOne.Property.Property.OwnedProperties.Add(p);
             if (phone.transform.Find("Button") == null) new GameObject("Button").transform.SetParent(phone.transform, false);
             var icons = home ? home.transform.Find("AppIcons") : null;
             if (icons && icons.childCount == 0)
