@@ -345,5 +345,75 @@ public class NetEyeCameraTests
         Assert.Empty(Cams);
         Assert.Empty(t.Host.Errors);
     }
+
+    private static string DataDir(TestHost t) => Path.Combine(t.Root, "UserData", "NetEye", "Saves", "Saves_SaveGame_1");
+
+    [Fact]
+    public void CamerasFeaturesAndTheWorldStampAreSavedWithTheGameAndLoadedBack()
+    {
+        string[] cameras, features;
+        using (var t = NetEyeTests.Start())
+        {
+            var porch = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+            porch.SetPanTilt(20f, -5f);
+            Call("RememberVanillaAim", porch);
+            Get<Dictionary<string, string>>("_vanillaCamNames")[porch.MetaPosKey] = "Porch";
+            var gate = NetEyeCamera.Create("Gate|1", new Vector3(100f, 1.5f, -37f), Quaternion.identity, 64, 64, null);
+            Cams.Add(gate);
+            gate.Location = "Yard";
+            gate.Favorite = true; gate.MotionAlert = true; gate.NightMode = 1; gate.Group = "Back";
+            Assert.False(File.Exists(Path.Combine(DataDir(t), "cameras.txt")));
+            Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
+            cameras = File.ReadAllLines(Path.Combine(DataDir(t), "cameras.txt"));
+            features = File.ReadAllLines(Path.Combine(DataDir(t), "features.txt"));
+            Assert.Equal("4242|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
+        }
+        Assert.Contains(cameras, l => l.StartsWith("C|Gate") && l.EndsWith("|100|1.5|-37|0|0|0|1|0|0|Yard|Classic"));
+        Assert.Contains("N|400_8_-232|Porch||20|-5", cameras);
+        Assert.Contains(features, l => l.StartsWith("400_6_-148~0_0_2|1|1|1|0|1|0|") && l.EndsWith("|Back"));
+
+        using var t2 = NetEyeTests.Start(h =>
+        {
+            Directory.CreateDirectory(DataDir(h));
+            File.WriteAllLines(Path.Combine(DataDir(h), "cameras.txt"), cameras.Append("C|broken|x"));
+            File.WriteAllLines(Path.Combine(DataDir(h), "features.txt"), features.Append("not a feature line"));
+        });
+        var loaded = Assert.Single(Cams);
+        Assert.Equal("Gate|1", loaded.Name);
+        Assert.Equal("Yard", loaded.Location);
+        Assert.True(loaded.Favorite && loaded.MotionAlert);
+        Assert.Equal(1, loaded.NightMode);
+        Assert.Equal("Back", loaded.Group);
+        // The wall camera comes back with its host, and takes its remembered name and aim.
+        var porch2 = PlaceVanilla(t2, new Vector3(100f, 2f, -58f));
+        Assert.Equal("Porch", porch2.Name);
+        Assert.Equal(20f, porch2.PanDeg);
+        Assert.Equal(-5f, porch2.TiltDeg);
+    }
+
+    [Fact]
+    public void DataStampedForAnotherWorldIsMovedAsideAndOldInSaveDataIsMigrated()
+    {
+        const string line = "C|Shed|10|1|10|0|0|0|1|0|0|Shed|Classic";
+        using (var t = NetEyeTests.Start(h =>
+        {
+            Directory.CreateDirectory(DataDir(h));
+            File.WriteAllText(Path.Combine(DataDir(h), "save_id.txt"), "7|Other Crew\n");
+            File.WriteAllText(Path.Combine(DataDir(h), "cameras.txt"), line + "\n");
+        }))
+        {
+            Assert.Empty(Cams);
+            Assert.Equal(line, File.ReadAllLines(Path.Combine(DataDir(t) + ".old_1", "cameras.txt"))[0]);
+            Assert.Equal("4242|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
+        }
+        using var t2 = NetEyeTests.Start(h =>
+        {
+            var old = Path.Combine(h.Root, "Saves", "SaveGame_1", "Mods", "NetEye");
+            Directory.CreateDirectory(old);
+            File.WriteAllText(Path.Combine(old, "cameras.txt"), line + "\n");
+        });
+        Assert.Equal("Shed", Assert.Single(Cams).Name);
+        Assert.True(File.Exists(Path.Combine(DataDir(t2), "cameras.txt")));
+    }
 }
 
