@@ -417,3 +417,231 @@ public class NetEyeCameraTests
     }
 }
 
+
+public class NetEyeAppTests
+{
+    private static NetEyeMod M => NetEyeMod.Instance;
+    private static List<NetEyeCamera> Cams => NetEyeCameraTests.Cams;
+    private static Il2CppScheduleOne.UI.Phone.Phone Phone => PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance;
+    private static string Screen => NetEyeCameraTests.Get<string>("_currentScreen");
+    private static GameObject Panel => Phone.GetComponentsInChildren<Transform>(true).First(x => x.name == "NetEyeApp").gameObject;
+    private static Transform Find(string name) => Panel.GetComponentsInChildren<Transform>(false).FirstOrDefault(x => x.name == name);
+    private static void Press(string name) => Find(name).GetComponent<UnityEngine.UI.Button>().Press();
+    private static UnityEngine.UI.InputField Field(string row) => Find("In_" + row).GetComponentInChildren<UnityEngine.UI.InputField>();
+
+    /// <summary>A wall camera at the bungalow and a mod-local favourite in group "Back"; the phone out, the app opened from its icon.</summary>
+    private static TestHost Open(out NetEyeCamera porch, out NetEyeCamera gate)
+    {
+        var t = NetEyeTests.Start();
+        porch = NetEyeCameraTests.PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        gate = NetEyeCamera.Create("Gate", new Vector3(100f, 1.5f, -37f), Quaternion.identity, 64, 64, null);
+        gate.Favorite = true;
+        gate.Group = "Back";
+        Cams.Add(gate);
+        Player.Local.transform.position = new Vector3(100f, 0f, -45f);
+        Phone.SetIsOpen(true);
+        Il2CppScheduleOne.UI.Phone.HomeScreen.Instance.transform.Find("AppIcons/NetEye").GetComponent<UnityEngine.UI.Button>().Press();
+        t.Host.Frames(2);
+        return t;
+    }
+
+    [Fact]
+    public void TheAppOpensFromItsIconInLandscapeBackNavigatesAndItReopensWhenThePhoneIsDrawnAgain()
+    {
+        using var t = Open(out _, out _);
+        Assert.Equal("NetEye", Il2CppScheduleOne.UI.Phone.HomeScreen.Instance.transform.Find("AppIcons/NetEye/Label").GetComponent<UnityEngine.UI.Text>().text);
+        Assert.True(Panel.activeInHierarchy);
+        Assert.Same(Panel, Phone.ActiveApp);
+        Assert.True(Phone.isHorizontal);
+        Assert.Equal(Vector3.one * 1.6f, Phone.transform.parent.localScale);
+        Assert.Equal(new Vector2(1201f, 655f), Panel.GetComponent<RectTransform>().offsetMax - Panel.GetComponent<RectTransform>().offsetMin);
+        Assert.Equal("dashboard", Screen);
+        Press("Tab_cameras");
+        Assert.Equal("cameras", Screen);
+        Press("Gear");
+        Assert.Equal("settings", Screen);
+        Press("BackBtn");
+        Assert.Equal("cameras", Screen);
+        NetEyeCameraTests.Call("UiBack");
+        Assert.Equal("dashboard", Screen);
+        NetEyeCameraTests.Call("UiBack");
+        Assert.False(Panel.activeSelf);
+        Assert.Null(Phone.ActiveApp);
+        Assert.False(Phone.isHorizontal);
+        Assert.Equal(Vector3.one, Phone.transform.parent.localScale);
+
+        // Put away on the alerts screen, drawn again: it comes back there.
+        Il2CppScheduleOne.UI.Phone.HomeScreen.Instance.transform.Find("AppIcons/NetEye").GetComponent<UnityEngine.UI.Button>().Press();
+        Press("Tab_alerts");
+        Phone.SetIsOpen(false);
+        t.Host.Frames(2);
+        Assert.False(Panel.activeSelf);
+        Phone.SetIsOpen(true);
+        t.Host.Frames(4);
+        Assert.True(Panel.activeSelf);
+        Assert.Equal("alerts", Screen);
+        Assert.Empty(t.Host.Errors);
+    }
+
+    [Fact]
+    public void DashboardTilesTakeSnapshotsOrGoLiveOneCameraAtATimeAndFilter()
+    {
+        using var t = Open(out var porch, out var gate);
+        Assert.NotNull(Find("Tile0"));
+        Assert.NotNull(Find("Tile1"));
+        Assert.Equal(0f, porch.LastSnapshotTime);
+        t.Host.RunFor(11f);
+        Assert.True(porch.LastSnapshotTime > 0f && gate.LastSnapshotTime > 0f);
+
+        Press("LiveToggle");
+        int porchOn = 0, gateOn = 0;
+        for (int i = 0; i < 30; i++)
+        {
+            t.Host.Frame();
+            Assert.False(porch.UnityCam.enabled && gate.UnityCam.enabled);
+            if (porch.UnityCam.enabled) porchOn++;
+            if (gate.UnityCam.enabled) gateOn++;
+        }
+        Assert.True(porchOn > 2 && gateOn > 2);
+
+        Press("FilterNext");
+        Assert.Equal("*fav", NetEyeCameraTests.Get<string>("_uiFilter"));
+        Assert.Null(Find("Tile0"));
+        Assert.NotNull(Find("Tile1"));
+        Press("FilterNext");
+        Assert.Equal("g:Back", NetEyeCameraTests.Get<string>("_uiFilter"));
+        Press("FilterBtn");
+        Assert.NotNull(Find("Tile0"));
+    }
+
+    [Fact]
+    public void TheLiveViewPansTiltsZoomsOneToFourTimesAndSavesAPhoto()
+    {
+        using var t = Open(out var porch, out _);
+        Press("Tab_cameras");
+        Assert.NotNull(Find("CamRow1"));
+        Press("CamRow0");
+        Assert.Equal("live", Screen);
+        Press("Right");
+        Press("Up");
+        Assert.Equal(5f, porch.PanDeg);
+        Assert.NotEqual(0f, porch.TiltDeg);
+        for (int i = 0; i < 8; i++) Press("ZoomIn");
+        Assert.Equal(4f, porch.ZoomFactor);
+        for (int i = 0; i < 8; i++) Press("ZoomOut");
+        Assert.Equal(1f, porch.ZoomFactor);
+        Press("SavePhoto");
+        var photo = Assert.Single(Directory.GetFiles(Path.Combine(t.Root, "UserData", "NetEye Save Photo"), "*.png"));
+        Assert.StartsWith("Cam 01_", Path.GetFileName(photo));
+    }
+
+    [Fact]
+    public void TheEditScreenSetsNameLocationCategoryTogglesNightVisionPatrolAndRemoves()
+    {
+        using var t = Open(out var porch, out _);
+        Press("Tab_cameras");
+        Press("CamRow0");
+        Press("EditCam");
+        Assert.Equal("edit", Screen);
+        Field("InName").StandInType("Porch");
+        Field("InLoc").StandInType("Front door");
+        Field("InGroup").StandInType("House");
+        Assert.Equal(("Porch", "Front door", "House"), (porch.Name, porch.Location, porch.Group));
+        Press("TglOnline");
+        Press("TglFavorite");
+        Press("TglMotion");
+        Press("TglPolice");
+        Press("NvOn");
+        Press("TglPatrol");
+        Assert.False(porch.Online);
+        Assert.True(porch.Favorite && porch.MotionAlert && porch.PoliceAlert && porch.Patrol);
+        Assert.Equal(1, porch.NightMode);
+        Press("RemoveBtn");
+        Assert.Contains(porch, Cams);
+        Press("RemoveBtn");
+        Assert.DoesNotContain(porch, Cams);
+        Assert.Equal("cameras", Screen);
+    }
+
+    [Fact]
+    public void AlertsPhotosWithDeleteAndSettingsWithResetToDefaults()
+    {
+        using var t = Open(out var porch, out _);
+        NetEyeCameraTests.Call("RaiseEvent", porch, NetEyeEventKind.Motion, null, 1f);
+        t.Host.RunFor(0.6f);
+        Assert.True(Find("Badge").gameObject.activeSelf);
+        Press("Tab_alerts");
+        Assert.Equal(0, M.UnseenEvents);
+        t.Host.RunFor(0.6f);
+        Assert.Null(Find("Badge"));
+
+        var dir = Path.Combine(t.Root, "UserData", "NetEye Save Photo");
+        Directory.CreateDirectory(dir);
+        var png = ImageConversion.EncodeToPNG(new Texture2D(8, 8));
+        for (int i = 0; i < 16; i++) File.WriteAllBytes(Path.Combine(dir, $"Cam 01_{i:00}.png"), png);
+        Press("Tab_cameras");
+        Press("BtnPhotos");
+        Assert.Equal("photos", Screen);
+        Assert.NotNull(Find("Photo14"));
+        Assert.Null(Find("Photo15"));
+        Assert.NotNull(Find("PageNext"));
+        t.Host.Frames(10);
+        Press("Photo0");
+        Press("PhotoDelete");
+        Assert.Equal(16, Directory.GetFiles(dir).Length);
+        Press("PhotoDelete");
+        Assert.Equal(15, Directory.GetFiles(dir).Length);
+
+        Press("Gear");
+        Press("FpsPlus");
+        Assert.Equal(16, MelonLoader.MelonPreferences.GetEntry<int>("NetEye", "FeedFps").Value);
+        Press("ResetPrefs");
+        Press("ResetPrefs");
+        Assert.Equal(15, MelonLoader.MelonPreferences.GetEntry<int>("NetEye", "FeedFps").Value);
+    }
+
+    [Fact]
+    public void CameraAimIsSharedBetweenHostAndClientOverTheSteamLobby()
+    {
+        using var t = Open(out var porch, out _);
+        const ulong client = 76561190000000002UL, lobbyId = 900UL;
+        var lobby = new GameObject("Lobby").AddComponent<Il2CppScheduleOne.Networking.Lobby>();
+        lobby.IsInLobby = true;
+        lobby.IsHost = true;
+        lobby._lobbyService = new Il2CppScheduleOne.Networking.SteamLobbyService
+        { _localPlayerID = new Il2CppSteamworks.CSteamID(Il2CppSteamworks.SteamUser.LocalId), _lobbySteamID = new Il2CppSteamworks.CSteamID(lobbyId) };
+        Il2CppSteamworks.SteamMatchmaking.Members[lobbyId] = new() { new(Il2CppSteamworks.SteamUser.LocalId), new(client) };
+        Il2CppSteamworks.SteamMatchmaking.Owners[lobbyId] = new(Il2CppSteamworks.SteamUser.LocalId);
+        string key = NetEyeMod.CamKey(porch);
+
+        // The host pans: the client gets the aim.
+        Press("Tab_cameras");
+        Press("CamRow0");
+        Press("Right");
+        var inbox = Il2CppSteamworks.SteamNetworking.Inbox(client, 122);
+        var sent = inbox.Dequeue().Data;
+        Assert.Equal(new byte[] { (byte)'N', (byte)'E', 1, 1, (byte)key.Length }, sent.Take(5).ToArray());
+        Assert.Equal(5f, BitConverter.ToSingle(sent, 5 + key.Length));
+
+        // The client pans: the host applies it; the client asks for every aim and gets them.
+        var aim = (byte[])sent.Clone();
+        BitConverter.GetBytes(45f).CopyTo(aim, 5 + key.Length);
+        BitConverter.GetBytes(-10f).CopyTo(aim, 9 + key.Length);
+        Il2CppSteamworks.SteamNetworking.Deliver(client, Il2CppSteamworks.SteamUser.LocalId, aim, 122);
+        Il2CppSteamworks.SteamNetworking.Deliver(client, Il2CppSteamworks.SteamUser.LocalId, new byte[] { (byte)'N', (byte)'E', 1, 2 }, 122);
+        Il2CppSteamworks.SteamNetworking.Deliver(client, Il2CppSteamworks.SteamUser.LocalId, new byte[] { (byte)'X', (byte)'E', 1, 1, 3 }, 122);
+        t.Host.Frames(2);
+        Assert.Equal((45f, -10f), (porch.PanDeg, porch.TiltDeg));
+        Assert.Equal(2, inbox.Count);
+        Assert.Equal(45f, BitConverter.ToSingle(inbox.First().Data, 5 + key.Length));
+
+        // As a client (the other member hosts), the host is asked for the aims once the cameras are loaded.
+        lobby.IsHost = false;
+        Il2CppSteamworks.SteamMatchmaking.Owners[lobbyId] = new(client);
+        inbox.Clear();
+        NetEyeMod.CamSync.OnCamerasReady();
+        t.Host.Frames(2);
+        Assert.Equal(new byte[] { (byte)'N', (byte)'E', 1, 2 }, Assert.Single(inbox).Data);
+        Assert.Empty(t.Host.Errors);
+    }
+}
