@@ -9,9 +9,8 @@ using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.Clothing
 {
-    public partial class ClothingDefinition : ScriptableObject
+    public partial class ClothingDefinition : ItemFramework.ItemDefinition
     {
-        public string Name;
     }
 }
 

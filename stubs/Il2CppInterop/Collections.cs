@@ -7,7 +7,9 @@ namespace Il2CppSystem.Collections.Generic
 {
     public class List<T> : Object, IEnumerable<T>
     {
-        private readonly System.Collections.Generic.List<T> _items = new();
+        /// <summary>The backing store and its length, as Il2Cpp lists expose them (_items, _size).</summary>
+        public readonly System.Collections.Generic.List<T> _items = new();
+        public int _size => _items.Count;
 
         public List() { }
         public List(IEnumerable<T> items) { _items.AddRange(items); }

@@ -42,6 +42,7 @@ namespace Il2CppSystem
         public System.Type ManagedType { get; private set; }
         public string Name => ManagedType.Name;
         public string FullName => ManagedType.FullName;
+        public bool IsAssignableFrom(Type c) => c != null && ManagedType.IsAssignableFrom(c.ManagedType);
         public override string ToString() => ManagedType.ToString();
 
         public static Type From(System.Type type)

@@ -67,7 +67,7 @@ public static class Utils
     /// <summary>Use this to avoid type-checking conflicts.</summary>
     /// <param name="obj">The weird object</param>
     /// <param name="result">The pretty object</param>
-    public static bool Is<T>(object obj, out T result) where T : Il2CppSystem.Object
+    public static bool Is<T>(this object obj, out T result) where T : Il2CppSystem.Object
     {
         // A plain C# type test cannot see Il2Cpp inheritance. The runtime Il2Cpp type is checked
         // first, then TryCast produces the wrapper.
@@ -88,7 +88,7 @@ public static class Utils
 
     ///<summary>Use this to avoid ObjectCollectedExceptions and NullReferenceExceptions when using Unity objects.</summary>
     ///<returns>`False` if the object is destroyed.</returns>
-    public static bool Alive(Object obj)
+    public static bool Alive(this Object obj)
     {
         // Unity's overloaded == also reports destroyed objects as null.
         if (obj == null) return false;

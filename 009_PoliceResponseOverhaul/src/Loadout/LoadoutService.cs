@@ -8,7 +8,6 @@ using Il2CppScheduleOne.Combat;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.NPCs;
 using PoliceResponseOverhaul.Armor;
-using PoliceResponseOverhaul.Armor.Sync;
 using PoliceResponseOverhaul.Helpers;
 using PoliceResponseOverhaul.Pooling;
 using PoliceResponseOverhaul.Response;

@@ -493,7 +493,7 @@ public static partial class OfficerPool
             var spawn = PickVehicleSpawnPoint(station, slot);
             if (spawn != null)
             {
-                station.TryDeployVehicle(ref vehicle, spawn);
+                station.TryDeployVehicle(out vehicle, spawn);
             }
             else
             {
@@ -524,7 +524,7 @@ public static partial class OfficerPool
                         stationBays is { Length: > 0 } bays ? bays[0] : null,
                         slot);
                     if (overflow != null)
-                        station.TryDeployVehicle(ref vehicle, overflow);
+                        station.TryDeployVehicle(out vehicle, overflow);
                 }
             }
         }

@@ -1149,7 +1149,7 @@ namespace PoliceResponseOverhaul.Response
                 ? OfficerArchetype.Elite
                 : LoadoutService.RollArchetype(HeatTracker.CurrentTier, pending.Personality);
 
-            LoadoutService.Assign(officer, archetype, pending.Personality, HeatTracker.CurrentTier, pending.Theme, budget, isJuggernaut: isJugg);
+            LoadoutService.Assign(officer, archetype, pending.Personality, HeatTracker.CurrentTier, pending.Theme, budget, juggernaut: isJugg);
 
             // Smoke only for the squad's Juggernauts, and SpecialResponse at 4★+.
             if (isJugg || (pending.Personality == ResponsePersonality.SpecialResponse
@@ -1174,7 +1174,7 @@ namespace PoliceResponseOverhaul.Response
             // already got a K9 attaches none on foot.
             if (k9 == 0 && wantsK9 && K9Compat.TryAttach(officer, true))
                 k9++;
-            else if (k9 == 0 && personality == ResponsePersonality.FootSweep && K9Compat.TryAttach(officer, wantsK9: false))
+            else if (k9 == 0 && personality == ResponsePersonality.FootSweep && K9Compat.TryAttach(officer, force: false))
                 k9++;
 
             return 1;
@@ -1604,7 +1604,7 @@ namespace PoliceResponseOverhaul.Response
 
             // Stranded cars are swept only on a forced reclaim while no dispatch is running.
             if (forceAll && !_running)
-                OfficerPool.RecoverStrandedVehicles(ActiveVehicles, forceAll: true);
+                OfficerPool.RecoverStrandedVehicles(ActiveVehicles, force: true);
         }
 
         /// <summary>

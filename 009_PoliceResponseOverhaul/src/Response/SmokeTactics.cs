@@ -1,5 +1,6 @@
 using MelonLoader;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace PoliceResponseOverhaul.Response;
 

@@ -6,6 +6,7 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.UI;
 using MelonLoader;
+using PoliceResponseOverhaul.Armor;
 using PoliceResponseOverhaul.Config;
 using PoliceResponseOverhaul.Heat;
 using PoliceResponseOverhaul.Helpers;
