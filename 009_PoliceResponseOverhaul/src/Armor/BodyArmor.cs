@@ -513,7 +513,7 @@ public static partial class BodyArmor
             if (hit != null)
             {
                 _vestSearchDone = true;
-                return hit;
+                return _officerVest = hit;
             }
         }
 
@@ -522,7 +522,7 @@ public static partial class BodyArmor
         // before items load must not cache null forever.
         if (scanned != null || RegistryIsLive())
             _vestSearchDone = true;
-        return scanned;
+        return _officerVest = scanned;
     }
 
     private static bool RegistryIsLive()
