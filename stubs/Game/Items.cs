@@ -23,6 +23,7 @@ namespace Il2CppScheduleOne.ItemFramework
     {
         public ItemDefinition Definition;
         public int Quantity;
+        public ItemInstance() { }
         public ItemInstance(ItemDefinition definition, int quantity) { Definition = definition; Quantity = quantity; }
     }
 

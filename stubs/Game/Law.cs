@@ -78,23 +78,9 @@ namespace Il2CppScheduleOne.Law
 
 namespace Il2CppScheduleOne.GameTime
 {
-    /// <summary>The clock: military time HHMM, one in-game minute per second, days counted at midnight.</summary>
-    public partial class TimeManager : NetworkSingleton<TimeManager>
+    /// <summary>The days played so far.</summary>
+    public partial class TimeManager
     {
-        public int CurrentTime = 700;
         public int ElapsedDays;
-        private float _minute;
-
-        private void Update()
-        {
-            _minute += Time.deltaTime;
-            while (_minute >= 1f)
-            {
-                _minute -= 1f;
-                CurrentTime++;
-                if (CurrentTime % 100 >= 60) CurrentTime += 40;
-                if (CurrentTime >= 2400) { CurrentTime = 0; ElapsedDays++; }
-            }
-        }
     }
 }

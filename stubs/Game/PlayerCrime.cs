@@ -1,4 +1,4 @@
-// Stand-in for the player's crime, health, inventory and clothing slots (Il2CppScheduleOne.PlayerScripts[.Health]).
+// Stand-in for the player's crime timers and arrest, health, inventory and clothing slots (Il2CppScheduleOne.PlayerScripts[.Health]).
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Object;
@@ -12,11 +12,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 {
     public partial class Player : Combat.ICombatTargetable
     {
-        /// <summary>Every player in the session.</summary>
-        public static Il2CppSystem.Collections.Generic.List<Player> PlayerList => new(FindObjectsOfType<Player>());
-
         public string PlayerCode;
-        public PlayerCrimeData CrimeData;
         public bool IsArrested;
         public PlayerVelocityCalculator VelocityCalculator;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
@@ -47,14 +43,10 @@ namespace Il2CppScheduleOne.PlayerScripts
     /// <summary>Pursuit level, sight timer and arrest progress; a pursuit unseen for PursuitTimeout seconds times out.</summary>
     public partial class PlayerCrimeData : MonoBehaviour
     {
-        public enum EPursuitLevel { None = 0, Investigating = 1, Arresting = 2, NonLethal = 3, Lethal = 4 }
-
         public const float PursuitTimeout = 30f;
         public Player Player;
-        public EPursuitLevel CurrentPursuitLevel;
         public float TimeSinceSighted;
         public float CurrentArrestProgress;
-        public int Crimes;
 
         private void Update()
         {
@@ -62,15 +54,6 @@ namespace Il2CppScheduleOne.PlayerScripts
             TimeSinceSighted += Time.deltaTime;
             if (TimeSinceSighted >= PursuitTimeout) TimeoutPursuit();
         }
-
-        public void SetPursuitLevel(EPursuitLevel level)
-        {
-            if (level != EPursuitLevel.None && CurrentPursuitLevel == EPursuitLevel.None) TimeSinceSighted = 0f;
-            CurrentPursuitLevel = level;
-            if (level == EPursuitLevel.None) CurrentArrestProgress = 0f;
-        }
-
-        public void ClearCrimes() => Crimes = 0;
 
         /// <summary>Full progress arrests the player.</summary>
         public void SetArrestProgress(float progress)
@@ -84,6 +67,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         {
             SetPursuitLevel(EPursuitLevel.None);
             ClearCrimes();
+            CurrentArrestProgress = 0f;
         }
 
         /// <summary>Released from custody.</summary>

@@ -134,17 +134,9 @@ namespace Il2CppScheduleOne.Police
     }
 }
 
-namespace Il2CppScheduleOne.Doors
-{
-    public partial class StaticDoor : MonoBehaviour
-    {
-        public Transform AccessPoint;
-    }
-}
-
 namespace Il2CppScheduleOne.Map
 {
-    public partial class NPCEnterableBuilding : MonoBehaviour
+    public partial class NPCEnterableBuilding
     {
         public StaticDoor[] Doors = new StaticDoor[0];
 

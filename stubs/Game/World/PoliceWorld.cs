@@ -64,8 +64,10 @@ namespace GameStandIn
             PoliceOfficer.Officers.Clear();
             ShopInterface.AllShops.Clear();
             var player = Player.Local;
+            Player.PlayerList.Clear();
             if (player != null)
             {
+                Player.PlayerList.Add(player);
                 var go = player.gameObject;
                 player.PlayerCode = "76561190000000001";
                 player.CrimeData = go.AddComponent<PlayerCrimeData>();
