@@ -418,4 +418,130 @@ public class PoliceResponseOverhaulTests
         foreach (var c in new[] { "General", "Ambient", "Heat", "Response", "Loadout", "Armor", "Cartel", "World", "Tactics" })
             Assert.Contains($"[PoliceResponseOverhaul_{c}]", cfg);
     }
+
+    // ---- heat and dispatch rules -----------------------------------------------------------
+
+    private static PoliceOfficer Victim() => PoliceOfficer.Officers.ToArray().First(o => o && !o.GetComponent<NPCHealth>().IsDead);
+
+    private static int Queued => ((System.Collections.ICollection)typeof(ResponseDispatcher)
+        .GetField("Queue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count;
+
+    [Fact]
+    public void Higher_stars_need_more_kills_and_the_sixth_only_comes_with_juggernauts()
+    {
+        using var t = Start();
+        Chase();
+        HeatTracker.SetStars(4, "command");
+        Kill(Victim()); Kill(Victim());
+        Assert.Equal(4, HeatTracker.Stars);
+        Kill(Victim());
+        Assert.Equal(5, HeatTracker.Stars);
+        for (int i = 0; i < 3; i++) Kill(Victim());
+        Assert.Equal(5, HeatTracker.Stars);
+        Kill(Victim());
+        Assert.Equal(6, HeatTracker.Stars);
+        Assert.Equal("★★★★★★", HeatTracker.StarLabel);
+
+        ModConfig.JuggernautsEnabled.Value = false;
+        HeatTracker.SetStars(6, "command");
+        Assert.Equal(5, HeatTracker.Stars);
+        Kill(Victim());
+        Assert.Equal(5, HeatTracker.Stars);
+    }
+
+    [Fact]
+    public void Arrest_and_release_each_clear_the_wanted_level()
+    {
+        using var t = Start();
+        Chase();
+        Kill(Victim());
+        Assert.Equal(2, HeatTracker.Stars);
+        P.Arrest_Client();
+        Assert.Equal(0, HeatTracker.Stars);
+        Assert.Equal(EPursuit.None, P.CrimeData.CurrentPursuitLevel);
+
+        t.Host.RunFor(26f);
+        Chase();
+        HeatTracker.SetStars(3, "command");
+        P.CrimeData.OnPlayerFreed();
+        Assert.Equal(0, HeatTracker.Stars);
+        Assert.True(HeatTracker.ShouldIgnore(P));
+    }
+
+    [Fact]
+    public void A_pursuit_at_four_stars_does_not_time_out_while_lethal_on_panic_is_on()
+    {
+        using var t = Start();
+        Chase();
+        HeatTracker.SetStars(4, "command");
+        P.CrimeData.TimeoutPursuit();
+        Assert.Equal(EPursuit.NonLethal, P.CrimeData.CurrentPursuitLevel);
+
+        HeatTracker.SetStars(3, "command");
+        P.CrimeData.TimeoutPursuit();
+        Assert.Equal(EPursuit.None, P.CrimeData.CurrentPursuitLevel);
+    }
+
+    [Fact]
+    public void Kills_count_toward_a_response_and_one_queued_wave_takes_in_the_next_losses()
+    {
+        using var t = Start();
+        ModConfig.DeathsPerVehicleResponse.Value = 2;
+        Chase();
+        Kill(Victim());
+        Assert.Equal(0, Queued);
+        Kill(Victim());
+        Assert.Equal(1, Queued);
+        Kill(Victim()); Kill(Victim());
+        Assert.Equal(1, Queued);
+    }
+
+    [Fact]
+    public void A_car_wave_without_cruisers_is_requeued_and_never_sent_on_foot()
+    {
+        using var t = Start();
+        ModConfig.LocalAlertMaxCops.Value = 0;
+        foreach (var v in Station.PoliceVehicles) v.isParked = false;
+        Chase();
+        t.Host.Submit("overhaul dispatch");
+        t.Host.RunFor(8f);
+        Assert.Equal(0, OfficerPool.CountLeased());
+        Assert.False(t.Logged("Dispatched"));
+        Assert.True(ResponseDispatcher.HasActiveResponse);
+    }
+
+    [Fact]
+    public void Response_cars_on_the_street_are_capped()
+    {
+        using var t = Start();
+        ModConfig.MaxConcurrentResponseCars.Value = 1;
+        Chase();
+        t.Host.Submit("overhaul manhunt");
+        RunUntil(t, () => t.Logged("Dispatched"), 20f);
+        Assert.True(t.Logged("Dispatched SpecialResponse (1 cars"));
+        Assert.Single(Station.PoliceVehicles, v => !v.isParked);
+    }
+
+    [Fact]
+    public void No_wave_goes_out_while_the_player_is_in_the_grace_period()
+    {
+        using var t = Start();
+        P.GetComponent<PlayerHealth>().Die();
+        Chase();
+        ResponseDispatcher.ForceDispatch(HeatTier.Raid);
+        t.Host.RunFor(8f);
+        Assert.Equal(0, OfficerPool.CountLeased());
+        Assert.All(Station.PoliceVehicles, v => Assert.True(v.isParked));
+    }
+
+    [Fact]
+    public void Armor_worn_without_buying_it_does_not_protect()
+    {
+        using var t = Start();
+        t.Host.Submit("overhaul armor");
+        BodyArmor.UnmarkOwner(P);
+        var health = P.GetComponent<PlayerHealth>();
+        health.TakeDamage(40f);
+        Assert.Equal(60f, health.CurrentHealth);
+    }
 }

@@ -11,6 +11,7 @@ using Il2CppInterop.Runtime;
 using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.Clothing;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Police;
