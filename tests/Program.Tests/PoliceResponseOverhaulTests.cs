@@ -209,6 +209,7 @@ public class PoliceResponseOverhaulTests
             LoadoutService.Assign(officer, OfficerArchetype.Marksman, ResponsePersonality.RifleTeam, HeatTier.Raid, LoadoutTheme.Rifles, new WeaponBudget());
             paths.Add(officer.PursuitBehaviour.currentWeapon.AssetPath);
         }
+        Assert.Contains("Avatar/Equippables/PumpShotgun", paths);
         Assert.Subset(new HashSet<string> { "Avatar/Equippables/PumpShotgun", "Avatar/Equippables/M1911" }, paths);
     }
 
