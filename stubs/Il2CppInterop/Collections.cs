@@ -5,7 +5,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : Object, IEnumerable<T>
+    public class List<T> : IList<T>, IEnumerable<T>
     {
         private readonly System.Collections.Generic.List<T> _items = new();
 

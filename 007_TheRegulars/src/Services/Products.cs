@@ -232,7 +232,7 @@ namespace TheRegulars.Services
             drug = DrugKind.Weed;
             if (def == null || !def) return false;
             // Any exception while reading DrugType counts as no drug kind.
-            try { drug = def.DrugType; return true; }
+            try { drug = (DrugKind)def.DrugType; return true; }
             catch { return false; }
         }
 
