@@ -5,7 +5,8 @@ namespace Il2CppFishNet
 {
     public static partial class InstanceFinder
     {
-        public static bool IsServer => true;
+        /// <summary>False only while a test plays a guest (a client that is not the host).</summary>
+        public static bool IsServer { get; set; } = true;
         public static bool IsClient => true;
         public static bool IsHost => true;
         public static bool IsOffline => false;

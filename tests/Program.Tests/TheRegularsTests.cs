@@ -1,6 +1,8 @@
 using System.Collections;
 using System.Reflection;
+using Il2CppFishNet;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.SpecialCustomers;
@@ -216,6 +218,33 @@ public class TheRegularsTests
     }
 
     [Fact]
+    public void Late_joiner_gets_the_phase_and_a_guest_gets_a_map_pin()
+    {
+        using var t = Start();
+        new GameObject("Remote player").AddComponent<Player>();
+        t.Host.RunFor(2f);
+        Assert.False(t.Logged("A player joined"));
+        t.Host.RunFor(1.5f);
+        Assert.True(t.Logged("A player joined: sent them the special-customer phase (0, 7 sleeps left)."));
+        CrewActions.CallIn("hippies");
+        Sleep(t);
+        InstanceFinder.IsServer = false;
+        try
+        {
+            Mgr.OnGroupAdded.Invoke("hippies");
+            t.Host.Frames(40);
+            Assert.Equal((false, CrewPhase.InTown, "hippies"), (Crews.Now.IsHost, Crews.Now.Phase, Crews.Now.ActiveCrewId));
+            var pin = GameObject.Find("TheRegulars_CrewPin").GetComponent<SpecialCustomerGroupPOI>();
+            Assert.Equal("Hippies", pin.MainText);
+            Assert.Equal(Mgr._currentCamp.LeaderLocation.position, pin.transform.position);
+            Assert.Equal("Only the host can send a crew away", CrewActions.SendAway().Message);
+            Mgr.OnGroupRemoved.Invoke("hippies");
+            Assert.False(GameObject.Find("TheRegulars_CrewPin"));
+        }
+        finally { InstanceFinder.IsServer = true; }
+    }
+
+    [Fact]
     public void Alerts_off_shows_nothing()
     {
         using var t = Start("Alerts = false");
@@ -313,8 +342,10 @@ public class TheRegularsTests
     [Fact]
     public void Debug_dump_and_a_paused_feature()
     {
-        using var t = Start();
-        Engine.DebugDump();
+        using var t = Start("DebugKey = true");
+        StandInInput.Press(KeyCode.F10);
+        t.Host.Frame();
+        StandInInput.Release(KeyCode.F10);
         Assert.True(t.Logged("===== The Regulars debug dump (F10) ====="));
         Assert.True(t.Logged("Game pick order (shuffle + absence)"));
         Assert.True(t.Logged("Next-crew order check: the game's shuffle and the built-in copy agree."));

@@ -35,9 +35,7 @@ namespace GameStandIn
             ProductManager.DiscoveredProducts.Add(NewProduct("blue_glass", "Blue Glass", EDrugType.Methamphetamine, 70f, energy, focus));
 
             var mgr = Create<SpecialCustomerManager>("SpecialCustomerManager");
-            var poi = Create<SpecialCustomerGroupPOI>("SpecialCustomerPOI", mgr.transform);
-            poi.gameObject.SetActive(false);
-            mgr._campPoIPrefab = poi;
+            mgr._campPoIPrefab = Create<SpecialCustomerGroupPOI>("SpecialCustomerPOI", mgr.transform);
             mgr._specialCustomerGroups.Add(NewGroup("bikers", "Bikers", "The {GROUP} are riding into town", new Color(0.8f, 0.3f, 0.2f), 4, 2, 20, EDrugType.Methamphetamine, energy, focus));
             mgr._specialCustomerGroups.Add(NewGroup("businessmen", "Businessmen", "The {GROUP} are flying in", new Color(0.2f, 0.4f, 0.8f), 3, 2, 16, EDrugType.Cocaine, focus));
             mgr._specialCustomerGroups.Add(NewGroup("hippies", "Hippies", "The {GROUP} are coming to town", new Color(0.4f, 0.8f, 0.3f), 5, 1, 15, EDrugType.Marijuana, calm, glow));
