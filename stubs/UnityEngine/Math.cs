@@ -146,6 +146,7 @@ namespace UnityEngine
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => new(0, 0, 0, 0);
         public static Vector4 one => new(1, 1, 1, 1);
+        public float sqrMagnitude => x * x + y * y + z * z + w * w;
         public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
         public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);

@@ -149,7 +149,7 @@ internal sealed class CalendarPage : IAppPage
             VisitRecord v = visits[i];
             VisitRow row = _visitRows[i];
             CrewInfo crew = Crews.Get(v.CrewId);
-            Color c = crew != null ? Theme.Accent(crew.Color).Base : Theme.DefaultAccent.Base;
+            Color c = crew != null ? Theme.Accent(crew.Color).Solid : Theme.DefaultAccent.Solid;
 
             row.Face.Refresh(crew?.Leader?.NpcId, c, v.CrewId);
             row.Days.text = DaySpan(v.ArrivedDay, v.LeftDay);
@@ -192,7 +192,7 @@ internal sealed class CalendarPage : IAppPage
             {
                 Root = row,
                 Face = PageKit.FaceSlot.Build(row, crew?.Leader?.NpcId, v.CrewId,
-                    Theme.DefaultAccent.Base, 36f),
+                    Theme.DefaultAccent.Solid, 36f),
             };
 
             RectTransform titles = VStack(row, 2f);

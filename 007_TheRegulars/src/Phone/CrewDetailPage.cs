@@ -130,7 +130,7 @@ namespace TheRegulars.Phone
                           string.Equals(now.ActiveCrewId, _crew.Id, StringComparison.OrdinalIgnoreCase);
 
             (Color Solid, Color Soft, Color Border) accent = Theme.Accent(_crew.Color);
-            _headerFace.Refresh(_crew.Leader?.NpcId, tint: accent.Solid, fallbackKey: _crew.Id);
+            _headerFace.Refresh(_crew.Leader?.NpcId, accent.Solid, _crew.Id);
 
             CrewHistory history = PageKit.FindHistory(now, _crew.Id);
             // A null history and a zero count both hide the chip. The pattern checks for null
@@ -228,7 +228,7 @@ namespace TheRegulars.Phone
                 _budgetTotal.Set(total);
                 // The total > 0 check avoids dividing by zero on a known but empty budget. For
                 // example, 150 left of 600 fills the bar to 0.25.
-                _budgetBar.Set(total > 0 ? (float)left / total : 0f, fill: accent.Solid);
+                _budgetBar.Set(total > 0 ? (float)left / total : 0f, color: accent.Solid);
             }
 
             _nightsLeftText.text = PageKit.NightsLeftLine(now.SleepsLeft);
@@ -358,7 +358,7 @@ namespace TheRegulars.Phone
             RectTransform row = Ui.HStack(parent, 8, TextAnchor.MiddleLeft);
             row.name = "Member";
             PageKit.PersonFaceSlot face = PageKit.PersonFaceSlot.Build(row, member.NpcId, member.FullName,
-                                                                      tint: accent.Solid, size: 36);
+                                                                      color: accent.Solid, size: 36);
             // Faces are kept so each Refresh can reload them. Rows are never rebuilt after Build.
             _memberFaces.Add(face);
 

@@ -76,7 +76,7 @@ namespace TheRegulars.Phone
                 // throwing.
                 if (crew == null) continue;
                 (Color Solid, Color Soft, Color Border) accent = Theme.Accent(crew.Color);
-                row.Face.Refresh(crew.Leader?.NpcId, tint: accent.Solid, fallbackKey: crew.Id);
+                row.Face.Refresh(crew.Leader?.NpcId, accent.Solid, crew.Id);
                 (string line, Color tint) = PageKit.CrewRowStatus(now, crew);
                 row.Status.text = line;
                 row.Status.color = tint;
@@ -98,7 +98,7 @@ namespace TheRegulars.Phone
                 RectTransform row = Ui.Row(_host, () =>
                 {
                     _shell.RunGuarded("crews.opencrew", () => _shell.Push(new CrewDetailPage(crewId)));
-                }, 56f, subtitle: true, name: "crews.row");
+                }, 56f, where: "crews.row");
                 // Root is the row's parent, so Rebuild destroys the whole row object and not just
                 // the inner part that Ui.Row returns.
                 var wiring = new Row

@@ -67,7 +67,7 @@ internal sealed class Overlay
 
         var backdrop = Ui.Node("Backdrop", _sheetRoot);
         Ui.Stretch(backdrop);
-        Ui.Img(backdrop, Color.black, blocksRaycasts: true);
+        Ui.Img(backdrop, Color.black, raycast: true);
         _backdrop = backdrop.gameObject.AddComponent<CanvasGroup>();
         _backdrop.alpha = 0f;
         // Tapping the backdrop closes the sheet. With no transition and no navigation, the dim
@@ -90,7 +90,7 @@ internal sealed class Overlay
         Ui.AddShadow(_sheetPanel, SheetTopOverhang, -6f);
         var surfaceNode = Ui.Node("Surface", _sheetPanel);
         Ui.Stretch(surfaceNode);
-        Ui.Img(surfaceNode, Theme.Card, Sprites.Rounded(16), blocksRaycasts: true);
+        Ui.Img(surfaceNode, Theme.Card, Sprites.Rounded(16), raycast: true);
 
         // Grab handle + the 16px band it covers stay clear of interactive content.
         var content = Ui.Node("Content", _sheetPanel);
@@ -256,7 +256,7 @@ internal sealed class Overlay
         var blocker = Ui.Node("Blocker", _dropdownRoot);
         Ui.Stretch(blocker);
         // Invisible but raycast-eating: taps outside the menu just dismiss it.
-        Ui.Img(blocker, new Color(0, 0, 0, 0.01f), blocksRaycasts: true);
+        Ui.Img(blocker, new Color(0, 0, 0, 0.01f), raycast: true);
         var blockBtn = blocker.gameObject.AddComponent<Button>();
         blockBtn.transition = Selectable.Transition.None;
         var blockNav = blockBtn.navigation;
@@ -275,7 +275,7 @@ internal sealed class Overlay
         Ui.AddShadow(panel, SheetTopOverhang, 4f, 0.45f);
         var panelSurface = Ui.Node("Surface", panel);
         Ui.Stretch(panelSurface);
-        Ui.Img(panelSurface, Theme.Popover, Sprites.Rounded(12), blocksRaycasts: true);
+        Ui.Img(panelSurface, Theme.Popover, Sprites.Rounded(12), raycast: true);
         Ui.AddOutline(panelSurface, 12, Theme.Border);
 
         var list = Ui.ScrollPage(panel, out var scroll, 4, 4, 4, 4, 0f);
@@ -286,7 +286,7 @@ internal sealed class Overlay
             row.name = "Option" + i;
             Ui.Pad(row, 12, 12);
             Ui.Size(row, preferredHeight: DropdownRowHeight);
-            var rowImg = Ui.Img(row, Color.white, Sprites.Rounded(8), blocksRaycasts: true);
+            var rowImg = Ui.Img(row, Color.white, Sprites.Rounded(8), raycast: true);
             bool chosen = i == selected;
             var label = Ui.Text(row, options[i], 15f, chosen ? Theme.Text : Theme.Text2, chosen,
                 Il2CppTMPro.TextAlignmentOptions.Left);

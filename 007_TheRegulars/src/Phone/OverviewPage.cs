@@ -194,7 +194,7 @@ namespace TheRegulars.Phone
             _heroButton = Ui.Button(hero, "See crews", ButtonStyle.Primary,
                 () => _shell.RunGuarded("overview.heroaction", _heroAction));
             // Fill across the card.
-            Ui.Size(_heroButton, stretchW: 1f);
+            Ui.Size(_heroButton, flexibleWidth: 1f);
         }
 
         static void BuildInsetStat(Transform parent, out TextMeshProUGUI caption, out TextMeshProUGUI value)
@@ -364,7 +364,7 @@ namespace TheRegulars.Phone
             {
                 CrewInfo c = all[i];
                 RectTransform frame = Ui.Row(_otherRowsHost,
-                    MakeRowClick(c.Id), 56f, tappable: true, id: "overview.row");
+                    MakeRowClick(c.Id), 56f, where: "overview.row");
                 // Ui.Row returns the inner frame; its parent is the row root that is shown, hidden
                 // and destroyed.
                 var ui = new CrewRowUi { Root = (RectTransform)frame.parent };

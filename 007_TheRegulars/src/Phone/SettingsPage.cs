@@ -228,7 +228,7 @@ internal sealed class SettingsPage : IAppPage
             {
                 _shell.RunGuarded("settings.reset", Settings.ResetToGame);
                 _shell.Toast("Gameplay settings reset", ToastKind.Success);
-            }, "Cancel", destructiveConfirm: true));
+            }, "Cancel", danger: true));
     }
 
     private void BuildAboutCard(Transform parent)

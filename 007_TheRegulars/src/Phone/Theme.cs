@@ -104,9 +104,9 @@ namespace TheRegulars.Phone
         internal const float NavPush = 0.18f;
 
         // Accent family derived from a crew colour: foreground, fill and border.
-        internal static (Color fg, Color fill, Color border) Accent(Color crew)
+        internal static (Color Solid, Color fill, Color border) Accent(Color crew)
         {
-            // fg is 45% of the way to white, fill is the crew colour at 16% alpha, and border is
+            // Solid (the foreground) is 45% of the way to white, fill is the crew colour at 16% alpha, and border is
             // 65% of the way to Card.
             return (Color.Lerp(crew, Color.white, 0.45f), WithAlpha(crew, 0.16f), Color.Lerp(crew, Card, 0.65f));
         }
@@ -114,7 +114,7 @@ namespace TheRegulars.Phone
         /// <summary>
         /// The accent is recomputed from Gold on every read.
         /// </summary>
-        internal static (Color fg, Color fill, Color border) DefaultAccent => Accent(Gold);
+        internal static (Color Solid, Color fill, Color border) DefaultAccent => Accent(Gold);
 
         // Body-text colour for an in-app banner, keyed by its kind.
         internal static Color BannerColor(BannerKind kind)
@@ -125,7 +125,7 @@ namespace TheRegulars.Phone
             {
                 BannerKind.Warn => Warn,
                 BannerKind.Danger => Danger,
-                BannerKind.Success => DefaultAccent.fg,
+                BannerKind.Success => DefaultAccent.Solid,
                 _ => Text2,
             };
         }
@@ -146,7 +146,7 @@ namespace TheRegulars.Phone
             // Info and any unlisted kind get Text2.
             return kind switch
             {
-                ToastKind.Success => DefaultAccent.fg,
+                ToastKind.Success => DefaultAccent.Solid,
                 ToastKind.Warn => Warn,
                 ToastKind.Error => Danger,
                 _ => Text2,

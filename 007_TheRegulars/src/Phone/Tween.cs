@@ -30,6 +30,13 @@ namespace TheRegulars.Phone
         internal const int ChannelDelay = 7;
         internal const int ChannelFlash = 8;
 
+        /// <summary>The channels a toast animates.</summary>
+        internal static class Slot
+        {
+            internal const int Alpha = ChannelAlpha;
+            internal const int Move = ChannelPosition;
+        }
+
         internal static int Count => Jobs.Count;
 
         internal static long Key(UnityEngine.Object target, int channel)
@@ -248,7 +255,7 @@ namespace TheRegulars.Phone
                 0f);
         }
 
-        internal static void Flash(Graphic graphic, UnityEngine.Color flash, UnityEngine.Color settle, float duration)
+        internal static void Flash(Graphic graphic, UnityEngine.Color flash, UnityEngine.Color settle, float duration = Theme.Flash)
         {
             if (Ui.Dead(graphic))
             {

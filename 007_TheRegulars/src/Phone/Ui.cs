@@ -50,7 +50,8 @@ internal static class Ui
         rt.offsetMax = new Vector2(-right, -top);
     }
 
-    internal static LayoutElement Size(Component target, float width = -1, float height = -1, float flexibleWidth = -1, float flexibleHeight = -1)
+    internal static LayoutElement Size(Component target, float width = -1, float height = -1, float flexibleWidth = -1, float flexibleHeight = -1,
+        float preferredWidth = -1, float preferredHeight = -1, float flex = -1)
     {
         var le = target.gameObject.GetComponent<LayoutElement>();
         if (Dead(le))
@@ -60,7 +61,9 @@ internal static class Ui
         // repeated calls combine.
         if (width >= 0) { le.minWidth = width; le.preferredWidth = width; }
         if (height >= 0) { le.minHeight = height; le.preferredHeight = height; }
-        if (flexibleWidth >= 0) le.flexibleWidth = flexibleWidth;
+        if (flexibleWidth >= 0 || flex >= 0) le.flexibleWidth = flexibleWidth >= 0 ? flexibleWidth : flex;
+        if (preferredWidth >= 0) le.preferredWidth = preferredWidth;
+        if (preferredHeight >= 0) le.preferredHeight = preferredHeight;
         if (flexibleHeight >= 0) le.flexibleHeight = flexibleHeight;
         return le;
     }
@@ -238,7 +241,7 @@ internal static class Ui
         return rt;
     }
 
-    internal static void Pad(RectTransform stack, int left, int right, int top, int bottom)
+    internal static void Pad(RectTransform stack, int left, int right, int top = 0, int bottom = 0)
     {
         // Pad and Align do nothing on a node without a horizontal or vertical layout group.
         var layout = stack.gameObject.GetComponent<HorizontalOrVerticalLayoutGroup>();

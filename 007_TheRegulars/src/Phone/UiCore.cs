@@ -4,6 +4,7 @@ using Object = UnityEngine.Object;
 using UnityEngine;
 using Graphic = UnityEngine.UI.Graphic;
 using Image = UnityEngine.UI.Image;
+using Button = UnityEngine.UI.Button;
 
 namespace TheRegulars.Phone;
 
@@ -28,7 +29,9 @@ internal sealed class LiveText
     internal string Text => _text;
 
     /// <returns>True when the label was written.</returns>
-    internal bool Set(string text, bool flash = false)
+    /// <param name="isBig">Names the big countdown at the call; its size is set when the label is built.</param>
+    /// <param name="bold">Names a bold line at the call; the weight is set when the label is built.</param>
+    internal bool Set(string text, bool flash = false, bool isBig = false, bool bold = false)
     {
         // Null is treated as empty, so null and "" count as the same text.
         text ??= string.Empty;
