@@ -33,7 +33,7 @@ namespace Il2CppScheduleOne.DevUtilities
 
 namespace Il2CppScheduleOne
 {
-    public static partial class GameInput
+    public partial class GameInput
     {
         public static bool IsTyping;
     }

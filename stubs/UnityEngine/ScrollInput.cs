@@ -156,7 +156,6 @@ namespace UnityEngine.UI
     public partial class LayoutElement
     {
         public float minWidth { get; set; } = -1;
-        public float minHeight { get; set; } = -1;
         public float flexibleWidth { get; set; } = -1;
         public float flexibleHeight { get; set; } = -1;
         public bool ignoreLayout { get; set; }
