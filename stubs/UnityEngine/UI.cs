@@ -143,7 +143,18 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public bool IsInteractable() => interactable && isActiveAndEnabled;
+        /// <summary>Also false under a CanvasGroup that is not interactable (up to one that ignores its parents).</summary>
+        public bool IsInteractable()
+        {
+            if (!interactable || !isActiveAndEnabled) return false;
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g && !g.interactable) return false;
+                if (g && g.ignoreParentGroups) break;
+            }
+            return true;
+        }
         public virtual void Select() { }
     }
 

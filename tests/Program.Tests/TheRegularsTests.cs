@@ -17,7 +17,7 @@ namespace Program.Tests;
 public class TheRegularsTests
 {
     // The mod keeps its state in statics, as one game process would; a new test is a new process.
-    private static void ResetStatics()
+    internal static void ResetStatics()
     {
         const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Static;
         typeof(Settings).GetField("_category", F).SetValue(null, null);
@@ -370,5 +370,150 @@ public class TheRegularsTests
         Thread.Sleep(600);
         t.Host.Frame();
         Assert.Contains("WarningNights = 2", File.ReadAllText(file));
+    }
+}
+
+public class TheRegularsPhoneTests
+{
+    private static TestHost Start(string cfg = null)
+    {
+        typeof(TheRegularsTests).GetMethod("ResetStatics", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        typeof(TheRegulars.Phone.Kit.KitPhoneAppInstaller).GetField("_watch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        var t = new TestHost(new[] { typeof(RegularsMod).Assembly });
+        if (cfg != null) File.WriteAllText(Path.Combine(t.Root, "UserData", "TheRegulars.cfg"), "[TheRegulars]\n" + cfg + "\n");
+        t.Host.Start();
+        t.Host.RunFor(1f);
+        return t;
+    }
+
+    private static GameObject OpenApp(TestHost t)
+    {
+        PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.SetIsOpen(true);
+        PlayerSingleton<Il2CppScheduleOne.UI.Phone.HomeScreen>.Instance.transform.Find("AppIcons/TheRegulars_App").GetComponent<UnityEngine.UI.Button>().Press();
+        t.Host.RunFor(1.2f);
+        return PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.transform.Find("AppsCanvas/TheRegulars_App").gameObject;
+    }
+
+    private static List<string> Texts(GameObject root) => root.GetComponentsInChildren<Il2CppTMPro.TMP_Text>().Select(x => x.text).Where(x => x.Length > 0).ToList();
+
+    private static UnityEngine.UI.Button ButtonWith(GameObject root, string label) =>
+        root.GetComponentsInChildren<UnityEngine.UI.Button>().Last(b => b.GetComponentsInChildren<Il2CppTMPro.TMP_Text>().Any(x => x.text == label));
+
+    private static void Tap(TestHost t, GameObject app, string label)
+    {
+        ButtonWith(app, label).Press();
+        t.Host.RunFor(1.2f);
+    }
+
+    [Fact]
+    public void App_opens_from_the_home_screen_in_portrait_and_back_steps_inside_it()
+    {
+        using var t = Start();
+        var app = OpenApp(t);
+        Assert.True(app.activeSelf);
+        Assert.Equal(0f, app.transform.localEulerAngles.z);
+        Tap(t, app, "Crews");
+        Tap(t, app, "Bikers");
+        Assert.Contains("Never visited", Texts(app));
+        Assert.Equal(TheRegulars.Phone.TabId.Crews, TheRegulars.Phone.AppShell.Current.CurrentTab);
+        Assert.True(TheRegulars.Phone.AppShell.Current.CanGoBack);
+        Il2CppScheduleOne.GameInput.Exit();
+        t.Host.RunFor(1f);
+        Assert.False(TheRegulars.Phone.AppShell.Current.CanGoBack);
+        Assert.True(app.activeSelf);
+        Il2CppScheduleOne.GameInput.Exit();
+        Assert.False(app.activeSelf);
+        Assert.Empty(t.Host.Errors);
+    }
+
+    [Fact]
+    public void Overview_shows_the_hero_countdown_its_call_to_action_and_the_paused_banner()
+    {
+        using var t = Start();
+        var app = OpenApp(t);
+        var texts = Texts(app);
+        Assert.Contains("Next crew picked", texts);
+        Assert.Contains("in 7 sleeps", texts);
+        Tap(t, app, "See crews");
+        Assert.Equal(TheRegulars.Phone.TabId.Crews, TheRegulars.Phone.AppShell.Current.CurrentTab);
+        Tap(t, app, "Overview");
+        Guard.Trip("Alerts", new InvalidOperationException("boom"));
+        t.Host.RunFor(1.5f);
+        Assert.Contains(Texts(app), x => x.Contains("Alerts") && x.Contains("paused"));
+        t.Host.Errors.Clear();
+    }
+
+    [Fact]
+    public void Crew_detail_calls_in_and_sends_away_with_a_confirm_sheet_and_a_toast()
+    {
+        using var t = Start();
+        var app = OpenApp(t);
+        Tap(t, app, "Crews");
+        Tap(t, app, "Bikers");
+        var texts = Texts(app);
+        Assert.Contains("Energizing", texts);
+        Assert.Contains("Blue Glass", texts);
+        Assert.Contains("Bikers Member 1", texts);
+        Tap(t, app, "Call them in");
+        Assert.Contains("Call the Bikers in?", Texts(app));
+        Tap(t, app, "Call them in");
+        Assert.Contains("Called in. The Bikers are coming after your next sleep.", Texts(app));
+        NetworkSingleton<SleepController>.Instance.StartSleep();
+        t.Host.RunFor(3f);
+        Assert.Equal(CrewPhase.InTown, Crews.Now.Phase);
+        Assert.Contains("Left to buy today", Texts(app));
+        Assert.Contains("3 nights left", Texts(app));
+        Tap(t, app, "Send them away");
+        Tap(t, app, "Send away");
+        Assert.Contains("The Bikers leave when you sleep.", Texts(app));
+        Tap(t, app, "Show on map");
+        Assert.Contains("Marked on your map", Texts(app));
+        Assert.Empty(t.Host.Errors);
+    }
+
+    [Fact]
+    public void Guests_see_the_host_only_controls_disabled()
+    {
+        using var t = Start();
+        var app = OpenApp(t);
+        InstanceFinder.IsServer = false;
+        try
+        {
+            Tap(t, app, "Crews");
+            Tap(t, app, "Bikers");
+            Assert.False(ButtonWith(app, "Call them in").IsInteractable());
+            Assert.Contains("Host only", Texts(app));
+        }
+        finally { InstanceFinder.IsServer = true; }
+    }
+
+    [Fact]
+    public void Calendar_shows_the_coming_nights()
+    {
+        using var t = Start();
+        var app = OpenApp(t);
+        Tap(t, app, "Calendar");
+        var texts = Texts(app);
+        Assert.Contains("Picks start in 7 sleeps", texts);
+        Assert.Contains("Hippies — 100%", texts);
+    }
+
+    [Fact]
+    public void Settings_page_has_every_preference_and_about()
+    {
+        using var t = Start();
+        var app = OpenApp(t);
+        Tap(t, app, "Settings");
+        var texts = Texts(app);
+        foreach (var label in new[] { "Fix the first visit", "Sleep watchdog", "Sync late joiners", "Map pin for co-op players", "Alerts",
+            "First visit delay", "Nights between visits", "Skip the luck roll", "Warning nights", "Stay nights", "Order size", "Party Bus", "Only crews I can serve",
+            "Call-ins and send-aways", "Version 1.0.0" })
+            Assert.Contains(label, texts);
+        var alerts = app.GetComponentsInChildren<Il2CppTMPro.TMP_Text>().First(x => x.text == "Alerts").transform;
+        while (alerts.GetComponentInChildren<UnityEngine.UI.Button>() == null) alerts = alerts.parent;
+        alerts.GetComponentInChildren<UnityEngine.UI.Button>().Press();
+        t.Host.Frame();
+        Assert.False(Settings.Alerts);
+        Assert.Empty(t.Host.Errors);
     }
 }

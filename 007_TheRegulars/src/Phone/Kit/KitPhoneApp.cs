@@ -1,8 +1,15 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.UI.Phone;
+using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
+using UnityEngine.UI;
+using GamePhone = Il2CppScheduleOne.UI.Phone.Phone;
 
 namespace TheRegulars.Phone.Kit
 {
@@ -32,6 +39,8 @@ namespace TheRegulars.Phone.Kit
         private bool _open;
 
         internal string Name => AppName;
+        internal string Label => IconLabel;
+        internal Sprite Icon => IconSprite;
 
         protected bool IsOpen() => _open && Panel;
 
@@ -43,10 +52,12 @@ namespace TheRegulars.Phone.Kit
             SetOpen(false);
         }
 
+        /// <summary>Opens or closes the app panel; an open app stands upright in portrait, sideways in landscape.</summary>
         internal void SetOpen(bool open)
         {
             if (!Panel) return;
             _open = open;
+            if (open) Panel.transform.localEulerAngles = new Vector3(0f, 0f, Orientation == KitOrientation.Vertical ? 0f : 90f);
             Panel.SetActive(open);
         }
 
@@ -64,21 +75,104 @@ namespace TheRegulars.Phone.Kit
         }
     }
 
-    /// <summary>Finds every KitPhoneApp of this mod and puts it on the phone in each gameplay scene.</summary>
+    /// <summary>
+    /// Finds every KitPhoneApp of this mod and, whenever the game's phone is there, puts each on it: a panel cloned
+    /// from one of the phone's app panels (emptied) under its app canvas, and an icon on the home screen that opens it.
+    /// The game's back/exit reaches the open app first.
+    /// </summary>
     public static class KitPhoneAppInstaller
     {
         private static readonly List<KitPhoneApp> Apps = new List<KitPhoneApp>();
+        private static object _watch;
+        private static GamePhone _installedOn;
+        private static bool _exitHooked;
 
         internal static IReadOnlyList<KitPhoneApp> Installed => Apps;
 
         public static void InstallIfNeeded()
         {
-            if (Apps.Count > 0) return;
-            foreach (var type in typeof(KitPhoneApp).Assembly.GetTypes()
-                .Where(t => !t.IsAbstract && typeof(KitPhoneApp).IsAssignableFrom(t)))
-                Apps.Add((KitPhoneApp)Activator.CreateInstance(type, true));
-            if (Apps.Count == 0) return;
-            MelonLogger.Msg("[TheRegulars] Phone apps: " + string.Join(", ", Apps.Select(a => a.Name)));
+            if (Apps.Count == 0)
+            {
+                foreach (var type in typeof(KitPhoneApp).Assembly.GetTypes()
+                    .Where(t => !t.IsAbstract && typeof(KitPhoneApp).IsAssignableFrom(t)))
+                    Apps.Add((KitPhoneApp)Activator.CreateInstance(type, true));
+            }
+            if (Apps.Count == 0 || _watch != null) return;
+            if (!_exitHooked)
+            {
+                GameInput.Exited += OnGameExit;
+                _exitHooked = true;
+            }
+            _watch = MelonCoroutines.Start(Watch());
+        }
+
+        // Each frame: install on a phone that has none of our apps yet; tell the apps when their panel is gone.
+        private static IEnumerator Watch()
+        {
+            while (true)
+            {
+                yield return null;
+                try
+                {
+                    foreach (var app in Apps)
+                        if ((object)app.Panel != null && !app.Panel) app.Destroyed();
+                    var phone = PlayerSingleton<GamePhone>.InstanceExists ? PlayerSingleton<GamePhone>.Instance : null;
+                    if (phone && phone != _installedOn && PlayerSingleton<HomeScreen>.InstanceExists)
+                    {
+                        _installedOn = phone;
+                        foreach (var app in Apps) Install(app, phone, PlayerSingleton<HomeScreen>.Instance);
+                    }
+                }
+                catch (Exception e)
+                {
+                    MelonLogger.Error("[TheRegulars] Installing the phone app failed: " + e);
+                }
+            }
+        }
+
+        private static void Install(KitPhoneApp app, GamePhone phone, HomeScreen home)
+        {
+            Transform canvas = phone.transform.Find("AppsCanvas") ?? phone.transform;
+            GameObject panel;
+            if (canvas.childCount > 0)
+            {
+                panel = UnityEngine.Object.Instantiate(canvas.GetChild(0).gameObject, canvas);
+                for (int i = panel.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(panel.transform.GetChild(i).gameObject);
+            }
+            else
+            {
+                panel = new GameObject(app.Name, typeof(RectTransform));
+                panel.transform.SetParent(canvas, false);
+            }
+            panel.name = app.Name;
+            var rt = panel.GetComponent<RectTransform>();
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.offsetMin = Vector2.zero;
+            rt.offsetMax = Vector2.zero;
+            panel.SetActive(false);
+            app.Created(panel);
+
+            var icon = new GameObject(app.Name, typeof(RectTransform));
+            icon.transform.SetParent(home.transform.Find("AppIcons") ?? home.transform, false);
+            var image = icon.AddComponent<Image>();
+            image.sprite = app.Icon;
+            var button = icon.AddComponent<Button>();
+            button.targetGraphic = image;
+            button.onClick.AddListener(new Action(() => app.SetOpen(true)));
+            var label = new GameObject("Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            label.transform.SetParent(icon.transform, false);
+            label.text = app.Label;
+        }
+
+        private static void OnGameExit()
+        {
+            var exit = new KitExitAction();
+            foreach (var app in Apps)
+            {
+                try { app.Exit(exit); }
+                catch (Exception e) { MelonLogger.Error("[TheRegulars] Phone app exit failed: " + e); }
+            }
         }
     }
 }
