@@ -15,17 +15,25 @@ namespace Il2CppScheduleOne.Effects
     }
 }
 
+namespace Il2CppScheduleOne.Properties
+{
+    /// <summary>A product's effect, by the same id as the effect a crew wants.</summary>
+    public partial class Property
+    {
+        public string ID;
+    }
+}
+
 namespace Il2CppScheduleOne.Product
 {
     public enum EDrugType { Marijuana = 0, Methamphetamine = 1, Cocaine = 2, MDMA = 3, Shrooms = 4, Heroin = 5 }
 
-    public partial class ProductDefinition : ScriptableObject
+    public partial class ProductDefinition
     {
         public string ID;
         public string Name;
         public EDrugType DrugType;
         public float MarketValue;
-        public List<Effect> Properties = new();
     }
 
     public partial class ProductManager : NetworkSingleton<ProductManager>

@@ -1,4 +1,4 @@
-// Stand-in for the game's session state: rank, seed, seeded shuffle, typing flag, the loaded save and player spawns.
+// Stand-in for the game's session state: rank, seed, seeded shuffle, the loaded save and player spawns.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -33,10 +33,6 @@ namespace Il2CppScheduleOne.DevUtilities
 
 namespace Il2CppScheduleOne
 {
-    public partial class GameInput
-    {
-        public static bool IsTyping;
-    }
 }
 
 namespace Il2CppScheduleOne.Persistence

@@ -73,7 +73,12 @@ namespace GameStandIn
             p.Name = name;
             p.DrugType = drug;
             p.MarketValue = value;
-            foreach (var e in effects) p.Properties.Add(e);
+            foreach (var e in effects)
+            {
+                var property = ScriptableObject.CreateInstance<Il2CppScheduleOne.Properties.Property>();
+                property.ID = e.ID;
+                p.Properties.Add(property);
+            }
             return p;
         }
 
