@@ -136,8 +136,15 @@ namespace TheRegulars.Phone.Kit
             GameObject panel;
             if (canvas.childCount > 0)
             {
-                panel = UnityEngine.Object.Instantiate(canvas.GetChild(0).gameObject, canvas);
+                // The clone is made inactive, so nothing of the other app wakes up in it; only the panel's look stays.
+                var template = canvas.GetChild(0).gameObject;
+                bool active = template.activeSelf;
+                template.SetActive(false);
+                panel = UnityEngine.Object.Instantiate(template, canvas);
+                template.SetActive(active);
                 for (int i = panel.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(panel.transform.GetChild(i).gameObject);
+                foreach (var behaviour in panel.GetComponents<MonoBehaviour>())
+                    if (!(behaviour is UnityEngine.EventSystems.UIBehaviour)) UnityEngine.Object.Destroy(behaviour);
             }
             else
             {
