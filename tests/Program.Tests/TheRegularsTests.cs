@@ -458,6 +458,12 @@ public class TheRegularsPhoneTests
         Assert.Contains("Call the Bikers in?", Texts(app));
         Tap(t, app, "Call them in");
         Assert.Contains("Called in. The Bikers are coming after your next sleep.", Texts(app));
+        NetworkSingleton<SpecialCustomerManager>.Instance._currentData.DaysLeftInPhase = 3;
+        t.Host.RunFor(1.5f);
+        Tap(t, app, "Bring them sooner");
+        Assert.Contains("Bring the Bikers sooner?", Texts(app));
+        Tap(t, app, "Bring them sooner");
+        Assert.Contains("The Bikers are coming sooner. They arrive after your next sleep.", Texts(app));
         NetworkSingleton<SleepController>.Instance.StartSleep();
         t.Host.RunFor(3f);
         Assert.Equal(CrewPhase.InTown, Crews.Now.Phase);
