@@ -29,14 +29,12 @@ namespace UnityEngine.UI
         public float value { get; set; }
     }
 
-    public partial class ScrollRect : UIBehaviour
+    public partial class ScrollRect
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public partial class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
@@ -48,7 +46,6 @@ namespace UnityEngine.UI
         public float verticalScrollbarSpacing { get; set; }
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new();
-        public float verticalNormalizedPosition { get; set; } = 1f;
         public void StopMovement() => velocity = Vector2.zero;
     }
 
