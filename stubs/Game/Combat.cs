@@ -76,7 +76,6 @@ namespace Il2CppScheduleOne.AvatarFramework
         public AvatarSettings CurrentSettings;
         public bool UseCombinedLayer;
         public bool Visible = true;
-        public bool Ragdolled;
         public AvatarEquippable CurrentEquippable;
         /// <summary>Body layers set by index: asset path and colour.</summary>
         public readonly Dictionary<int, (string Path, Color Color)> BodyLayers = new();

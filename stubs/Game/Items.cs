@@ -22,7 +22,6 @@ namespace Il2CppScheduleOne.ItemFramework
     public partial class ItemInstance : Il2CppSystem.Object
     {
         public ItemDefinition Definition;
-        public int Quantity;
         public ItemInstance() { }
         public ItemInstance(ItemDefinition definition, int quantity) { Definition = definition; Quantity = quantity; }
     }

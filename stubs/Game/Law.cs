@@ -1,4 +1,4 @@
-// Stand-in for the game's law and time (Il2CppScheduleOne.Law, .GameTime): patrol instances and settings, the law manager, curfew, the clock.
+// Stand-in for the game's law (Il2CppScheduleOne.Law): patrol instances and settings, the law manager, curfew.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Police;
@@ -73,14 +73,5 @@ namespace Il2CppScheduleOne.Law
     {
         public bool IsCurfewEnabled;
         public void SetCurfewModeEnabled(bool enabled) => IsCurfewEnabled = enabled;
-    }
-}
-
-namespace Il2CppScheduleOne.GameTime
-{
-    /// <summary>The days played so far.</summary>
-    public partial class TimeManager
-    {
-        public int ElapsedDays;
     }
 }

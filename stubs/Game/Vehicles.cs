@@ -1,74 +1,73 @@
-// Stand-in for the game's vehicles (Il2CppScheduleOne.Vehicles[.AI]): land vehicles with seats, occupants, parking and drive flags.
-using Il2CppFishNet.Object;
-using Il2CppScheduleOne.NPCs;
+// Stand-in for the game's land vehicles and wheels (Il2CppScheduleOne.Vehicles): values, handbrake and vanilla friction; no driving simulation.
+using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Vehicles
 {
-    public partial class LandVehicle : NetworkBehaviour
+    public partial class LandVehicle : Il2CppFishNet.Object.NetworkBehaviour
     {
-        public bool isParked = true;
-        public bool IsVisible = true;
-        public int Capacity = 4;
-        public Rigidbody Rb;
-        public VehicleSeat[] Seats = new VehicleSeat[0];
-        public NPC[] OccupantNPCs;
-        public AI.VehicleAgent Agent;
-        public GameObject vehicleModel;
+        public string vehicleCode = "shitbox";
+        public string VehicleName = "Shitbox";
+        public bool IsPlayerOwned;
+        public float TopSpeed = 60f;
+        public AnimationCurve motorTorque = new(new Keyframe(0f, 300f), new Keyframe(1f, 200f));
+        public Il2CppSystem.Collections.Generic.List<Wheel> wheels = new();
+        public Il2CppReferenceArray<WheelCollider> handbrakeWheels;
+        public float handBrakeTorque = 3000f;
+        /// <summary>The driver holds the handbrake (input of the game, set by the world or a test).</summary>
+        public bool handbrakeApplied;
+        public BoxCollider boundingBox;
+        public Vector3 BoundingBoxDimensions = new(2f, 1.6f, 4.6f);
+        public bool isParked;
+        public float ActualMaxSteeringAngle = 35f;
+        public float CurrentSteerAngle;
+        public bool LocalPlayerIsDriver;
+        public bool LocalPlayerIsInVehicle;
+        public Il2CppSystem.Collections.Generic.List<Player> OccupantPlayers = new();
+        public bool IsOccupied;
 
-        private void Awake()
+        public Rigidbody Rb => GetComponent<Rigidbody>();
+        /// <summary>Signed speed along the car's forward axis.</summary>
+        public float Speed_Kmh => Rb != null ? Vector3.Dot(Rb.velocity, transform.forward) * 3.6f : 0f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start() { }
+
+        /// <summary>Vanilla physics step: the handbrake wheels get the handbrake torque while it is held.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FixedUpdate()
         {
-            Rb ??= GetComponent<Rigidbody>();
-            Agent ??= GetComponent<AI.VehicleAgent>();
-            OccupantNPCs ??= new NPC[Capacity];
+            if (handbrakeWheels == null) return;
+            for (int i = 0; i < handbrakeWheels.Length; i++)
+                if (handbrakeWheels[i] != null) handbrakeWheels[i].brakeTorque = handbrakeApplied ? handBrakeTorque : 0f;
         }
 
-        public void SetVisible(bool visible)
-        {
-            IsVisible = visible;
-            if (vehicleModel != null) vehicleModel.SetActive(visible);
-        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCollisionEnter(Collision collision) { }
 
-        public VehicleSeat GetFirstFreeSeat()
-        {
-            for (int i = 0; i < Seats.Length && i < OccupantNPCs.Length; i++)
-                if (OccupantNPCs[i] == null) return Seats[i];
-            return null;
-        }
-
-        /// <summary>Seats an NPC in the first free seat; false when full.</summary>
-        public bool AddOccupant(NPC npc)
-        {
-            for (int i = 0; i < OccupantNPCs.Length; i++)
-                if (OccupantNPCs[i] == null) { OccupantNPCs[i] = npc; return true; }
-            return false;
-        }
-
-        public void RemoveOccupant(NPC npc)
-        {
-            for (int i = 0; i < OccupantNPCs.Length; i++)
-                if (OccupantNPCs[i] == npc) OccupantNPCs[i] = null;
-        }
+        public void ExitPark(bool moveToJunction = true) { isParked = false; }
+        public void SetTransform(Vector3 position, Quaternion rotation) => transform.SetPositionAndRotation(position, rotation);
+        public void SetTransform_Server(Vector3 position, Quaternion rotation) => transform.SetPositionAndRotation(position, rotation);
     }
 
-    public partial class VehicleSeat : MonoBehaviour
+    public partial class Wheel : MonoBehaviour
     {
-        public bool isDriverSeat;
-    }
-}
+        public LandVehicle vehicle;
+        public WheelCollider wheelCollider;
+        public bool IsSteerWheel;
+        public float defaultSidewaysStiffness = 1f;
+        public float defaultForwardStiffness = 1f;
+        public ParticleSystem DriftParticles;
 
-namespace Il2CppScheduleOne.Vehicles.AI
-{
-    public partial class VehicleAgent : MonoBehaviour
-    {
-        public DriveFlags Flags = new();
-    }
-
-    public partial class DriveFlags
-    {
-        public enum EObstacleMode { Default, IgnoreOnlySquishy, IgnoreAll }
-        public EObstacleMode ObstacleMode;
-        public bool UseRoads = true;
-        public float OverriddenSpeed = 50f;
+        /// <summary>Vanilla friction: the wheel's default stiffness on both curves.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyFriction()
+        {
+            if (wheelCollider == null) return;
+            var side = wheelCollider.sidewaysFriction; side.stiffness = defaultSidewaysStiffness; wheelCollider.sidewaysFriction = side;
+            var fwd = wheelCollider.forwardFriction; fwd.stiffness = defaultForwardStiffness; wheelCollider.forwardFriction = fwd;
+        }
     }
 }

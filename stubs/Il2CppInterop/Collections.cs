@@ -5,7 +5,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : Object, IEnumerable<T>
+    public class List<T> : IList<T>, IEnumerable<T>
     {
         /// <summary>The backing store and its length, as Il2Cpp lists expose them (_items, _size).</summary>
         public readonly System.Collections.Generic.List<T> _items = new();

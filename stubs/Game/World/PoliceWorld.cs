@@ -192,6 +192,7 @@ namespace GameStandIn
             go.AddComponent<Rigidbody>();
             go.AddComponent<VehicleAgent>();
             var vehicle = go.AddComponent<LandVehicle>();
+            vehicle.isParked = true;
             vehicle.Seats = new VehicleSeat[vehicle.Capacity];
             for (int i = 0; i < vehicle.Capacity; i++)
             {
