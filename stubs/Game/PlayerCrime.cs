@@ -44,7 +44,7 @@ namespace Il2CppScheduleOne.PlayerScripts
     public partial class PlayerCrimeData : MonoBehaviour
     {
         public const float PursuitTimeout = 30f;
-        public Player Player;
+        public Player Player => GetComponentInParent<Player>();
         public float TimeSinceSighted;
         public float CurrentArrestProgress;
 

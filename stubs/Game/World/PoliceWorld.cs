@@ -70,8 +70,7 @@ namespace GameStandIn
                 Player.PlayerList.Add(player);
                 var go = player.gameObject;
                 player.PlayerCode = "76561190000000001";
-                player.CrimeData = go.AddComponent<PlayerCrimeData>();
-                player.CrimeData.Player = player;
+                if (player.CrimeData == null) player.CrimeData = go.AddComponent<PlayerCrimeData>();
                 go.AddComponent<PlayerHealth>();
                 go.AddComponent<PlayerInventory>();
                 player.VelocityCalculator = go.AddComponent<PlayerVelocityCalculator>();
@@ -79,7 +78,7 @@ namespace GameStandIn
             }
 
             var managers = new GameObject("LawManagers");
-            managers.AddComponent<TimeManager>();
+            if (!TimeManager.InstanceExists) managers.AddComponent<TimeManager>();
             managers.AddComponent<CurfewManager>();
             managers.AddComponent<PoliceChatterVO>();
 
