@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.NPCs
 {
-    public partial class NPC : MonoBehaviour
+    public partial class NPC : Il2CppFishNet.Object.NetworkBehaviour
     {
         public Guid GUID = Guid.NewGuid();
     }
