@@ -244,7 +244,8 @@ public sealed partial class NetEyeMod
         var prod = Array.Find(CAM_PRODUCTS, p => p.Kind == _freePlaceKind) ?? (CAM_PRODUCTS.Length > 0 ? CAM_PRODUCTS[0] : null);
         if (prod == null) return;
         var inv = PlayerSingleton<PlayerInventory>.Instance;
-        if (inv == null || !inv.RemoveAmountOfItem(prod.Id, 1)) return;
+        if (inv == null || inv.GetAmountOfItem(prod.Id) < 1) return;
+        inv.RemoveAmountOfItem(prod.Id, 1);
         int w = Mathf.Clamp(_prefFeedWidth?.Value ?? 640, 64, 1024);
         int h = Mathf.Clamp(_prefFeedHeight?.Value ?? 480, 64, 1024);
         var cam = NetEyeCamera.Create($"Cam {_cameras.Count + 1:00}", _freePlacePos, _freePlaceRot, w, h, FindUrpMaterial(), prod.Kind);

@@ -13,11 +13,8 @@ namespace Il2CppScheduleOne.AvatarFramework
         public AvatarAppearance Appearance;
         public AvatarImpostor _impostor;
         public AvatarAnimation Animation;
-        public bool IsVisible = true;
         /// <summary>Set by the game when the avatar is far from the player: the body is hidden, the impostor shows.</summary>
         public bool IsCulled;
-
-        public void SetVisible(bool vis) => IsVisible = vis;
 
         /// <summary>Culls the avatar as the game does at a distance: body off, impostor on.</summary>
         public void Cull()

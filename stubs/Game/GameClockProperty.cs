@@ -1,16 +1,7 @@
-// Stand-in for the game's clock and properties (Il2CppScheduleOne.GameTime.TimeManager, Il2CppScheduleOne.Property).
+// Stand-in for the game's properties (Il2CppScheduleOne.Property): the owned list and content culling.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
-
-namespace Il2CppScheduleOne.GameTime
-{
-    /// <summary>The days since the start (the clock, CurrentTime as hhmm, is in GameTime.cs).</summary>
-    public partial class TimeManager : NetworkSingleton<TimeManager>
-    {
-        public int ElapsedDays;
-    }
-}
 
 namespace Il2CppScheduleOne.Property
 {

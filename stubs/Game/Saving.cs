@@ -20,18 +20,15 @@ namespace Il2CppScheduleOne.Persistence
 
     public partial class LoadManager
     {
-        public string LoadedGameFolderPath = "";
         public UnityEvent onPreSceneChange = new();
     }
 }
 
 namespace Il2CppScheduleOne.DevUtilities
 {
-    /// <summary>The world's seed and the player's organisation.</summary>
-    public partial class GameManager : NetworkSingleton<GameManager>
+    /// <summary>The player's organisation (the seed is in Session.cs).</summary>
+    public partial class GameManager
     {
-        public int seed;
         public string OrganisationName = "";
-        public static int Seed => Instance ? Instance.seed : 0;
     }
 }

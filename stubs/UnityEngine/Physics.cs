@@ -133,8 +133,9 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        /// <summary>No named layers in the stand-in.</summary>
-        public static int NameToLayer(string layerName) => -1;
+        /// <summary>Unity's built-in layers and the game's Invisible (the local player's body) and Overlay (held phone and items); -1 for any other.</summary>
+        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Invisible", "Overlay" };
+        public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(Names, layerName);
     }
 
     /// <summary>Queries over the world bounds of the enabled colliders of active objects.</summary>

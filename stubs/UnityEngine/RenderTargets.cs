@@ -41,13 +41,6 @@ namespace UnityEngine
         public static float ambientIntensity { get; set; } = 1f;
     }
 
-    /// <summary>Unity's built-in layers and the game's own (Invisible: the local player's body; Overlay: the held phone and items).</summary>
-    public static partial class LayerMask
-    {
-        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Invisible", "Overlay" };
-        public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-    }
-
     public static partial class ColorUtility
     {
         /// <summary>#RGB, #RRGGBB or #RRGGBBAA.</summary>
@@ -82,7 +75,6 @@ namespace UnityEngine
     public partial class Renderer
     {
         public bool forceRenderingOff { get; set; }
-        public bool receiveShadows { get; set; } = true;
     }
 
     public partial class SkinnedMeshRenderer : Renderer
@@ -108,8 +100,6 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 
     /// <summary>The end-of-camera callback; RenderCamera raises begin and end for one camera (as a feed render would).</summary>
     public static partial class RenderPipelineManager

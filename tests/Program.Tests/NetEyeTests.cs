@@ -290,7 +290,7 @@ public class NetEyeCameraTests
 
         // The local player's body (Invisible layer) shows on the feed for its render only.
         var mine = new GameObject("LocalBody");
-        mine.transform.SetParent(Player.Local.transform, false);
+        mine.transform.SetParent(Player.Local.Avatar.transform, false);
         mine.layer = LayerMask.NameToLayer("Invisible");
         int during = -1;
         UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += new Action<UnityEngine.Rendering.ScriptableRenderContext, Camera>((_, c) => during = mine.layer);
@@ -335,7 +335,7 @@ public class NetEyeCameraTests
         t.Host.RunFor(1f);
         StandInInput.Button("SecondaryClick").Set(false);
         Assert.Empty(Cams);
-        Assert.Equal(2, Inventory.GetAmountOfItem("NetEye_Camera_Classic"));
+        Assert.Equal(2u, Inventory.GetAmountOfItem("NetEye_Camera_Classic"));
 
         // A host picked up by the game takes its camera with it.
         var again = PlaceVanilla(t, new Vector3(100f, 2f, -58f));
@@ -366,7 +366,7 @@ public class NetEyeCameraTests
             Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
             cameras = File.ReadAllLines(Path.Combine(DataDir(t), "cameras.txt"));
             features = File.ReadAllLines(Path.Combine(DataDir(t), "features.txt"));
-            Assert.Equal("4242|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
+            Assert.Equal("1234|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
         }
         Assert.Contains(cameras, l => l.StartsWith("C|Gate") && l.EndsWith("|100|1.5|-37|0|0|0|1|0|0|Yard|Classic"));
         Assert.Contains("N|400_8_-232|Porch||20|-5", cameras);
@@ -404,11 +404,11 @@ public class NetEyeCameraTests
         {
             Assert.Empty(Cams);
             Assert.Equal(line, File.ReadAllLines(Path.Combine(DataDir(t) + ".old_1", "cameras.txt"))[0]);
-            Assert.Equal("4242|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
+            Assert.Equal("1234|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
         }
         using var t2 = NetEyeTests.Start(h =>
         {
-            var old = Path.Combine(h.Root, "Saves", "SaveGame_1", "Mods", "NetEye");
+            var old = Path.Combine(h.Root, "PersistentData", "Saves", "SaveGame_1", "Mods", "NetEye");
             Directory.CreateDirectory(old);
             File.WriteAllText(Path.Combine(old, "cameras.txt"), line + "\n");
         });

@@ -1,5 +1,5 @@
-// Stand-in world for NetEye: item registry with a wall-mounted sign buildable, the hardware store, the player's
-// inventory, save session (folder, seed, organisation), HUD crosshair text and the owned property list.
+// Stand-in world for NetEye: item registry with a wall-mounted sign buildable, the hardware store, the save manager,
+// the organisation name, HUD crosshair text, the owned property list and the phone's canvases.
 using System.IO;
 using System.Linq;
 using Il2CppScheduleOne;
@@ -22,7 +22,6 @@ namespace GameStandIn
         {
             Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry.Clear();
             Il2CppScheduleOne.Police.PoliceOfficer.Officers.Clear();
-            Player.PlayerList.Clear();
             Il2CppScheduleOne.Property.Property.OwnedProperties.Clear();
             Il2CppSteamworks.SteamNetworking.Reset();
             GameInput.IsTyping = false;
@@ -30,18 +29,15 @@ namespace GameStandIn
             Create<SaveManager>("SaveManager", Persistent.transform);
         }
 
-        [WorldBuilder("Main", -80)]
+        [WorldBuilder("Main", 30)]
         private static void BuildSession()
         {
-            if (Player.Local) Player.Local.gameObject.AddComponent<PlayerInventory>();
-            var gm = Create<GameManager>("GameManager");
-            gm.seed = 4242;
+            var gm = GameManager.Instance ? GameManager.Instance : Create<GameManager>("GameManager");
             gm.OrganisationName = "Westville Crew";
-            LoadManager.Instance.LoadedGameFolderPath = Path.Combine(Application.GameRoot ?? ".", "Saves", "SaveGame_1");
         }
 
         /// <summary>A sign that hangs on walls (the buildable NetEye's camera item is cloned from), a trash bag, and the hardware store selling both.</summary>
-        [WorldBuilder("Main")]
+        [WorldBuilder("Main", 30)]
         private static void BuildHardwareStore()
         {
             var signPrefab = new GameObject("Sign_Built");
@@ -52,10 +48,10 @@ namespace GameStandIn
             var sign = ScriptableObject.CreateInstance<BuildableItemDefinition>();
             sign.ID = "woodsign"; sign.Name = "Wooden Sign"; sign.BasePurchasePrice = 20f; sign.BuiltItem = item;
             sign.Equippable = new GameObject("Sign_Equippable");
-            sign.ShopCategories.Add("Furniture");
+            sign.ShopCategories = new() { "Furniture" };
             var bag = ScriptableObject.CreateInstance<StorableItemDefinition>();
             bag.ID = "trashbag"; bag.Name = "Trash Bag"; bag.BasePurchasePrice = 2f;
-            bag.ShopCategories.Add("Tools");
+            bag.ShopCategories = new() { "Tools" };
             Registry.Instance.AddToRegistry(sign);
             Registry.Instance.AddToRegistry(bag);
 
