@@ -19,7 +19,7 @@ namespace GameStandIn
         private static void BuildPlayerControls()
         {
             if (Player.Local) Player.Local.gameObject.AddComponent<PlayerMovement>();
-            Create<GameInput>("GameInput").PlayerInput = Create<UnityEngine.InputSystem.PlayerInput>("PlayerInput");
+            Single<GameInput>("GameInput").PlayerInput = Create<UnityEngine.InputSystem.PlayerInput>("PlayerInput");
             var hud = Create<HUD>("HUD");
             hud.HotbarContainer = new GameObject("HotbarContainer").AddComponent<RectTransform>();
             hud.HotbarContainer.SetParent(hud.transform, false);

@@ -17,7 +17,7 @@ namespace GameStandIn
         [WorldBuilder("Main", -50)]
         private static void BuildClockAndCrimeData()
         {
-            Create<TimeManager>("TimeManager");
+            Single<TimeManager>("TimeManager");
             if (Player.Local != null) Player.Local.CrimeData = Create<PlayerCrimeData>("CrimeData", Player.Local.transform);
         }
 

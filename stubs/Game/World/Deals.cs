@@ -39,7 +39,7 @@ namespace GameStandIn
             var calming = ScriptableObject.CreateInstance<Property>();
             calming.ProductColor = new Color(0.4f, 0.8f, 0.4f);
             product.Properties.Add(calming);
-            Create<ProductManager>("ProductManager").AllProducts.Add(product);
+            Single<ProductManager>("ProductManager").AllProducts.Add(product);
 
             Customer.UnlockedCustomers.Clear();
             foreach (var name in CustomerNames)
@@ -57,7 +57,7 @@ namespace GameStandIn
             if (Player.Local) Player.PlayerList.Add(Player.Local);
             var messages = Create<MessagesApp>("MessagesApp");
             messages.DealWindowSelector = Create<DealWindowSelector>("DealWindowSelector", messages.transform);
-            Create<GameInput>("GameInput");
+            Single<GameInput>("GameInput");
             Create<UIScreenManager>("UIScreenManager");
             Create<Lobby>("Lobby");
         }

@@ -20,11 +20,11 @@ namespace GameStandIn
         [WorldBuilder("Main", 1)]
         private static void BuildSpecialCustomers()
         {
-            Create<TimeManager>("TimeManager").ElapsedDays = 1;
+            Single<TimeManager>("TimeManager").ElapsedDays = 1;
             Create<SleepController>("SleepController");
             Create<LevelManager>("LevelManager").Rank = (ERank)3;
             Create<GameManager>("GameManager");
-            Create<ProductManager>("ProductManager");
+            Single<ProductManager>("ProductManager");
 
             var calm = NewEffect("calming", "Calming", 1);
             var energy = NewEffect("energizing", "Energizing", 2);

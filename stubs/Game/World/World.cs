@@ -43,6 +43,13 @@ namespace GameStandIn
             }
         }
 
+        /// <summary>The scene's one component of this type: the existing one, else a new GameObject with it.</summary>
+        public static T Single<T>(string name) where T : Component
+        {
+            var found = UnityEngine.Object.FindObjectOfType<T>(true);
+            return found ? found : Create<T>(name);
+        }
+
         /// <summary>Creates a GameObject with one component, under a parent when given.</summary>
         public static T Create<T>(string name, Transform parent = null) where T : Component
         {
