@@ -14,6 +14,8 @@ namespace GameHost
             using var host = new Host(root);
             host.LoadModsFolder();
             host.Start();
+            // The game settles before the console is used (some parts patch a few seconds after the player appears).
+            host.RunFor(10f);
 
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>
