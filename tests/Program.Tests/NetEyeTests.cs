@@ -645,3 +645,113 @@ public class NetEyeAppTests
         Assert.Empty(t.Host.Errors);
     }
 }
+
+public class NetEyeRuleTests
+{
+    /// <summary>A .glb: a "Mount" triangle at the origin and a "Lens" triangle under a "Joint" node moved by (0, 0.1, 0.2).</summary>
+    private static byte[] Glb()
+    {
+        var bin = new MemoryStream();
+        void F(params float[] v) { foreach (var x in v) bin.Write(BitConverter.GetBytes(x)); }
+        F(0, 0, 0, 1, 0, 0, 0, 1, 0);
+        F(0, 0, 0, 0.1f, 0, 0, 0, 0.1f, 0);
+        foreach (ushort i in new ushort[] { 0, 1, 2, 0 }) bin.Write(BitConverter.GetBytes(i));
+        string json = """
+        {"asset":{"version":"2.0"},"scene":0,"scenes":[{"nodes":[0,1]}],
+         "nodes":[{"name":"Mount","mesh":0},{"name":"Joint","translation":[0,0.1,0.2],"children":[2]},{"name":"Lens","mesh":1}],
+         "meshes":[{"primitives":[{"attributes":{"POSITION":0},"indices":2}]},{"primitives":[{"attributes":{"POSITION":1},"indices":2}]}],
+         "accessors":[{"bufferView":0,"componentType":5126,"count":3,"type":"VEC3"},{"bufferView":1,"componentType":5126,"count":3,"type":"VEC3"},
+                      {"bufferView":2,"componentType":5123,"count":3,"type":"SCALAR"}],
+         "bufferViews":[{"buffer":0,"byteOffset":0,"byteLength":36},{"buffer":0,"byteOffset":36,"byteLength":36},{"buffer":0,"byteOffset":72,"byteLength":6}],
+         "buffers":[{"byteLength":80}]}
+        """;
+        var j = System.Text.Encoding.UTF8.GetBytes(json.PadRight((json.Length + 3) / 4 * 4));
+        var b = bin.ToArray();
+        var glb = new MemoryStream();
+        foreach (uint u in new uint[] { 0x46546C67u, 2, (uint)(12 + 8 + j.Length + 8 + b.Length), (uint)j.Length, 0x4E4F534Au }) glb.Write(BitConverter.GetBytes(u));
+        glb.Write(j);
+        glb.Write(BitConverter.GetBytes((uint)b.Length));
+        glb.Write(BitConverter.GetBytes(0x004E4942u));
+        glb.Write(b);
+        return glb.ToArray();
+    }
+
+    [Fact]
+    public void TheGlbLoaderSplitsMountAndHeadAndTheEmbeddedModelPivotsTheHeadOnTheJoint()
+    {
+        var dir = Path.Combine(Path.GetDirectoryName(typeof(NetEyeMod).Assembly.Location), "NetEye_Models");
+        Directory.CreateDirectory(dir);
+        try
+        {
+            File.WriteAllBytes(Path.Combine(dir, "classic.glb"), new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20 });
+            GlbLoader.Invalidate();
+            Assert.False(GlbLoader.TryGet("Classic", out _, out _, out _, out _, out _));
+            File.WriteAllBytes(Path.Combine(dir, "classic.glb"), Glb());
+            GlbLoader.Invalidate();
+            Assert.True(GlbLoader.TryGetSplit("Classic", out var mount, out var head, out var joint, out var tex, out _, out var size, out _));
+            Assert.Null(tex);
+            Assert.Equal(new[] { new Vector3(0, 0, 0), new Vector3(-1, 0, 0), new Vector3(0, 1, 0) }, mount.vertices);
+            Assert.Equal(new[] { 0, 2, 1 }, mount.triangles);
+            Assert.Equal(new Vector3(-0.1f, 0.1f, 0.2f), head.vertices[1]);
+            Assert.True(Vector3.Distance(new Vector3(-0.1f / 3f, 0.1f + 0.1f / 3f, 0.2f), joint) < 1e-4f);
+            Assert.True(Vector3.Distance(new Vector3(1f, 1f, 0.2f), size) < 1e-4f);
+
+            var parts = EmbeddedCamModel.Build();
+            Assert.Equal("embedded", parts.Source);
+            Assert.Same(mount, parts.Body);
+            Assert.Equal(joint, parts.HeadLocalPos);
+            Assert.True(Vector3.Distance(head.vertices[0] - joint, parts.Head.vertices[0]) < 1e-5f);
+            Assert.True(parts.Alive());
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+            GlbLoader.Invalidate();
+        }
+        var procedural = EmbeddedCamModel.BuildProcedural();
+        Assert.True(procedural.HasHead && procedural.HasLensLayout && procedural.Alive());
+        Assert.True(procedural.Head.bounds.max.z > 0f);
+    }
+
+    [Fact]
+    public void ReflectionHelpersSetTheFirstMemberThatTakesTheValueAndConvertNumbers()
+    {
+        var def = ScriptableObject.CreateInstance<StorableItemDefinition>();
+        var set = typeof(NetEyeMod).GetMethod("TrySetFirst", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.True((bool)set.Invoke(null, new object[] { def, new[] { "id", "ID" }, "cam" }));
+        Assert.Equal("cam", def.ID);
+        Assert.True((bool)set.Invoke(null, new object[] { def, new[] { "Price", "BasePurchasePrice" }, 1500 }));
+        Assert.Equal(1500f, def.BasePurchasePrice);
+        Assert.False((bool)set.Invoke(null, new object[] { def, new[] { "Nope", "StackLimit" }, "ten" }));
+        Assert.Equal("cam", NetEyeMod.GetMemberValue(def, "ID"));
+        Assert.Null(NetEyeMod.GetMemberValue(def, "Nope"));
+        var copy = ScriptableObject.CreateInstance<StorableItemDefinition>();
+        def.ShopCategories = new() { "Tools" };
+        typeof(NetEyeMod).GetMethod("CopyMember", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { def, copy, "ShopCategories" });
+        Assert.Same(def.ShopCategories, copy.ShopCategories);
+    }
+
+    [Fact]
+    public void PhotoThumbsAreDownscaledCachedAndDeletedOnlyInsideThePhotoFolder()
+    {
+        using var t = NetEyeTests.Start();
+        var dir = NetEyeMod.PhotoDir();
+        Directory.CreateDirectory(dir);
+        var big = Path.Combine(dir, "Cam 01_a.png");
+        File.WriteAllBytes(big, ImageConversion.EncodeToPNG(new Texture2D(512, 256)));
+        File.WriteAllText(Path.Combine(dir, "Cam 01_b.png"), "not a png");
+        var list = NetEyeMod.Instance.ListPhotos();
+        Assert.Equal(2, list.Count);
+        var a = list.First(p => p.Path == big);
+        var thumb = (Texture2D)NetEyeCameraTests.Call("GetPhotoThumb", a);
+        Assert.Equal((256, 128), (thumb.width, thumb.height));
+        Assert.Same(thumb, NetEyeCameraTests.Call("GetPhotoThumb", a));
+        Assert.Null(NetEyeCameraTests.Call("GetPhotoThumb", list.First(p => p != a)));
+        var outside = new NetEyeMod.PhotoInfo { Path = Path.Combine(t.Root, "outside.png") };
+        File.WriteAllText(outside.Path, "x");
+        Assert.False((bool)NetEyeCameraTests.Call("DeletePhoto", outside));
+        Assert.True((bool)NetEyeCameraTests.Call("DeletePhoto", a));
+        Assert.False(File.Exists(big));
+        Assert.True(File.Exists(outside.Path));
+    }
+}
