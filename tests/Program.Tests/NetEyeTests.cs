@@ -754,4 +754,55 @@ public class NetEyeRuleTests
         Assert.False(File.Exists(big));
         Assert.True(File.Exists(outside.Path));
     }
+
+    [Fact]
+    public void FeatureLinesFallBackOnBadValuesAndRejectShortOrOverlongKeys()
+    {
+        var parse = typeof(NetEyeMod).GetMethod("TryParseFeatLine", BindingFlags.NonPublic | BindingFlags.Static);
+        (bool ok, object rec) Parse(string line) { var a = new object[] { line, null, null }; bool ok = (bool)parse.Invoke(null, a); return (ok, a[2]); }
+        T V<T>(object r, string f) => (T)r.GetType().GetField(f).GetValue(r);
+        var (ok, rec) = Parse("k1|1|true|0|1|7|1|abc|500|12.5|Back|Yard");
+        Assert.True(ok);
+        Assert.Equal(2, V<int>(rec, "NightMode"));
+        Assert.Equal(60f, V<float>(rec, "Range"));
+        Assert.Equal(90f, V<float>(rec, "Speed"));
+        Assert.Equal(12.5f, V<float>(rec, "Center"));
+        Assert.Equal("Back", V<string>(rec, "Group"));
+        Assert.True(V<bool>(rec, "Favorite"));
+        Assert.False(Parse("k1|1|1|0|1|0|1|60").ok);
+        Assert.False(Parse(new string('k', 65) + "|1|1|0|1|0|1|60|12").ok);
+        Assert.False(Parse("# comment|1|1|0|1|0|1|60|12").ok);
+        (ok, rec) = Parse("k2|0|0|0|0|1|0|2|0.5");
+        Assert.Equal((5f, 1f), (V<float>(rec, "Range"), V<float>(rec, "Speed")));
+        Assert.True(float.IsNaN(V<float>(rec, "Center")));
+    }
+
+    [Fact]
+    public void AimPacketsFromOutsideTheProtocolAreIgnored()
+    {
+        using var t = NetEyeTests.Start();
+        var cam = NetEyeCameraTests.PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        const ulong peer = 76561190000000002UL;
+        var lobby = new GameObject("Lobby").AddComponent<Il2CppScheduleOne.Networking.Lobby>();
+        lobby.IsInLobby = true;
+        lobby.IsHost = true;
+        lobby._lobbyService = new Il2CppScheduleOne.Networking.SteamLobbyService { _lobbySteamID = new Il2CppSteamworks.CSteamID(901) };
+        var key = System.Text.Encoding.UTF8.GetBytes(NetEyeMod.CamKey(cam));
+        byte[] Aim(byte proto, int keyLen, float pan)
+        {
+            var b = new byte[5 + key.Length + 8];
+            new byte[] { (byte)'N', (byte)'E', proto, 1, (byte)keyLen }.CopyTo(b, 0);
+            key.CopyTo(b, 5);
+            BitConverter.GetBytes(pan).CopyTo(b, 5 + key.Length);
+            return b;
+        }
+        foreach (var bad in new[] { Aim(2, key.Length, 30f), Aim(1, 0, 30f), Aim(1, 65, 30f), Aim(1, key.Length, float.NaN), Aim(1, key.Length, 30f)[..(5 + key.Length + 4)] })
+            Il2CppSteamworks.SteamNetworking.Deliver(peer, Il2CppSteamworks.SteamUser.LocalId, bad, 122);
+        t.Host.Frames(2);
+        Assert.Equal(0f, cam.PanDeg);
+        Il2CppSteamworks.SteamNetworking.Deliver(peer, Il2CppSteamworks.SteamUser.LocalId, Aim(1, key.Length, 30f), 122);
+        t.Host.Frames(2);
+        Assert.Equal(30f, cam.PanDeg);
+    }
 }
+
