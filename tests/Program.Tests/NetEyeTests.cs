@@ -492,6 +492,10 @@ public class NetEyeAppTests
         Assert.Equal(0f, porch.LastSnapshotTime);
         t.Host.RunFor(11f);
         Assert.True(porch.LastSnapshotTime > 0f && gate.LastSnapshotTime > 0f);
+        float first = porch.LastSnapshotTime;
+        MelonLoader.MelonPreferences.GetEntry<int>("NetEye", "SnapshotIntervalSec").Value = 10;
+        t.Host.RunFor(10f);
+        Assert.InRange(porch.LastSnapshotTime - first, 10f, 11f);
 
         Press("LiveToggle");
         int porchOn = 0, gateOn = 0;
