@@ -22,6 +22,7 @@ using Il2CppFishNet.Object;
 using Il2CppFishNet.Connection;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.Economy;
+using Il2CppScheduleOne.Map;
 using Il2CppTMPro;
 
 namespace NetEye
