@@ -33,7 +33,7 @@ internal static class Helper {
   /// Adds a period unless the text already ends with '!', '?' or '.'. For example, "Saved" becomes
   /// "Saved." and "Done!" stays as it is.
   /// </summary>
-  internal static string EndsWithPeriod(string message) => !message.EndsWith("!") && !message.EndsWith("?") && !message.EndsWith(".") ? $"{message}." : message;
+  internal static string EndsWithPeriod(this string message) => !message.EndsWith("!") && !message.EndsWith("?") && !message.EndsWith(".") ? $"{message}." : message;
 
   /// <summary>
   /// Theme colours are RGBA in the 0–1 range. The text and highlight colours use alpha below 1 to
