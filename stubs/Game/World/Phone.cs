@@ -44,17 +44,19 @@ namespace GameStandIn
             money.onlineBalance = 1250f;
         }
 
-        [WorldBuilder("Main", 10)]
-        private static void BuildConsoleContainer()
+        /// <summary>The console window, built after the phone: its container is still shown when the home screen starts.</summary>
+        [WorldBuilder("Main", 11)]
+        private static void BuildConsoleWindow()
         {
             var ui = GameObject.Find("UI") ?? new GameObject("UI");
-            At<Transform>(ui.transform, "Console/Container").gameObject.SetActive(false);
+            At<Il2CppScheduleOne.Console>(ui.transform, "Console").container = At<Transform>(ui.transform, "Console/Container").gameObject;
         }
 
         [WorldBuilder("Main", 10)]
         private static void BuildPhone()
         {
             var menu = At<GameplayMenu>(Player.Local.transform, "CameraContainer/Camera/OverlayCamera/GameplayMenu");
+            menu.gameObject.SetActive(false); // built whole before its components wake, as a prefab would be
             var phone = At<Il2CppScheduleOne.UI.Phone.Phone>(menu.transform, "Phone").transform;
 
             var home = At<HomeScreen>(phone, "HomeScreen");
@@ -75,6 +77,7 @@ namespace GameStandIn
             BuildMessages(At<MessagesApp>(apps, "MessagesApp"));
             BuildJournal(At<JournalApp>(apps, "JournalApp"));
             BuildShop(At<PhoneShopInterface>(apps, "PhoneShopInterface"));
+            menu.gameObject.SetActive(true);
         }
 
         private static void BuildMessages(MessagesApp app)
@@ -174,7 +177,10 @@ namespace GameStandIn
             }
             if (t is T self) return self;
             var existing = t.GetComponent<T>() as Component;
-            return existing ? (T)existing : t.gameObject.AddComponent<T>();
+            if (existing) return (T)existing;
+            var added = t.gameObject.AddComponent<T>();
+            if (added is Text text) text.color = Color.black;
+            return added;
         }
     }
 }
