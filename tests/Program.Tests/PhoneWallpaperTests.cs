@@ -419,6 +419,18 @@ public class PhoneWallpaperTests
     }
 
     [Fact]
+    public void Returning_to_the_menu_lets_the_next_game_set_up_again()
+    {
+        using var t = Start(images: ("phonewallpaper2.png", Blue));
+        t.Host.Submit("phonewallpaper 2");
+        t.Host.LoadScene("Menu");
+        t.Host.LoadScene("Main");
+        t.Host.Frames(2);
+        Assert.True(Same(Blue, Pixel(Wallpaper)));
+        Assert.NotNull(Home.Find("Close Button"));
+    }
+
+    [Fact]
     public void Without_the_framework_nothing_is_patched()
     {
         using var t = Start(withFramework: false);
