@@ -115,7 +115,7 @@ public class PhoneWallpaperTests
     {
         using var t = Start();
         PlayerSingleton<Phone>.Instance.SetIsOpen(true);
-        Assert.Equal("Net: <color=green>$</color>1,750", Home.Find("InfoBar/Data").GetComponent<Text>().text);
+        Assert.Equal($"Net: <color=green>$</color>{1750:N0}", Home.Find("InfoBar/Data").GetComponent<Text>().text);
     }
 
     [Fact]
