@@ -1,17 +1,45 @@
-// Stand-in for the game's money (Il2CppScheduleOne.Money.MoneyManager): balances, net worth and amount formatting.
-using System.Globalization;
+// Stand-in for the game's money (Il2CppScheduleOne.Money.MoneyManager): cash and online balances, online transactions.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.Money
 {
     public partial class MoneyManager : NetworkSingleton<MoneyManager>
     {
+        public sealed class Transaction
+        {
+            public string Name, Note;
+            public float UnitAmount, Quantity;
+        }
+
         public float cashBalance;
         public float onlineBalance;
+        /// <summary>Every online transaction, oldest first.</summary>
+        public readonly List<Transaction> Transactions = new();
 
-        public float GetNetWorth() => cashBalance + onlineBalance;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false) { cashBalance += change; }
 
-        /// <summary>An amount as the game shows it: "$1,250".</summary>
-        public static string FormatAmount(float amount) => "$" + amount.ToString("N0", CultureInfo.InvariantCulture);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CreateOnlineTransaction(string transactionName, float unitAmount, float quantity, string transactionNote)
+        {
+            Transactions.Add(new Transaction { Name = transactionName, UnitAmount = unitAmount, Quantity = quantity, Note = transactionNote });
+            onlineBalance += unitAmount * quantity;
+        }
+    }
+}
+
+namespace GameStandIn
+{
+    public static partial class World
+    {
+        [WorldBuilder("Main")]
+        private static void BuildMoney()
+        {
+            var money = Create<Il2CppScheduleOne.Money.MoneyManager>("MoneyManager");
+            money.cashBalance = 500f;
+            money.onlineBalance = 2000f;
+        }
     }
 }
