@@ -8,14 +8,16 @@ namespace Il2CppScheduleOne
 {
     public partial class GameInput : MonoBehaviour
     {
-        public enum ButtonCode { SecondaryClick, Interact, Reload, Escape, Back }
+        public enum ButtonCode { SecondaryClick, Interact, Reload, Escape, Back, PrimaryClick, TertiaryClick, Jump, Crouch, Sprint, Submit, ScrollWheel, InventoryLeft, InventoryRight }
 
         /// <summary>Raised when the player backs out of a screen (Escape).</summary>
         public static event Action Exited;
 
-        /// <summary>The button of that name in the host's input state (StandInInput.Button).</summary>
-        public static bool GetButtonDown(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Down;
-        public static bool GetButton(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Pressed;
+        /// <summary>The button of that name in the host's input state (StandInInput.Button), or pressed through its input handler.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool GetButtonDown(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Down || _pressed.Contains(buttonCode);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool GetButton(ButtonCode buttonCode) => StandInInput.Button(buttonCode.ToString()).Pressed || _pressed.Contains(buttonCode);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Exit() => Exited?.Invoke();

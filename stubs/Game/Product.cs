@@ -1,9 +1,7 @@
-// Stand-in for the game's products (Il2CppScheduleOne.Product): a product definition with its market value.
-using UnityEngine;
-
+// Stand-in for the game's products (Il2CppScheduleOne.Product): a product definition's market value.
 namespace Il2CppScheduleOne.Product
 {
-    public partial class ProductDefinition : ScriptableObject
+    public partial class ProductDefinition
     {
         public float MarketValue;
     }

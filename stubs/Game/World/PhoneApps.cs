@@ -8,6 +8,7 @@ using Il2CppScheduleOne.UI.Phone.Messages;
 using Il2CppScheduleOne.UI.Tooltips;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace GameStandIn
 {
@@ -67,7 +68,9 @@ namespace GameStandIn
 
             var apps = At<RectTransform>(phone.transform, "AppsCanvas");
             apps.gameObject.SetActive(false); // built whole before the apps wake, as a prefab would be
-            BuildMessages(At<MessagesApp>(apps, "MessagesApp"));
+            var messages = Object.FindObjectOfType<MessagesApp>(true); // the deals world's app, moved onto the phone
+            if (messages) messages.transform.SetParent(apps, false);
+            BuildMessages(messages ? messages : At<MessagesApp>(apps, "MessagesApp"));
             BuildJournal(At<JournalApp>(apps, "JournalApp"));
             BuildShop(At<PhoneShopInterface>(apps, "PhoneShopInterface"));
             apps.gameObject.SetActive(true);
