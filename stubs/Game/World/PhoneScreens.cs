@@ -69,7 +69,7 @@ namespace GameStandIn
             var apps = At<RectTransform>(phone.transform, "AppsCanvas");
             apps.gameObject.SetActive(false); // built whole before the apps wake, as a prefab would be
             var messages = Object.FindObjectOfType<MessagesApp>(true); // the deals world's app, moved onto the phone
-            if (messages) messages.transform.SetParent(apps, false);
+            if (messages) { messages.transform.SetParent(apps, false); messages.gameObject.AddComponent<RectTransform>(); }
             BuildMessages(messages ? messages : At<MessagesApp>(apps, "MessagesApp"));
             BuildJournal(At<JournalApp>(apps, "JournalApp"));
             BuildShop(At<PhoneShopInterface>(apps, "PhoneShopInterface"));
@@ -161,14 +161,14 @@ namespace GameStandIn
             shop.gameObject.SetActive(false);
         }
 
-        /// <summary>The object at a path below root (made where missing) and its component of type T (added where missing).</summary>
+        /// <summary>The UI object at a path below root (made where missing) and its component of type T (added where missing).</summary>
         private static T At<T>(Transform root, string path) where T : Component
         {
             var t = root;
             foreach (var name in path.Split('/'))
             {
                 var next = t.Find(name);
-                if (!next) { next = new GameObject(name).transform; next.SetParent(t, false); }
+                if (!next) { next = new GameObject(name, typeof(RectTransform)).transform; next.SetParent(t, false); }
                 t = next;
             }
             if (t is T self) return self;
