@@ -14,6 +14,7 @@ namespace UnityEngine
     {
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
@@ -126,6 +127,12 @@ namespace UnityEngine
         public float distance { get; set; }
         public Transform transform => collider?.transform;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
+    }
+
+    public partial struct LayerMask
+    {
+        /// <summary>No named layers in the stand-in.</summary>
+        public static int NameToLayer(string layerName) => -1;
     }
 
     /// <summary>Queries over the world bounds of the enabled colliders of active objects.</summary>

@@ -514,7 +514,7 @@ public static partial class BodyArmor
             if (hit != null)
             {
                 _vestSearchDone = true;
-                return hit;
+                return _officerVest = hit;
             }
         }
 
@@ -523,7 +523,7 @@ public static partial class BodyArmor
         // before items load must not cache null forever.
         if (scanned != null || RegistryIsLive())
             _vestSearchDone = true;
-        return scanned;
+        return _officerVest = scanned;
     }
 
     private static bool RegistryIsLive()
