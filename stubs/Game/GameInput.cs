@@ -21,6 +21,16 @@ namespace Il2CppScheduleOne
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Exit() => Exited?.Invoke();
+
+        /// <summary>The Escape handler of the input layer: backs out of the open screen.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Exit(ExitAction action) => Exit();
+    }
+
+    /// <summary>One back-out request; a screen that handles it marks it used.</summary>
+    public partial class ExitAction
+    {
+        public bool Used;
     }
 }
 

@@ -20,6 +20,7 @@ namespace Il2CppScheduleOne
             _pressed.Clear();
             MotionAxis = new Vector2(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"));
             CameraAxis = new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
+            if (Input.GetKeyDown(KeyCode.Escape)) Exit(new ExitAction());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

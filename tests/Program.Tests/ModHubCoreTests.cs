@@ -241,7 +241,7 @@ public class ModHubCoreTests
         try
         {
             Assert.Equal(1, GameCompat.PatchStartInteract(harmony, typeof(ModHubCoreTests), nameof(CountInteract)));
-            Assert.Equal(1, GameCompat.PatchGameInputExits(harmony, typeof(ModHubCoreTests), nameof(BlockExit)));
+            Assert.Equal(2, GameCompat.PatchGameInputExits(harmony, typeof(ModHubCoreTests), nameof(BlockExit)));
             Assert.Equal(0, GameCompat.PatchIfFound(harmony, typeof(GameInput), "NoSuchMethod", typeof(ModHubCoreTests), nameof(BlockExit)));
             bool exited = false;
             GameInput.Exited += () => exited = true;

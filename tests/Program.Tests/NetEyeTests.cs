@@ -462,7 +462,9 @@ public class NetEyeAppTests
         Assert.Equal("settings", Screen);
         Press("BackBtn");
         Assert.Equal("cameras", Screen);
-        NetEyeCameraTests.Call("UiBack");
+        StandInInput.Press(KeyCode.Escape);
+        t.Host.Frame();
+        StandInInput.Release(KeyCode.Escape);
         Assert.Equal("dashboard", Screen);
         NetEyeCameraTests.Call("UiBack");
         Assert.False(Panel.activeSelf);
