@@ -162,8 +162,8 @@ internal static class VehicleTracker
         if (!PlayerSingleton<Phone>.InstanceExists)
             return;
         var phone = PlayerSingleton<Phone>.Instance;
-        var icons = phone.transform.Find("HomeScreen/AppIcons");
-        var apps = phone.transform.Find("AppsCanvas");
+        var icons = phone.transform.Find("phone/HomeScreen/AppIcons");
+        var apps = phone.transform.Find("phone/AppsCanvas");
         if (icons == null || apps == null)
             return;
 

@@ -626,15 +626,15 @@ namespace NetEye
             {
                 foreach (GameObject root in AllSceneRoots())
                 {
-                    // "Player_Local" is a scene root or a direct child of one.
-                    Transform ownerPlayer = root.name == "Player_Local" ? root.transform : root.transform.Find("Player_Local");
+                    // Only a direct child named "Player_Local" of a scene root is accepted.
+                    Transform ownerPlayer = root.transform.Find("Player_Local");
                     if (ownerPlayer == null) continue;
 
-                    Transform local = ownerPlayer.Find("CameraContainer/Camera/OverlayCamera/GameplayMenu/Phone") ?? ownerPlayer.Find("Phone");
+                    Transform local = ownerPlayer.Find("CameraContainer/Camera/OverlayCamera/GameplayMenu/Phone");
                     if (local == null) continue;
 
-                    // The screens sit under the "phone" model, or directly under the Phone node.
-                    Transform found = local.Find("phone") ?? local;
+                    Transform found = local.Find("phone");
+                    if (found == null) continue;
 
                     _phoneModel = found;
 

@@ -36,7 +36,7 @@ namespace S1API.PhoneApp
         {
             OnCreated();
             Container = new GameObject(AppName, typeof(RectTransform));
-            Container.transform.SetParent(phone.transform.Find("AppsCanvas"), false);
+            Container.transform.SetParent(phone.transform.Find("phone/AppsCanvas"), false);
             var rt = (RectTransform)Container.transform;
             rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = Vector2.zero; rt.offsetMax = Vector2.zero;
             OnCreatedUI(Container);

@@ -31,7 +31,7 @@ public class HylandPointCasinoTests
     private static MoneyManager Money => NetworkSingleton<MoneyManager>.Instance;
     private static Phone Phone => PlayerSingleton<Phone>.Instance;
     private static Transform Icon => PlayerSingleton<HomeScreen>.Instance.transform.Find("AppIcons/HylandPointCasino");
-    private static Transform App => Phone.transform.Find("AppsCanvas/HylandPointCasino/Root");
+    private static Transform App => Phone.transform.Find("phone/AppsCanvas/HylandPointCasino/Root");
     private static void Press(string path) => App.Find(path).GetComponent<Button>().Press();
     private static string Text(string path) => App.Find(path).GetComponent<Text>().text;
     private static bool Shown(string path) => App.Find(path).gameObject.activeInHierarchy;

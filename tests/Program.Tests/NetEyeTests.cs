@@ -453,7 +453,8 @@ public class NetEyeAppTests
         Assert.True(Panel.activeInHierarchy);
         Assert.Same(Panel, Phone.ActiveApp);
         Assert.True(Phone.isHorizontal);
-        Assert.Equal(Vector3.one * 1.6f, Phone.transform.parent.localScale);
+        Assert.Equal(Vector3.one * 1.6f, Phone.transform.localScale); // the model's parent, the Phone node
+        Assert.Equal(Vector3.one, Player.Local.transform.localScale);
         Assert.Equal(new Vector2(1201f, 655f), Panel.GetComponent<RectTransform>().offsetMax - Panel.GetComponent<RectTransform>().offsetMin);
         Assert.Equal("dashboard", Screen);
         Press("Tab_cameras");
@@ -470,7 +471,7 @@ public class NetEyeAppTests
         Assert.False(Panel.activeSelf);
         Assert.Null(Phone.ActiveApp);
         Assert.False(Phone.isHorizontal);
-        Assert.Equal(Vector3.one, Phone.transform.parent.localScale);
+        Assert.Equal(Vector3.one, Phone.transform.localScale);
 
         // Put away on the alerts screen, drawn again: it comes back there.
         Il2CppScheduleOne.UI.Phone.HomeScreen.Instance.transform.Find("AppIcons/NetEye").GetComponent<UnityEngine.UI.Button>().Press();

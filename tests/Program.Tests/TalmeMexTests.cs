@@ -40,9 +40,11 @@ public class TalmeMexTests
 
     private static FieldInfo Stolen => typeof(ZaldenoGTA.Carjack).GetField("_stolen", BindingFlags.NonPublic | BindingFlags.Static);
 
+    private const string P = "Players/Player_Local/CameraContainer/Camera/OverlayCamera/GameplayMenu/Phone/phone/";
+
     private static Text Press(string path)
     {
-        var status = GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App/Status")?.GetComponent<Text>();
+        var status = GameObject.Find(P + "AppsCanvas/Vehicles App/Status")?.GetComponent<Text>();
         GameObject.Find(path).GetComponent<Button>().Press();
         return status;
     }
@@ -242,17 +244,17 @@ public class TalmeMexTests
         Assert.Single(CompassManager.Instance.Elements, e => e.Transform == car.transform);
         Assert.Null(Car("Veeper").GetComponentInChildren<POI>());
 
-        Press("Player_Local/Phone/HomeScreen/AppIcons/Vehicles");
-        var app = GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App");
+        Press(P + "HomeScreen/AppIcons/Vehicles");
+        var app = GameObject.Find(P + "AppsCanvas/Vehicles App");
         Assert.True(app.activeInHierarchy);
         t.Host.Frame();
         Assert.Equal(1, app.transform.Find("List").childCount);
         Assert.StartsWith("Shitbox - 42 m", app.transform.Find("List/Row/Name").GetComponent<Text>().text);
 
-        Assert.Equal("Shitbox is on its way.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
+        Assert.Equal("Shitbox is on its way.", Press(P + "AppsCanvas/Vehicles App/List/Row/Recall").text);
         Near(new Vector3(0, 0.8f, 6f), car.transform.position);
         car.LocalPlayerIsInVehicle = true;
-        Assert.Equal("Can't recall: you're in it.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Recall").text);
+        Assert.Equal("Can't recall: you're in it.", Press(P + "AppsCanvas/Vehicles App/List/Row/Recall").text);
     }
 
     [Fact]
@@ -260,10 +262,10 @@ public class TalmeMexTests
     {
         using var t = Start();
         var car = Car("Shitbox");
-        Press("Player_Local/Phone/HomeScreen/AppIcons/Vehicles");
+        Press(P + "HomeScreen/AppIcons/Vehicles");
         t.Host.Frame();
-        Assert.Equal("Place it with left click.", Press("Player_Local/Phone/AppsCanvas/Vehicles App/List/Row/Place").text);
-        Assert.False(GameObject.Find("Player_Local/Phone/AppsCanvas/Vehicles App"));
+        Assert.Equal("Place it with left click.", Press(P + "AppsCanvas/Vehicles App/List/Row/Place").text);
+        Assert.False(GameObject.Find(P + "AppsCanvas/Vehicles App"));
         Assert.StartsWith("Left click: place", GameObject.Find("TalmeMex PlacementHint/Hint").GetComponent<Text>().text);
         t.Host.Frames(20);
         Assert.True(Graphics.DrawMeshCalls > 0);

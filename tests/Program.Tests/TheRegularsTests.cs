@@ -391,7 +391,7 @@ public class TheRegularsPhoneTests
         PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.SetIsOpen(true);
         PlayerSingleton<Il2CppScheduleOne.UI.Phone.HomeScreen>.Instance.transform.Find("AppIcons/TheRegulars_App").GetComponent<UnityEngine.UI.Button>().Press();
         t.Host.RunFor(1.2f);
-        return PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.transform.Find("AppsCanvas/TheRegulars_App").gameObject;
+        return PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.transform.Find("phone/AppsCanvas/TheRegulars_App").gameObject;
     }
 
     private static List<string> Texts(GameObject root) => root.GetComponentsInChildren<Il2CppTMPro.TMP_Text>().Select(x => x.text).Where(x => x.Length > 0).ToList();

@@ -48,6 +48,7 @@ namespace GameStandIn
         private static void BuildPlayer()
         {
             var playerGo = new GameObject("Player_Local");
+            playerGo.transform.SetParent(new GameObject("Players").transform, false); // the local player is a child of a scene root
             var player = playerGo.AddComponent<Player>();
             player.IsLocalPlayer = true;
             Player.Local = player;

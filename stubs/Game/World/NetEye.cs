@@ -95,7 +95,8 @@ namespace GameStandIn
             }
             foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
                 if (p.IsOwned) Il2CppScheduleOne.Property.Property.OwnedProperties.Add(p);
-            if (phone.transform.Find("Button") == null) new GameObject("Button").transform.SetParent(phone.transform, false);
+            var model = phone.transform.Find("phone");
+            if (model.Find("Button") == null) new GameObject("Button").transform.SetParent(model, false);
             var icons = home ? home.transform.Find("AppIcons") : null;
             if (icons && icons.childCount == 0)
             {

@@ -50,7 +50,6 @@ namespace GameStandIn
         {
             var phone = PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance;
             if (!phone) return;
-            At<GameplayMenu>(phone.transform.parent, "GameplayMenu");
 
             var home = PlayerSingleton<HomeScreen>.Instance;
             home.canvas = home.gameObject.AddComponent<Canvas>();
@@ -66,7 +65,7 @@ namespace GameStandIn
                 At<Text>(home.transform, $"AppIcons/{app}/Notifications/Text");
             }
 
-            var apps = At<RectTransform>(phone.transform, "AppsCanvas");
+            var apps = At<RectTransform>(phone.transform, "phone/AppsCanvas");
             apps.gameObject.SetActive(false); // built whole before the apps wake, as a prefab would be
             var messages = Object.FindObjectOfType<MessagesApp>(true); // the deals world's app, moved onto the phone
             if (messages) { messages.transform.SetParent(apps, false); messages.gameObject.AddComponent<RectTransform>(); }

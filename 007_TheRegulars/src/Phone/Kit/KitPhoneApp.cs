@@ -132,7 +132,7 @@ namespace TheRegulars.Phone.Kit
 
         private static void Install(KitPhoneApp app, GamePhone phone, HomeScreen home)
         {
-            Transform canvas = phone.transform.Find("AppsCanvas") ?? phone.transform;
+            Transform canvas = phone.transform.Find("phone/AppsCanvas") ?? phone.transform;
             GameObject panel;
             if (canvas.childCount > 0)
             {
