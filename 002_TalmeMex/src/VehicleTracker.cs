@@ -193,7 +193,7 @@ internal static class VehicleTracker
         var phone = PlayerSingleton<Phone>.Instance;
         phone.RequestCloseApp();
         _panel.SetActive(true);
-        phone.ActiveApp = _panel;
+        Phone.ActiveApp = _panel;
         _status.text = "";
         _rowsFor = null;
         Tick();

@@ -283,7 +283,7 @@ public sealed partial class NetEyeMod : MelonMod
             _surfTypeItem = si;
             S_OurPlacementActive = true;
             types.Clear();
-            types.Add(ESurfaceType.Wall);
+            types.Add(Surface.ESurfaceType.Wall);
             if (_dbg) MelonLogger.Msg("[NetEye] Placement restricted to wall (Wall) for the camera.");
         }
         catch (Exception ex)
@@ -305,7 +305,7 @@ public sealed partial class NetEyeMod : MelonMod
                 if (types != null)
                 {
                     types.Clear();
-                    for (int i = 0; i < _surfTypeBackup.Count; i++) types.Add((ESurfaceType)_surfTypeBackup[i]);
+                    for (int i = 0; i < _surfTypeBackup.Count; i++) types.Add((Surface.ESurfaceType)_surfTypeBackup[i]);
                 }
             }
         }

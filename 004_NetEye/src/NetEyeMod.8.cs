@@ -92,7 +92,7 @@ namespace NetEye
         private static GameObject UiActiveApp()
         {
             // Any failure reads as "no active app".
-            try { return Phone.Instance.ActiveApp; } catch { return null; }
+            try { return Phone.ActiveApp; } catch { return null; }
         }
 
         private bool UiActiveAppIsForeign()
@@ -136,7 +136,7 @@ namespace NetEye
             try { if (_uiHome != null) _uiHome.SetIsOpen(false); }
             catch (Exception e) { if (_dbg) MelonLogger.Warning("[NetEye] HomeScreen.SetIsOpen: " + e.Message); }
             // _uiRegistered is set only if the ActiveApp assignment itself succeeded.
-            try { Phone.Instance.ActiveApp = _panel; _uiRegistered = true; }
+            try { Phone.ActiveApp = _panel; _uiRegistered = true; }
             catch (Exception e) { if (_dbg) MelonLogger.Warning("[NetEye] ActiveApp: " + e.Message); }
             // Fallbacks only for builds where those typed getters failed.
             if (_uiHome == null && _homeScreenCanvas != null) _homeScreenCanvas.enabled = false;
@@ -156,7 +156,7 @@ namespace NetEye
             // as it set them.
             if (foreign) return;
             UiResolvePhone();
-            try { Phone.Instance.ActiveApp = null; } catch { }
+            try { Phone.ActiveApp = null; } catch { }
             // Restore the phone to its vertical "home" pose.
             try
             {

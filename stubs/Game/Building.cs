@@ -131,11 +131,12 @@ namespace Il2CppScheduleOne.EntityFramework
 
 namespace Il2CppScheduleOne.Building
 {
-    public enum ESurfaceType { Wall, Roof }
     public enum EFace { Front, Back, Top, Bottom, Left, Right }
 
     public partial class Surface : MonoBehaviour
     {
+        public enum ESurfaceType { Wall, Roof }
+
         public string BakedGUID;
         public Property.Property ParentProperty { get; set; }
         public ESurfaceType SurfaceType;

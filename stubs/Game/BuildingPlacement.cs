@@ -27,7 +27,7 @@ namespace Il2CppScheduleOne.EntityFramework
     /// <summary>A buildable that sits on a surface of the allowed types.</summary>
     public partial class SurfaceItem : BuildableItem
     {
-        public Il2CppSystem.Collections.Generic.List<Building.ESurfaceType> ValidSurfaceTypes = new();
+        public Il2CppSystem.Collections.Generic.List<Building.Surface.ESurfaceType> ValidSurfaceTypes = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InitializeSurfaceItem(ItemInstance instance) { ItemInstance = instance; Initialized = true; }

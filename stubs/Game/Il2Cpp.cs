@@ -1,8 +1,6 @@
-// Stand-in for the game's types outside any namespace (Il2Cpp.*): the game manager's world seed.
-namespace Il2Cpp.DevUtilities
+// Stand-in for the game's namespace Il2Cpp (where the game's types without a namespace of their own land): 012_Optasia
+// imports it; no part calls a type in it.
+namespace Il2Cpp
 {
-    public partial class GameManager : UnityEngine.MonoBehaviour
-    {
-        public static int Seed;
-    }
+    public static class Il2CppNamespace { }
 }

@@ -7,7 +7,7 @@ namespace Il2CppScheduleOne.UI.Phone
     public partial class Phone
     {
         /// <summary>The app panel shown on the phone, if any.</summary>
-        public GameObject ActiveApp;
+        public static GameObject ActiveApp;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RequestCloseApp()

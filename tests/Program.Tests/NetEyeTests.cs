@@ -109,10 +109,10 @@ public class NetEyeCameraTests
         t.Host.Frames(2);
         var update = Builder.currentBuildHandler.GetComponent<BuildUpdate_Surface>();
         Assert.NotNull(update.GhostModel.transform.Find("NetEye_Preview"));
-        Assert.Equal(new[] { ESurfaceType.Wall }, update.BuildableItemClass.ValidSurfaceTypes.ToArray());
+        Assert.Equal(new[] { Surface.ESurfaceType.Wall }, update.BuildableItemClass.ValidSurfaceTypes.ToArray());
         var host = Builder.Place(new Vector3(100f, 2f, -58f), Quaternion.identity);
         t.Host.Frames(2);
-        Assert.Equal(new[] { ESurfaceType.Wall }, host.GetComponent<SurfaceItem>().ValidSurfaceTypes.ToArray());
+        Assert.Equal(new[] { Surface.ESurfaceType.Wall }, host.GetComponent<SurfaceItem>().ValidSurfaceTypes.ToArray());
         var cam = Assert.Single(Cams);
         Assert.True(cam.IsVanilla);
         Assert.Same(host.transform, cam.Root.transform.parent);
@@ -451,7 +451,7 @@ public class NetEyeAppTests
         using var t = Open(out _, out _);
         Assert.Equal("NetEye", Il2CppScheduleOne.UI.Phone.HomeScreen.Instance.transform.Find("AppIcons/NetEye/Label").GetComponent<UnityEngine.UI.Text>().text);
         Assert.True(Panel.activeInHierarchy);
-        Assert.Same(Panel, Phone.ActiveApp);
+        Assert.Same(Panel, Il2CppScheduleOne.UI.Phone.Phone.ActiveApp);
         Assert.True(Phone.isHorizontal);
         Assert.Equal(Vector3.one * 1.6f, Phone.transform.localScale); // the model's parent, the Phone node
         Assert.Equal(Vector3.one, Player.Local.transform.localScale);
@@ -469,7 +469,7 @@ public class NetEyeAppTests
         Assert.Equal("dashboard", Screen);
         NetEyeCameraTests.Call("UiBack");
         Assert.False(Panel.activeSelf);
-        Assert.Null(Phone.ActiveApp);
+        Assert.Null(Il2CppScheduleOne.UI.Phone.Phone.ActiveApp);
         Assert.False(Phone.isHorizontal);
         Assert.Equal(Vector3.one, Phone.transform.localScale);
 

@@ -86,7 +86,7 @@ namespace GameStandIn
             gridGo.AddComponent<Grid>().StaticGUID = "5d1c0f9e-1111-4f6a-9a50-0000000000b1";
             gridGo.SetActive(true);
             var wall = Create<Surface>("Wall", property.transform);
-            wall.SurfaceType = ESurfaceType.Wall;
+            wall.SurfaceType = Surface.ESurfaceType.Wall;
             wall.ParentProperty = property;
             wall.gameObject.AddComponent<BoxCollider>();
             Create<BuildManager>("BuildManager");

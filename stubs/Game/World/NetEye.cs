@@ -43,7 +43,7 @@ namespace GameStandIn
             var signPrefab = new GameObject("Sign_Built");
             signPrefab.SetActive(false);
             var item = signPrefab.AddComponent<SurfaceItem>();
-            item.ValidSurfaceTypes.Add(ESurfaceType.Wall);
+            item.ValidSurfaceTypes.Add(Surface.ESurfaceType.Wall);
             signPrefab.AddComponent<MeshRenderer>();
             var sign = ScriptableObject.CreateInstance<BuildableItemDefinition>();
             sign.ID = "woodsign"; sign.Name = "Wooden Sign"; sign.BasePurchasePrice = 20f; sign.BuiltItem = item;
