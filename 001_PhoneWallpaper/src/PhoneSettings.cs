@@ -4,6 +4,7 @@ using HarmonyLib;
 using MelonLoader;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.UI.Phone;
+using Il2CppScheduleOne.UI.Phone.Settings;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;

@@ -8,6 +8,7 @@ using MelonLoader;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using Il2CppInterop.Runtime.InteropTypes.Fields;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2Cpp = Il2CppScheduleOne;

@@ -14,6 +14,7 @@ using Il2CppFishNet;
 using Il2CppFishNet.Connection;
 using Il2CppFishNet.Object;
 using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.Runtime;
 using Object = UnityEngine.Object;
 
 namespace NetEye

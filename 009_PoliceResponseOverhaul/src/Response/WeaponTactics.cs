@@ -2,6 +2,7 @@ using MelonLoader;
 using UnityEngine;
 using Il2CppScheduleOne.AvatarFramework.Equipping;
 using Il2CppScheduleOne.Combat;
+using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.PlayerScripts;
