@@ -49,6 +49,9 @@ namespace PhoneWallpaper
                     Logs.LogWarning($"Random image requested but no internet was detected.", 5f);
                     CustomNotification.ShowNotification($"{pre}<color=yellow>No internet detected!</color></b>", 0f, 5f);
                 }
+                // A frame later, so the reset follows LoadWebImage's assignment and the next request runs.
+                yield return null;
+                delayCoroutine = null;
                 yield break;
             }
 

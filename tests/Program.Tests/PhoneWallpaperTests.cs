@@ -166,14 +166,19 @@ public class PhoneWallpaperTests
     }
 
     [Fact]
-    public void Random_without_internet_only_notifies()
+    public void Random_without_internet_only_notifies_and_a_later_random_downloads()
     {
+        using var server = new WebServer(200, Png(Green));
         using var t = Start();
         Application.internetReachability = NetworkReachability.NotReachable;
         try { t.Host.Submit("phonewallpaper random"); }
         finally { Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork; }
         Assert.True(Notified("No internet detected!"));
         Assert.True(Same(Red, Pixel(Wallpaper)));
+        t.Host.Frame();
+        t.Host.Submit("phonewallpaper random");
+        t.Host.Frames(2);
+        Assert.True(Same(Green, Pixel(Wallpaper)));
     }
 
     [Fact]
