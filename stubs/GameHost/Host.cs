@@ -46,12 +46,10 @@ namespace GameHost
         private void OnLine(string level, string section, string text) { if (level == "Error") Errors.Add($"[{section}] {text}"); }
 
         /// <summary>Loads every mod dll in Mods/ (the program's way).</summary>
-        public IReadOnlyList<MelonMod> LoadModsFolder() => Resolve(MelonLoaderStandIn.LoadFromModsFolder());
+        public IReadOnlyList<MelonMod> LoadModsFolder() => MelonLoaderStandIn.LoadFromModsFolder();
 
         /// <summary>Loads the given mod assemblies (the tests' way: assemblies already loaded in this process).</summary>
-        public IReadOnlyList<MelonMod> LoadMods(params Assembly[] assemblies) => Resolve(MelonLoaderStandIn.Load(assemblies));
-
-        private IReadOnlyList<MelonMod> Resolve(IReadOnlyList<MelonMod> mods) => mods;
+        public IReadOnlyList<MelonMod> LoadMods(params Assembly[] assemblies) => MelonLoaderStandIn.Load(assemblies);
 
         /// <summary>OnInitializeMelon then OnLateInitializeMelon on every loaded mod.</summary>
         public void Initialize() => MelonLoaderStandIn.InitializeAll();

@@ -258,7 +258,6 @@ namespace UnityEngine
         {
             SetReadonlyField(o, "_pointer", new IntPtr(System.Threading.Interlocked.Add(ref _clonePointer, 16)), typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase));
             SetReadonlyField(o, "_id", System.Threading.Interlocked.Increment(ref _cloneIds), typeof(Object));
-            if (o is not GameObject) { }
         }
         private static long _clonePointer = 0x7000_0000_0000;
         private static int _cloneIds = 1 << 28;

@@ -32,7 +32,7 @@ namespace GameStandIn
         [WorldBuilder("Main", 30)]
         private static void BuildSession()
         {
-            var gm = GameManager.Instance ? GameManager.Instance : Create<GameManager>("GameManager");
+            var gm = Single<GameManager>("GameManager");
             gm.OrganisationName = "Westville Crew";
         }
 

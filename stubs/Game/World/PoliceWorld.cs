@@ -77,8 +77,8 @@ namespace GameStandIn
                 player.Avatar = Create<Avatar>("Avatar", go.transform);
             }
 
+            Single<TimeManager>("TimeManager");
             var managers = new GameObject("LawManagers");
-            if (!TimeManager.InstanceExists) managers.AddComponent<TimeManager>();
             managers.AddComponent<CurfewManager>();
             managers.AddComponent<PoliceChatterVO>();
 

@@ -23,7 +23,7 @@ namespace GameStandIn
             Single<TimeManager>("TimeManager").ElapsedDays = 1;
             Create<SleepController>("SleepController");
             Create<LevelManager>("LevelManager").Rank = (ERank)3;
-            Create<GameManager>("GameManager");
+            Single<GameManager>("GameManager");
             Single<ProductManager>("ProductManager");
 
             var calm = NewEffect("calming", "Calming", 1);
