@@ -330,16 +330,14 @@ namespace UnityEngine
 
         // ---- frames ----
 
-        private static readonly List<Behaviour> Scratch = new();
-
         private static List<Behaviour> ActiveBehaviours()
         {
-            Scratch.Clear();
+            var active = new List<Behaviour>();
             foreach (var go in Objects.ToArray())
                 if (go && go.activeInHierarchy)
                     foreach (var c in go.Components.ToArray())
-                        if (c is Behaviour b && b && b.enabled) Scratch.Add(b);
-            return new List<Behaviour>(Scratch);
+                        if (c is Behaviour b && b && b.enabled) active.Add(b);
+            return active;
         }
 
         public static void BeginFrame(float deltaTime) => Time.Advance(deltaTime);
