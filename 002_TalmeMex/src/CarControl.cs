@@ -16,7 +16,7 @@ internal static class CarControl
     private const float FlipHoldSeconds = 1f;   // how long the flipped car hangs before it drops
     private const float AirLogInterval = 1f;    // seconds between in-air log lines
 
-    // Input, sampled once per frame. Presses are latched until a tick uses them.
+    // Input, sampled once per frame. Presses made while the player drives are latched until a tick uses them.
     private static bool _nitroHeld;
     private static bool _flipPressed;
     private static bool _jumpPressed;
@@ -60,9 +60,9 @@ internal static class CarControl
 
         DriftConfig cfg = DriftMod.Cfg;
         _nitroHeld = kb[cfg.NitroKey].isPressed;
-        if (kb[cfg.FlipKey].wasPressedThisFrame)
+        if (kb[cfg.FlipKey].wasPressedThisFrame && Driving())
             _flipPressed = true;
-        if (kb[cfg.JumpKey].wasPressedThisFrame)
+        if (kb[cfg.JumpKey].wasPressedThisFrame && Driving())
         {
             float now = Time.unscaledTime;
             if (_lastJumpTap >= 0f && now - _lastJumpTap <= DoubleTapWindow)
@@ -78,6 +78,8 @@ internal static class CarControl
         _pitch = (kb[Key.W].isPressed ? 1f : 0f) - (kb[Key.S].isPressed ? 1f : 0f);
         _roll = (kb[Key.D].isPressed ? 1f : 0f) - (kb[Key.A].isPressed ? 1f : 0f);
     }
+
+    private static bool Driving() => System.Array.Exists(Object.FindObjectsOfType<LandVehicle>(), v => v.LocalPlayerIsDriver);
 
     /// <summary>One physics step of a vehicle; only the local driver's car is controlled.</summary>
     public static void Tick(LandVehicle v)

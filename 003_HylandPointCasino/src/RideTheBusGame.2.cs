@@ -158,8 +158,8 @@ namespace HylandPointCasino
                 case 4:
                     _questionText.text = "What SUIT is the final card?";
                     // The button order follows SUIT_SYMBOLS, so Choose(n) guesses suit n.
-                    SetBtnLabels("♠", "♥", "♦", "♣");
                     _btnC.SetActive(true); _btnD.SetActive(true);
+                    SetBtnLabels("♠", "♥", "♦", "♣");
                     break;
             }
         }

@@ -192,7 +192,10 @@ public class HylandPointCasinoTests
             int round = 1;
             while (true)
             {
-                Press("RTBP/CR2/A");
+                if (round == 4)
+                    Assert.Equal("♠♥♦♣", string.Concat("ABCD".Select(b => App.Find("RTBP/CR2/" + b).GetComponentInChildren<Text>(true).text)));
+                string suit = round == 4 ? "♠♥♦♣"[ride % 4].ToString() : "";
+                Press("RTBP/CR2/" + (round == 4 ? "ABCD"[ride % 4] : 'A'));
                 var cards = Text("RTBP/Cards").Split("  ");
                 int Rank(string c) => Array.IndexOf(new[] { "A", "2", "3", "4", "5", "6", "7", "8", "9", "10", "J", "Q", "K" }, c[..^1]) + 1;
                 string last = cards[^1];
@@ -202,7 +205,7 @@ public class HylandPointCasinoTests
                     1 => last.EndsWith("♥") || last.EndsWith("♦"),
                     2 => r > Rank(cards[^2]),
                     3 => r > lo && r < hi,
-                    _ => last.EndsWith("♠"),
+                    _ => last.EndsWith(suit),
                 };
                 float paid = CasinoBank.PendingPayout - pending;
                 if (!pass) { Assert.Equal(0f, paid); seen.Add(0); break; }

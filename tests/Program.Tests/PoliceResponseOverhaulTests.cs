@@ -188,6 +188,10 @@ public class PoliceResponseOverhaulTests
 
         LoadoutService.Assign(officer, OfficerArchetype.Elite, ResponsePersonality.Standard, HeatTier.Calm);
         Assert.Equal(220f, health.MaxHealth, 3);
+        OfficerPool.Release(officer); // leased again in a later wave: the same health, not compounded
+        Assert.Equal(100f, health.MaxHealth, 3);
+        LoadoutService.Assign(officer, OfficerArchetype.Elite, ResponsePersonality.Standard, HeatTier.Calm);
+        Assert.Equal(220f, health.MaxHealth, 3);
         var paths = new HashSet<string>();
         for (int i = 0; i < 30; i++)
         {

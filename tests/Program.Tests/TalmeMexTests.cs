@@ -104,7 +104,12 @@ public class TalmeMexTests
     public void Nitro_drains_and_recharges_a_double_tap_jumps_air_control_turns_and_the_flip_rights_the_car()
     {
         using var t = Start();
+        Tap(t, KeyCode.R);
+        Tap(t, KeyCode.Space);
+        Tap(t, KeyCode.Space);
         var car = Drive(t, "Shitbox", new Vector3(0, 0, 15));
+        Assert.False(car.Rb.isKinematic); // presses made on foot are not kept for the next drive
+        Assert.Equal(0f, car.Rb.velocity.y);
         StandInInput.Press(KeyCode.LeftShift);
         t.Host.Frames(11);
         Assert.Equal(15f + 10 * 12f * 0.02f, car.Rb.velocity.z, 2);

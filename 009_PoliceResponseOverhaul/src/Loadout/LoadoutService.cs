@@ -340,7 +340,10 @@ namespace PoliceResponseOverhaul.Loadout
             if (combat != null && OriginalGiveUp.TryGetValue(id, out var range))
                 combat.GiveUpRange = range;
             if (health != null && OriginalHealth.TryGetValue(id, out var originalHealth))
+            {
+                GameAccess.Set(health, "MaxHealth", originalHealth);
                 GameAccess.Set(health, "Health", originalHealth);
+            }
 
             // Pursuit is pointed back at its captured vanilla gun before the officer's clone is
             // destroyed on the next line, so pursuit is never left holding a destroyed object.
