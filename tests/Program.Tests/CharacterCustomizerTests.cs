@@ -79,15 +79,15 @@ public class CharacterCustomizerTests
         Assert.False(clothing.ContainsKey("Top") || clothing.ContainsKey("Bottom") || clothing.ContainsKey("Shoes"));
         Assert.Equal(0, Interface._openWindowIndex);
         Assert.False(Interface._backButton.gameObject.activeSelf);
-        for (int i = 0; i < 4; i++) Interface.Next();
+        for (int i = 0; i < 4; i++) Interface._nextButton.Press();
         Assert.Equal(4, Interface._openWindowIndex);
-        Interface.Next();
+        Interface._nextButton.Press();
         Assert.Equal(6, Interface._openWindowIndex);
         Assert.False(Interface._nextButton.gameObject.activeSelf);
-        Interface.Back();
+        Interface._backButton.Press();
         Assert.Equal(4, Interface._openWindowIndex);
         Assert.True(Interface._nextButton.gameObject.activeSelf);
-        for (int i = 0; i < 4; i++) Interface.Back();
+        for (int i = 0; i < 4; i++) Interface._backButton.Press();
         Assert.Equal(0, Interface._openWindowIndex);
         Assert.False(Interface._backButton.gameObject.activeSelf);
     }

@@ -86,6 +86,8 @@ namespace GameStandIn
             }
             face._nextButton = Create<Button>("Next", ui.transform);
             face._backButton = Create<Button>("Back", ui.transform);
+            face._nextButton.onClick.AddListener(face.Next);
+            face._backButton.onClick.AddListener(face.Back);
             face._topSelector = Selector(ui.transform, creator, "Top");
             face._bottomSelector = Selector(ui.transform, creator, "Bottom");
             face._shoesSelector = Selector(ui.transform, creator, "Shoes");
