@@ -62,7 +62,8 @@ public sealed class OptasiaMod : MelonMod
     _optCat = MelonPreferences.CreateCategory("Optasia_Options", "Optasia pack options");
 
     // Must run before anything reads _active or _strength. Values are copied only where the
-    // current ones are still at their defaults ("" and 1).
+    // current ones are still at their defaults ("" and 1); the old ones are then reset, so they
+    // move once.
     MoveOldPreferences();
     Grading.Init(LoggerInstance);
     Passes.Init(LoggerInstance);
@@ -89,6 +90,7 @@ public sealed class OptasiaMod : MelonMod
       var s = old.CreateEntry("Strength", 1f);
       if (a != null && _active.Value.Length == 0) _active.Value = a.Value;
       if (s != null && Math.Abs(_strength.Value - 1f) < 0.001f) _strength.Value = s.Value;
+      a?.ResetToDefault(); s?.ResetToDefault();
     }
     catch { }
   }
@@ -162,10 +164,8 @@ public sealed class OptasiaMod : MelonMod
   private void SaveSoon() => _saveAt = Time.unscaledTime + 1f;
   internal void Select(Pack pack)
   {
-    // An empty string means off. _last only ever holds a real pack, so QuickToggle can bring it
-    // back.
+    // An empty string means off.
     _active.Value = pack?.Id ?? "";
-    if (pack != null) _last.Value = pack.Id;
     MelonPreferences.Save();
     ApplyActive();
   }
@@ -254,6 +254,8 @@ public sealed class OptasiaMod : MelonMod
     Active = Packs.Find(p => p.Id.Equals(_active.Value, StringComparison.OrdinalIgnoreCase));
     if (Active == null && _active.Value.Length > 0)
       LoggerInstance.Warning("Optasia pack '" + _active.Value + "' is not in " + PackLoader.Root + " - off.");
+    // _last only ever holds a real pack, so QuickToggle can bring it back.
+    if (Active != null) _last.Value = Active.Id;
     // Grading and passes are guarded separately, so one failing doesn't stop the other or the
     // refresh.
     try { Grading.Apply(Active, _strength.Value, OptionValue); }

@@ -197,12 +197,12 @@ public class OptasiaTests
     [Fact]
     public void The_toggle_key_switches_the_pack_and_without_the_tab_opens_the_fallback_window()
     {
-        using var t = Start(null, ("Optasia/Soft/pack.json", Soft));
+        using var t = Start("[Optasia]\nActivePack = \"Warm\"\n", ("Optasia/Soft/pack.json", Soft));
         void Key(KeyCode k) { StandInInput.Press(k); t.Host.Frame(); StandInInput.Release(k); t.Host.Frame(); }
         Key(KeyCode.F11);
-        Assert.Equal("Soft", Mod.Active?.Name);
-        Key(KeyCode.F11);
         Assert.Null(Mod.Active);
+        Key(KeyCode.F11);
+        Assert.Equal("Warm", Mod.Active?.Name);
 
         t.Host.LoadScene("Main");
         foreach (var s in Object.FindObjectsOfType<SettingsScreen>(true)) Object.Destroy(s.Categories[2].Panel);
@@ -210,9 +210,9 @@ public class OptasiaTests
         Assert.True(StandInGui.WasDrawn("Optasia 0.2.5 (fallback: the settings tab could not be built)"));
         Assert.False(PlayerMovement.Instance.CanMove);
         Assert.Contains("Optasia_Manager", PlayerCamera.Instance.activeUIElements);
-        StandInGui.Click("Warm 1.0  by Optasia");
+        StandInGui.Click("Soft 2  by Ann");
         t.Host.Frame();
-        Assert.Equal("Warm", Mod.Active?.Name);
+        Assert.Equal("Soft", Mod.Active?.Name);
         Key(KeyCode.Escape);
         Assert.False(StandInGui.WasDrawn("Optasia 0.2.5"));
         Assert.True(PlayerMovement.Instance.CanMove);
@@ -232,11 +232,18 @@ public class OptasiaTests
             Assert.Equal("""{ "name": "Mine" }""", File.ReadAllText(Path.Combine(t.Root, "Mods", "Optasia", "Warm", "pack.json")));
             Assert.True(t.Logged("Shipped packs: 0 file(s) written to") && t.Logged("1 left alone (edited by you)."));
         }
+        string cfg;
         using (var t = Start("[ShaderPacks]\nActivePack = \"Old\"\nStrength = 0.5\n", ("ShaderPacks/Old/pack.json", Soft)))
         {
             Assert.False(Directory.Exists(Path.Combine(t.Root, "Mods", "ShaderPacks")));
             Assert.True(File.Exists(Path.Combine(t.Root, "Mods", "Optasia", "Old", "pack.json")));
             Assert.Equal(("Old", 0.5f), (Mod.Active?.Id, Mod.Strength));
+            Mod.Select(null);
+            Mod.SetStrength(1f);
+            t.Host.RunFor(1.1f);
+            cfg = File.ReadAllText(Path.Combine(t.Root, "UserData", "MelonPreferences.cfg"));
         }
+        using (Start(cfg, ("Optasia/Old/pack.json", Soft)))
+            Assert.Equal((null, 1f), (Mod.Active?.Id, Mod.Strength));
     }
 }
