@@ -1,4 +1,5 @@
-// Stand-in for FishNet as the game uses it: a single host that is both server and client (RPCs run their logic directly).
+// Stand-in for FishNet as the game uses it: a single host that is both server and client (RPCs run their logic directly);
+// while a test plays a guest (InstanceFinder.IsServer false), the network manager and behaviours are not the server either.
 using UnityEngine;
 
 namespace Il2CppFishNet
@@ -20,7 +21,7 @@ namespace Il2CppFishNet.Managing
     {
         private static NetworkManager _instance;
         public static NetworkManager Instance => _instance ? _instance : (_instance = new GameObject("NetworkManager").AddComponent<NetworkManager>());
-        public bool IsServer => true;
+        public bool IsServer => InstanceFinder.IsServer;
         public bool IsClient => true;
         public bool IsHost => true;
         public bool IsOffline => false;
@@ -42,7 +43,7 @@ namespace Il2CppFishNet.Object
 
     public partial class NetworkBehaviour : MonoBehaviour
     {
-        public bool IsServer => true;
+        public bool IsServer => InstanceFinder.IsServer;
         public bool IsClient => true;
         public bool IsHost => true;
         public bool IsOwner => true;

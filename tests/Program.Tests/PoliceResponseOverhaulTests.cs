@@ -150,6 +150,32 @@ public class PoliceResponseOverhaulTests
     }
 
     [Fact]
+    public void A_guest_follows_the_hosts_lobby_row_for_its_player_and_sends_no_waves_itself()
+    {
+        var lobby = SteamNetworkLib.SteamNetworkClient.LobbyData;
+        lobby.Clear();
+        Il2CppFishNet.InstanceFinder.IsServer = false;
+        try
+        {
+            using var t = Start();
+            Chase();
+            Kill(Pull());
+            (lobby["pro.heat"], lobby["pro.wanted"], lobby["pro.kills"], lobby["pro.streak"]) = ("3", P.PlayerCode + ":3:2", "4", "5");
+            t.Host.RunFor(0.8f);
+            Assert.True(StandInGui.WasDrawn("★★★☆☆"));
+            t.Host.Submit("overhaul wanted");
+            Assert.True(t.Logged("Wanted 3★ (Chasing)") && t.Logged("daily=4 streak=5"));
+
+            lobby["pro.wanted"] = P.PlayerCode + ":5:1," + P.PlayerCode + ":many:2";
+            t.Host.RunFor(0.8f);
+            Assert.Equal((5, WantedPhase.Searching), (HeatTracker.StarsFor(P), HeatTracker.PhaseFor(P)));
+            t.Host.RunFor(2f);
+            Assert.Equal((0, false), (OfficerPool.CountLeased(), ResponseDispatcher.HasActiveResponse));
+        }
+        finally { Il2CppFishNet.InstanceFinder.IsServer = true; }
+    }
+
+    [Fact]
     public void A_kill_sends_a_cruiser_crew_from_the_station_that_hunts_the_player_and_stands_down_on_death()
     {
         using var t = Start();

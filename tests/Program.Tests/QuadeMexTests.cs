@@ -379,15 +379,21 @@ public class QuadeMexTests
     // ---- Job 4: multiplayer relay ----
 
     [Fact]
-    public void A_client_redirect_request_reaches_the_host_and_applies_when_the_deal_is_accepted()
+    public void A_guests_pick_in_the_picker_reaches_the_host_and_applies_when_the_deal_is_accepted()
     {
         using var t = Start();
-        Auto(Main.DealMode.Random);
-        DeliveryRedirectAuthority.SubmitRedirectRequest(Customer("Beth"), EDealWindow.Afternoon, true, "Gas Station");
-        Assert.False(Player.Local.SyncedValues.ContainsKey("SDL_REDIRECT_REQ_1"));
-        Accept(t, Customer("Beth"), EDealWindow.Afternoon);
-        Assert.Equal("Gas Station", Loc(Customer("Beth")));
-        Assert.True(t.Logged("[MANUAL-CLIENT] OK Beth (client 0)"));
+        Main.prefMode.Value = Main.DealMode.Closest;
+        Il2CppFishNet.InstanceFinder.IsServer = false;
+        try
+        {
+            Accept(t, Customer("Beth"), EDealWindow.Afternoon);
+            Click(t, "Park");
+            Click(t, "CONFIRM: Park", 4);
+            Assert.False(Player.Local.SyncedValues.ContainsKey("SDL_REDIRECT_REQ_1"));
+            Assert.True(t.Logged("[MANUAL-CLIENT] OK Beth (client 0)") && t.Logged("→ Redirected: Park"));
+            Assert.Equal("Park", Loc(Customer("Beth")));
+        }
+        finally { Il2CppFishNet.InstanceFinder.IsServer = true; }
     }
 
     [Fact]
