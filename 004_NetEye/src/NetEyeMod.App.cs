@@ -49,7 +49,7 @@ public sealed partial class NetEyeMod
                 if (key == "alerts")
                 {
                     _uiAlertBadge = NeKit.Chip(tab.transform, "Badge", 168f, 6f, 38f, 26f, "0", NeKit.T.Bg, NeKit.T.Warning, 14);
-                    _uiAlertBadgeTxt = _uiAlertBadge.transform.Find("T")?.gameObject;
+                    _uiAlertBadgeTxt = _uiAlertBadge.transform.Find("T_XUAIGNORE")?.gameObject;
                     _uiAlertBadge.SetActive(false);
                 }
                 x += 218f;

@@ -439,10 +439,15 @@ public class NetEyeAppTests
         gate.Group = "Back";
         Cams.Add(gate);
         Player.Local.transform.position = new Vector3(100f, 0f, -45f);
+        OpenApp(t);
+        return t;
+    }
+
+    private static void OpenApp(TestHost t)
+    {
         Phone.SetIsOpen(true);
         Il2CppScheduleOne.UI.Phone.HomeScreen.Instance.transform.Find("AppIcons/NetEye").GetComponent<UnityEngine.UI.Button>().Press();
         t.Host.Frames(2);
-        return t;
     }
 
     [Fact]
@@ -571,12 +576,27 @@ public class NetEyeAppTests
     }
 
     [Fact]
+    public void CamerasTakeTheirRegionsNameAndTheAreaFilterCyclesThroughThem()
+    {
+        using var t = NetEyeTests.Start();
+        var porch = NetEyeCameraTests.PlaceVanilla(t, new Vector3(100f, 2f, -58f));
+        var shop = NetEyeCameraTests.PlaceVanilla(t, new Vector3(60f, 2f, 5f));
+        Assert.Equal(("Suburbs", "Downtown"), (porch.Location, shop.Location));
+        OpenApp(t);
+        Press("FilterNext");
+        Assert.Equal("l:Downtown", NetEyeCameraTests.Get<string>("_uiFilter"));
+        Press("FilterNext");
+        Assert.Equal("l:Suburbs", NetEyeCameraTests.Get<string>("_uiFilter"));
+    }
+
+    [Fact]
     public void AlertsPhotosWithDeleteAndSettingsWithResetToDefaults()
     {
         using var t = Open(out var porch, out _);
         NetEyeCameraTests.Call("RaiseEvent", porch, NetEyeEventKind.Motion, null, 1f);
         t.Host.RunFor(0.6f);
         Assert.True(Find("Badge").gameObject.activeSelf);
+        Assert.Equal("1", Find("Badge").GetComponentInChildren<UnityEngine.UI.Text>().text);
         Press("Tab_alerts");
         Assert.Equal(0, M.UnseenEvents);
         t.Host.RunFor(0.6f);
