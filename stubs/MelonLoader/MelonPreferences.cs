@@ -75,8 +75,12 @@ namespace MelonLoader
                 if (!doc.ContainsKey(cat.Identifier)) doc.PutValue(cat.Identifier, table, true);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, doc.SerializedValue);
+            File.WriteAllText(file, string.Concat(doc.Entries.Select(c => $"[{Key(c.Key)}]\n"
+                + string.Concat(((TomlTable)c.Value).Entries.Select(e => $"{Key(e.Key)} = {e.Value.SerializedValue}\n")) + "\n")));
         }
+
+        /// <summary>As the loader writes a key: bare, or quoted when it holds a dot or another sign (Tomlet writes a dotted key bare).</summary>
+        private static string Key(string key) => key.All(c => char.IsAsciiLetterOrDigit(c) || c == '_' || c == '-') ? key : new TomlString(key).SerializedValue;
     }
 
     public class MelonPreferences_Category
@@ -177,8 +181,8 @@ namespace MelonLoader
         {
             if (!doc.ContainsKey(category)) return;
             var table = doc.GetSubTable(category);
-            if (!table.ContainsKey(Identifier)) return;
-            try { _value = (T)FromToml(table.GetValue(Identifier), typeof(T)); EditedValue = _value; }
+            if (!table.Entries.TryGetValue(Identifier, out var value)) return;
+            try { _value = (T)FromToml(value, typeof(T)); EditedValue = _value; }
             catch (Exception) { }
         }
 

@@ -6,6 +6,7 @@ using Il2CppScheduleOne;
 using Il2CppScheduleOne.Interaction;
 using ModHub.Core;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Program.Tests;
@@ -17,6 +18,8 @@ public class ModHubCoreTests
         public int Updates, Enables, Disables;
         public Setting<int> Max;
         public Setting<bool> Turbo;
+        public Setting<float> Ratio;
+        public Setting<string> Label;
 
         public SpeedModule(string id = "speed") : base(id, "Speed") { }
 
@@ -24,6 +27,8 @@ public class ModHubCoreTests
         {
             TrackSetting(Max = builder.Add("max", 5, "Max Speed", "", 0, 6));
             TrackSetting(Turbo = builder.Add("turbo", false, "Turbo"));
+            TrackSetting(Ratio = builder.Add("ratio", 1.5f, "Ratio", "", 0.5f, 3f));
+            TrackSetting(Label = builder.Add("label", "slow", "Label"));
         }
 
         protected override void OnEnable() => Enables++;
@@ -58,6 +63,7 @@ public class ModHubCoreTests
         var early = new SpeedModule("early");
         Assert.True(ModHubCore.RegisterModule(early));
         t.Host.Start();
+        Assert.True(t.Logged("[ModHub Core] v2.0.0 initialized."));
         Assert.True(t.Logged("[ModHub Core] Module registered: Speed (early)"));
 
         int lateUpdates = 0;
@@ -73,29 +79,42 @@ public class ModHubCoreTests
     }
 
     [Fact]
-    public void Enabled_state_and_setting_values_are_saved_in_the_module_category()
+    public void Enabled_state_and_setting_values_are_saved_in_the_module_category_and_read_back_on_the_next_start()
     {
-        using var t = Create();
-        File.WriteAllText(Cfg(t), "[mymods_mod_speed]\nenabled = true\n");
-        t.Host.Start();
-        var speed = new SpeedModule();
-        ModHubCore.RegisterModule(speed);
-        Assert.True(ModHubCore.IsEnabled("speed"));
-        Assert.Equal(1, speed.Enables);
+        string cfg;
+        using (var t = Create())
+        {
+            File.WriteAllText(Cfg(t), "[mymods_mod_speed]\nenabled = true\n");
+            t.Host.Start();
+            var speed = new SpeedModule();
+            ModHubCore.RegisterModule(speed);
+            Assert.True(ModHubCore.IsEnabled("speed"));
+            Assert.Equal(1, speed.Enables);
 
-        Assert.True(ModHubCore.Toggle("speed"));
-        Assert.Equal((false, 1), (ModHubCore.IsEnabled("speed"), speed.Disables));
-        Assert.True(ModHubCore.SetSettingValue("speed", "MAX", "4"));
-        Assert.Equal(4, ModHubCore.GetSettingValue("speed", "max"));
-        Assert.False(ModHubCore.SetSettingValue("speed", "max", "fast"));
-        Assert.False(ModHubCore.SetSettingValue("speed", "nope", 1));
-        Assert.Null(ModHubCore.GetSettingValue("nope", "max"));
-        Assert.False(ModHubCore.Toggle("nope"));
-
-        var cfg = File.ReadAllText(Cfg(t));
-        Assert.Contains("mymods_mod_speed", cfg);
+            Assert.True(ModHubCore.Toggle("speed"));
+            Assert.Equal((false, 1), (ModHubCore.IsEnabled("speed"), speed.Disables));
+            Assert.True(ModHubCore.SetSettingValue("speed", "MAX", "4"));
+            Assert.Equal(4, ModHubCore.GetSettingValue("speed", "max"));
+            Assert.False(ModHubCore.SetSettingValue("speed", "max", "fast"));
+            Assert.False(ModHubCore.SetSettingValue("speed", "nope", 1));
+            Assert.Null(ModHubCore.GetSettingValue("nope", "max"));
+            Assert.False(ModHubCore.Toggle("nope"));
+            Assert.True(ModHubCore.PhoneApi.TrySetSettingValue("speed", "turbo", true));
+            Assert.True(ModHubCore.PhoneApi.TrySetSettingValue("speed", "ratio", 2.5));
+            Assert.True(ModHubCore.PhoneApi.TrySetSettingValue("speed", "label", "fast"));
+            cfg = File.ReadAllText(Cfg(t));
+        }
+        Assert.Contains("[mymods_mod_speed]", cfg);
         Assert.Contains("enabled = false", cfg);
-        Assert.Matches("module.speed.setting.max\"? = 4", cfg);
+        Assert.Contains("\"module.speed.setting.max\" = 4", cfg);
+
+        using var next = Create();
+        File.WriteAllText(Cfg(next), cfg);
+        next.Host.Start();
+        var again = new SpeedModule();
+        ModHubCore.RegisterModule(again);
+        Assert.Equal((false, 4, true, 2.5f, "fast"), (again.Enabled, again.Max.Value, again.Turbo.Value, again.Ratio.Value, again.Label.Value));
+        Assert.Equal(cfg, File.ReadAllText(Cfg(next)));
     }
 
     [Fact]
@@ -106,7 +125,7 @@ public class ModHubCoreTests
         var api = ModHubCore.PhoneApi;
 
         var module = Assert.Single(api.GetRegistry().Modules);
-        Assert.Equal(("speed", "Speed", false, 2), (module.Id, module.Name, module.Enabled, module.Settings.Count));
+        Assert.Equal(("speed", "Speed", false, 4), (module.Id, module.Name, module.Enabled, module.Settings.Count));
         Assert.Empty(Assert.Single(api.GetModules()).Settings);
         Assert.Null(api.GetModule("nope"));
         Assert.Null(api.GetModule(null));
@@ -122,7 +141,17 @@ public class ModHubCoreTests
         Assert.False(api.TrySetModuleEnabled("nope", true));
     }
 
-    private static Button ButtonAt(string path) => GameObject.Find("ModHubApp").transform.Find(path).GetComponent<Button>();
+    /// <summary>A click as the game delivers it: the event system reaches a button only through a GraphicRaycaster on its canvas.</summary>
+    private static void Click(string path)
+    {
+        var app = GameObject.Find("ModHubApp");
+        var hits = new Il2CppSystem.Collections.Generic.List<RaycastResult>();
+        app.GetComponent<GraphicRaycaster>()?.Raycast(new PointerEventData(), hits);
+        var button = app.transform.Find(path).GetComponent<Button>();
+        Assert.True(Enumerable.Range(0, hits.Count).Any(i => hits[i].gameObject == button.gameObject), "no click reaches " + path);
+        button.Press();
+    }
+
     private static string TextAt(string path) => GameObject.Find("ModHubApp").transform.Find(path).GetComponent<Text>().text;
 
     private static void PressKey(TestHost t, KeyCode key)
@@ -139,22 +168,25 @@ public class ModHubCoreTests
         using var t = Start();
         var speed = new SpeedModule();
         ModHubCore.RegisterModule(speed);
+        ModHubCore.RegisterModuleByInfo("late", "Late", null, null, null);
         PressKey(t, KeyCode.F8);
         Assert.True(GameObject.Find("ModHubApp"));
+        Click("Content/Module_late/Toggle");
+        Assert.True(ModHubCore.IsEnabled("late"));
 
-        ButtonAt("Content/Module_speed/Toggle").Press();
+        Click("Content/Module_speed/Toggle");
         Assert.True(speed.Enabled);
         Assert.Equal("ON", TextAt("Content/Module_speed/Toggle/Text"));
 
-        ButtonAt("Content/Module_speed/Setting_max/Plus").Press();
+        Click("Content/Module_speed/Setting_max/Plus");
         Assert.Equal(6, speed.Max.Value);
-        ButtonAt("Content/Module_speed/Setting_max/Plus").Press();
+        Click("Content/Module_speed/Setting_max/Plus");
         Assert.Equal("6", TextAt("Content/Module_speed/Setting_max/Value"));
-        ButtonAt("Content/Module_speed/Setting_turbo/Toggle").Press();
+        Click("Content/Module_speed/Setting_turbo/Toggle");
         Assert.True(speed.Turbo.Value);
         Assert.Equal("On", TextAt("Content/Module_speed/Setting_turbo/Value"));
 
-        ButtonAt("Content/Mod_ModHub Core/RemoveDispensaryBtn/Inner").Press();
+        Click("Content/Mod_ModHub Core/RemoveDispensaryBtn/Inner");
         Assert.Equal("HUB - Dispensary not installed.", TextAt("Content/Mod_ModHub Core/RemoveDispensaryBtn/Inner/Text"));
 
         PressKey(t, KeyCode.F8);
@@ -168,7 +200,7 @@ public class ModHubCoreTests
         using var t = Start("HUB.Dispensary.dll");
         var data = Directory.CreateDirectory(Path.Combine(t.Root, "UserData", "HUB.Dispensary"));
         PressKey(t, KeyCode.F8);
-        ButtonAt("Content/Mod_ModHub Core/RemoveDispensaryBtn/Inner").Press();
+        Click("Content/Mod_ModHub Core/RemoveDispensaryBtn/Inner");
         Assert.Equal("Removed! Restart or load save.", TextAt("Content/Mod_ModHub Core/RemoveDispensaryBtn/Inner/Text"));
         Assert.False(data.Exists && Directory.Exists(data.FullName));
     }

@@ -191,7 +191,7 @@ public class OptasiaTests
         Assert.True(Effect<Vignette>().rounded.value);
         t.Host.RunFor(1.1f);
         var saved = File.ReadAllText(Path.Combine(t.Root, "UserData", "MelonPreferences.cfg"));
-        Assert.Contains("Optasia_Options = { Soft__bloom = 1.5, Soft__round = 1.0", saved);
+        Assert.Contains("[Optasia_Options]\nSoft__bloom = 1.5\nSoft__round = 1.0\n", saved);
     }
 
     [Fact]

@@ -41,6 +41,7 @@ namespace ModHub.Core
             _font ??= Font.CreateDynamicFontFromOSFont("Arial", 14);
             _root = new GameObject("ModHubApp");
             _root.AddComponent<Canvas>().sortingOrder = 100;
+            _root.AddComponent<GraphicRaycaster>();
             _root.AddComponent<Image>().color = ModHubUI.Background;
             var content = ModHubUI.CreateElement("Content", _root.transform).transform;
 
