@@ -171,6 +171,7 @@ public class ModHubCoreTests
         ModHubCore.RegisterModuleByInfo("late", "Late", null, null, null);
         PressKey(t, KeyCode.F8);
         Assert.True(GameObject.Find("ModHubApp"));
+        Assert.NotNull(GameObject.Find("ModHubApp").transform.Find("Content/Module_late/Toggle").GetComponent<Image>().sprite); // pill on the first open
         Click("Content/Module_late/Toggle");
         Assert.True(ModHubCore.IsEnabled("late"));
 
