@@ -155,10 +155,11 @@ internal static class MessagesAppPatch
 
         var messageImage = Helper.GetModImageOverrideFileName() + ".png";
 
-        image.sprite = SpriteLoader.LoadSprite(messageImage);
-        // A missing or unloadable file leaves the sprite null and wasOverridden false, so SetBG
-        // supplies the background.
-        if (!image.sprite) return;
+        var sprite = SpriteLoader.LoadSprite(messageImage);
+        // A missing or unloadable file keeps the original sprite and leaves wasOverridden false,
+        // so SetBG supplies the background.
+        if (!sprite) return;
+        image.sprite = sprite;
         Logs.LogSuccess("Set custom message wallpaper as " + messageImage + "!");
         wasOverridden = true;
     }
