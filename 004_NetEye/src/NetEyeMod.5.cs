@@ -468,11 +468,12 @@ namespace NetEye
                 try { Feat_OnLoad(claimOk ? folderPath : ""); }  // runs even when nothing was loaded
                     catch (Exception fe) { if (_dbg) MelonLogger.Error("[NetEye] Feat_OnLoad: " + fe.Message); }
 
-                // The load counts as clean when there was no file, or when at least as many
-                // cameras and names came back as the file holds. Example: three C| lines that all
-                // fail to parse leave 0 of 3, so the empty-list save guard stays armed.
-                _camerasLoadOk = !fileExists || (_cameras.Count >= fileCamCount
-                                                 && VanillaMetaCount() >= fileNameCount);
+                // The load counts as clean when the folder was claimed and either there was no
+                // file, or at least as many cameras and names came back as the file holds.
+                // Example: three C| lines that all fail to parse leave 0 of 3, so the empty-list
+                // save guard stays armed.
+                _camerasLoadOk = claimOk && (!fileExists || (_cameras.Count >= fileCamCount
+                                                 && VanillaMetaCount() >= fileNameCount));
                 _camerasLoaded = true;
                 _camerasDirty = false;
                 _loadedFromFolder = folderName;

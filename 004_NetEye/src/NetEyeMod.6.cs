@@ -167,7 +167,9 @@ namespace NetEye
             if (!_camerasLoaded || string.IsNullOrEmpty(_camerasPath)) return;
             SaveCameras();
             string dir = Path.GetDirectoryName(_camerasPath);
-            if (!string.IsNullOrEmpty(dir))
+            // While the load is not clean (a folder that could not be claimed) the feature file is
+            // left as it is, like the camera file.
+            if (!string.IsNullOrEmpty(dir) && _camerasLoadOk)
             {
                 // A feature save failure is logged only; the camera file above is already written.
                 try { Feat_OnSave(dir); }
