@@ -107,7 +107,7 @@ namespace TheRegulars.Engine
                            string.Equals(data.GroupId, crew.Id, System.StringComparison.OrdinalIgnoreCase);
             mgr.QueueCustomerGroup(crew.Id.ToLowerInvariant());
             // Only report success when the game actually has this crew coming now.
-            if (data.Phase != SpecialCustomerPhase.Coming || !string.Equals(data.GroupId, crew.Id, System.StringComparison.Ordinal))
+            if (data.Phase != SpecialCustomerPhase.Coming || !string.Equals(data.GroupId, crew.Id, System.StringComparison.OrdinalIgnoreCase))
                 return ActionResult.Fail("The game didn't accept the call-in");
             string verb = CrewCatalog.Verb(mgr, crew.Id);
             Log.Info((earlier ? "Brought the " : "Called in the ") + crew.Name + " sooner (they arrive after the next sleep).");
