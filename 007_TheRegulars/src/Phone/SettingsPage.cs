@@ -153,6 +153,12 @@ internal sealed class SettingsPage : IAppPage
     /// </summary>
     private int _lastCrewCount = -1;
     private readonly List<PageKit.FaceSlot> _crewFaces = new();
+    /// <summary>
+    /// The crew switches and their resync actions, so a rebuild can drop the old ones from the
+    /// shared lists.
+    /// </summary>
+    private readonly List<IControl> _crewSwitches = new();
+    private readonly List<Action> _crewResync = new();
 
     private void RefreshCrewsCard()
     {
@@ -179,6 +185,10 @@ internal sealed class SettingsPage : IAppPage
         // until then.
         for (int i = _crewsHost.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(_crewsHost.GetChild(i).gameObject);
         _crewFaces.Clear();
+        for (int i = 0; i < _crewSwitches.Count; i++) _hostOnlyControls.Remove(_crewSwitches[i]);
+        for (int i = 0; i < _crewResync.Count; i++) _resync.Remove(_crewResync[i]);
+        _crewSwitches.Clear();
+        _crewResync.Clear();
         // New rows need the read-only state painted at the next refresh.
         _lastKnownHost = null;
 
@@ -197,7 +207,10 @@ internal sealed class SettingsPage : IAppPage
             // the skip flag.
             var sw = Ui.Switch(row, !Settings.IsCrewSkipped(crewId), v => _shell.RunGuarded("settings.crewskip", () => Settings.SetCrewSkipped(crewId, !v)));
             _hostOnlyControls.Add(sw);
-            _resync.Add(() => sw.Set(!Settings.IsCrewSkipped(crewId)));
+            _crewSwitches.Add(sw);
+            Action resync = () => sw.Set(!Settings.IsCrewSkipped(crewId));
+            _resync.Add(resync);
+            _crewResync.Add(resync);
         }
     }
 
