@@ -470,7 +470,9 @@ internal static class Ui
         // Half the size is used as the outline radius, making the ring a full circle; for example,
         // size 48 gives radius 24. It is at least 1 so small sizes stay valid.
         var ringPad = Mathf.Max(1, Mathf.RoundToInt(size / 2f));
-        var ring = Img(root, ringColor, Sprites.RoundedOutline(ringPad, Mathf.RoundToInt(3f)), raycast: false);
+        var ringRt = Node("Ring", root);
+        Stretch(ringRt, 0, 0, 0, 0);
+        var ring = Img(ringRt, ringColor, Sprites.RoundedOutline(ringPad, Mathf.RoundToInt(3f)), raycast: false);
         ring.raycastTarget = false;
         var control = new FaceCircleControl(root, fallback, photo, ring);
         control.SetFace(face);
