@@ -186,8 +186,11 @@ namespace QuadeMex
             {
                 // GetKeyDown is true for one frame only, so a held arrow gives one step per press.
                 // The next frame's 0 clears the repeat state.
-                if (Input.GetKeyDown(KeyCode.UpArrow)) goUp = true;
-                if (Input.GetKeyDown(KeyCode.DownArrow)) goDown = true;
+                using (InputBlockGate.Bypass())
+                {
+                    if (Input.GetKeyDown(KeyCode.UpArrow)) goUp = true;
+                    if (Input.GetKeyDown(KeyCode.DownArrow)) goDown = true;
+                }
             }
             catch { }
 
