@@ -230,7 +230,10 @@ namespace QuadeMex
                 try
                 {
                     if (_isReentrantDeferredCall)
+                    {
+                        LocationPickerUI.ClearLastHandled();
                         return true; // Original vanilla call made inside the deferred callback — let it pass.
+                    }
 
                     if (!NPCHelper.TryGetInfo(__instance?.NPC, out var guidStr, out var npcName))
                         return true;
@@ -874,7 +877,7 @@ namespace QuadeMex
             try {
                 // Every input source has its own try, so a failing gamepad call does not stop
                 // keyboard input from the same frame.
-                bool cancel = false; try { cancel = GamepadHelper.WasCancelPressed(); } catch { } if (!cancel) { try { if (Input.GetKeyDown(KeyCode.Escape)) cancel = true; } catch { } }
+                bool cancel = false; try { cancel = GamepadHelper.WasCancelPressed(); } catch { } if (!cancel && !_searchHasFocus) { try { if (Input.GetKeyDown(KeyCode.Escape)) cancel = true; } catch { } }
                 if (cancel) { Main.DebugLog("[LocationPicker] Cancel"); Cancel(); return; }
                 try { bool lb = false, rb = false; try { lb = GamepadHelper.WasLBPressed(); } catch { } try { rb = GamepadHelper.WasRBPressed(); } catch { }
                     // LB and RB step through the four sort modes and wrap around, always switching
