@@ -538,8 +538,10 @@ namespace QuadeMex
         {
             // Entries are joined with ", ". LoadListsFromPrefs trims the space off again when it
             // reads them back.
-            prefFavoriteLocations.Value = string.Join(", ", FavoriteLocations);
-            prefBannedLocations.Value = string.Join(", ", BannedLocations);
+            string favoriteText = string.Join(", ", FavoriteLocations);
+            string bannedText = string.Join(", ", BannedLocations);
+            prefFavoriteLocations.Value = favoriteText;
+            prefBannedLocations.Value = bannedText;
             catMain.SaveToFile(false);
         }
 
