@@ -744,9 +744,8 @@ namespace QuadeMex
                             try { nav = GamepadHelper.GetNav2D(Time.unscaledTime); } catch { }
                         }
 
-                        // Arrow keys are read only when the pad gave no direction. isPressed is
-                        // true on every frame a key is held, so a held arrow moves focus once per
-                        // frame.
+                        // Arrow keys are read only when the pad gave no direction. Only the frame
+                        // a key goes down counts, so each tap moves focus once.
                         if (nav == Vector2.zero)
                         {
                             try
@@ -754,19 +753,19 @@ namespace QuadeMex
                                 Keyboard kbd = Keyboard.current;
                                 if (kbd != null)
                                 {
-                                    if (kbd.upArrowKey.isPressed) nav.y = 1f;
-                                    else if (kbd.downArrowKey.isPressed) nav.y = -1f;
-                                    if (kbd.leftArrowKey.isPressed) nav.x = -1f;
-                                    else if (kbd.rightArrowKey.isPressed) nav.x = 1f;
+                                    if (kbd.upArrowKey.wasPressedThisFrame) nav.y = 1f;
+                                    else if (kbd.downArrowKey.wasPressedThisFrame) nav.y = -1f;
+                                    if (kbd.leftArrowKey.wasPressedThisFrame) nav.x = -1f;
+                                    else if (kbd.rightArrowKey.wasPressedThisFrame) nav.x = 1f;
                                 }
                                 else
                                 {
                                     using (InputBlockGate.Bypass())
                                     {
-                                        if (Input.GetKey(KeyCode.UpArrow)) nav.y = 1f;
-                                        else if (Input.GetKey(KeyCode.DownArrow)) nav.y = -1f;
-                                        if (Input.GetKey(KeyCode.LeftArrow)) nav.x = -1f;
-                                        else if (Input.GetKey(KeyCode.RightArrow)) nav.x = 1f;
+                                        if (Input.GetKeyDown(KeyCode.UpArrow)) nav.y = 1f;
+                                        else if (Input.GetKeyDown(KeyCode.DownArrow)) nav.y = -1f;
+                                        if (Input.GetKeyDown(KeyCode.LeftArrow)) nav.x = -1f;
+                                        else if (Input.GetKeyDown(KeyCode.RightArrow)) nav.x = 1f;
                                     }
                                 }
                             }
@@ -2077,12 +2076,12 @@ namespace QuadeMex
             // centre is within half the current height.
             if (best == -1)
             {
-                if (dir.y < -0.5f)
+                if (dir.y > 0.5f)
                 {
                     int next = _focusIndex + 1;
                     if (next < _focusList.Count) best = next;
                 }
-                else if (dir.y > 0.5f)
+                else if (dir.y < -0.5f)
                 {
                     int prev = _focusIndex - 1;
                     if (prev >= 0) best = prev;
