@@ -685,7 +685,7 @@ public static partial class BodyArmor
                     var clothingArmor = AsClothingListing(listing);
                     if (armorListing == null)
                         armorListing = clothingArmor;
-                    else if (!ReferenceEquals(armorListing, listing))
+                    else if (armorListing.Pointer != listing.Pointer)
                         extraArmorListings.Add(listing);
                 }
                 else if (vestTemplate == null && IsVanillaVestDefinition(AsClothing(listing.Item)))
