@@ -27,6 +27,7 @@ public class SerializedFootPatrol
     public int maxMembers = 2;
     public int intensityRequirement = 0;
     public bool onlyIfCurfew = false;
+    [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     public List<string> days = new() { "mon", "tue", "wed", "thu", "fri", "sat", "sun" };
     public List<SerializedWaypoint> waypoints = new();
 }
@@ -37,6 +38,7 @@ public class SerializedVehiclePatrol
     public int startTime = 2000;
     public int intensityRequirement = 1;
     public bool onlyIfCurfew = false;
+    [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     public List<string> days = new() { "mon", "tue", "wed", "thu", "fri", "sat", "sun" };
     public List<SerializedWaypoint> waypoints = new();
 }
