@@ -347,9 +347,10 @@ public static partial class OfficerPool
         for (int t = 0; t < maxAttempts; t++)
         {
             // The cursor advances on every attempt, including failed ones, and it is shared by all
-            // stations and callers. Only Clear resets it. Since the row is slot / 4, later calls
-            // start probing rows further from the door. The 32 attempts span eight rows.
-            int slot = _spreadCursor++;
+            // stations and callers. It wraps back to slot 0 after 32 slots, so probing stays within
+            // the first eight rows from the door. The 32 attempts span those eight rows.
+            int slot = _spreadCursor;
+            _spreadCursor = (slot + 1) % maxAttempts;
             if (TryGetStreetNavPoint(station, slot, out dest, ignore))
                 return true;
         }
