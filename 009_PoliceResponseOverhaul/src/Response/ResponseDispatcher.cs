@@ -62,6 +62,7 @@ namespace PoliceResponseOverhaul.Response
         /// This is true while ProcessQueue runs, which keeps Tick from starting a second one.
         /// </summary>
         private static bool _running;
+        private static object? _queueRoutine;
         private static float _lastDispatchTime;
         private static float _nextChaseRefresh;
         private static float _nextVehicleReclaim;
@@ -90,6 +91,11 @@ namespace PoliceResponseOverhaul.Response
         public static void StandDown()
         {
             Queue.Clear();
+            if (_queueRoutine != null)
+            {
+                MelonCoroutines.Stop(_queueRoutine);
+                _queueRoutine = null;
+            }
             _running = false;
             _deathsTowardResponse = 0;
 
@@ -183,7 +189,7 @@ namespace PoliceResponseOverhaul.Response
             AlertNearbyUnits();
             RefreshVehicleChases();
             if (!_running && Queue.Count > 0)
-                MelonCoroutines.Start(ProcessQueue());
+                _queueRoutine = MelonCoroutines.Start(ProcessQueue());
         }
 
         // ---- queueing ----------------------------------------------------
