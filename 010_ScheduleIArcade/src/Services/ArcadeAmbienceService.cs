@@ -69,6 +69,7 @@ internal sealed class ArcadeAmbienceService : IDisposable
         // In Unity 0 is the highest priority and 256 is the lowest.
         _source.priority = 128;
         _source.bypassReverbZones = true;
+        _source.clip = _clip;
 
         LoadClipIfNeeded();
     }
