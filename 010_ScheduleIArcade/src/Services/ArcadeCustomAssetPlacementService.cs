@@ -450,8 +450,8 @@ internal sealed class ArcadeCustomAssetPlacementService : IDisposable
             return;
 
         var asset = _activeAsset;
-        asset.Root.localPosition = _ghost.transform.localPosition;
-        asset.Root.localRotation = _ghost.transform.localRotation;
+        asset.Root.position = _ghost.transform.position;
+        asset.Root.rotation = _ghost.transform.rotation;
         asset.Root.gameObject.SetActive(true);
         _ghost.SetActive(false);
 
@@ -641,7 +641,7 @@ internal sealed class ArcadeCustomAssetPlacementService : IDisposable
 
         foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
         {
-            if (renderer == null || !renderer.enabled)
+            if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy)
                 continue;
 
             var b = renderer.bounds;
