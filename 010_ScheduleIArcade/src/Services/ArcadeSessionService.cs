@@ -117,6 +117,15 @@ internal sealed class ArcadeSessionService : IDisposable
                 LastStartFailure = "MACHINE COULD NOT START — NO CHARGE";
 
             MelonLogger.Error($"Failed to start cabinet {cabinet.Id}: {exception}");
+            if (_activeGame == game)
+            {
+                _tvView.Exit();
+                RestoreOriginalScreen();
+                cabinet.IsOccupied = false;
+                _activeGame = null;
+                _activeCabinet = null;
+                _screenMaterial = null;
+            }
             // Stop on a partly started game may throw. It is ignored so Dispose still runs.
             try { game.Stop(); } catch { }
             game.Dispose();
