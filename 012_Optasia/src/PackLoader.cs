@@ -98,7 +98,6 @@ internal static class PackLoader
         if (!recorded.Contains(h) && !Shipped01.Contains(h))
         {
           kept++;
-          now.Add(h);
           continue;
         }
       }
