@@ -227,12 +227,19 @@ public class OptasiaTests
             Assert.Contains("\"name\": \"Warm\"", written);
             Assert.Contains("BuiltinsWrittenFor = \"0.2.5\"", File.ReadAllText(Path.Combine(t.Root, "UserData", "MelonPreferences.cfg")));
         }
+        string cfg;
         using (var t = Start("[Optasia]\nBuiltinsWrittenFor = \"0.2.4\"\n", ("Optasia/Warm/pack.json", """{ "name": "Mine" }""")))
         {
             Assert.Equal("""{ "name": "Mine" }""", File.ReadAllText(Path.Combine(t.Root, "Mods", "Optasia", "Warm", "pack.json")));
             Assert.True(t.Logged("Shipped packs: 0 file(s) written to") && t.Logged("1 left alone (edited by you)."));
+            cfg = File.ReadAllText(Path.Combine(t.Root, "UserData", "MelonPreferences.cfg"));
         }
-        string cfg;
+        // The next version's install still keeps the edit: it was not recorded as shipped.
+        using (var t = Start(cfg.Replace("BuiltinsWrittenFor = \"0.2.5\"", "BuiltinsWrittenFor = \"0.2.4\""), ("Optasia/Warm/pack.json", """{ "name": "Mine" }""")))
+        {
+            Assert.Equal("""{ "name": "Mine" }""", File.ReadAllText(Path.Combine(t.Root, "Mods", "Optasia", "Warm", "pack.json")));
+            Assert.True(t.Logged("1 left alone (edited by you)."));
+        }
         using (var t = Start("[ShaderPacks]\nActivePack = \"Old\"\nStrength = 0.5\n", ("ShaderPacks/Old/pack.json", Soft)))
         {
             Assert.False(Directory.Exists(Path.Combine(t.Root, "Mods", "ShaderPacks")));
