@@ -406,6 +406,23 @@ public class NetEyeCameraTests
             Assert.Equal(line, File.ReadAllLines(Path.Combine(DataDir(t) + ".old_1", "cameras.txt"))[0]);
             Assert.Equal("1234|Westville Crew", File.ReadAllText(Path.Combine(DataDir(t), "save_id.txt")).Trim());
         }
+        // With ".old_1" to ".old_999" all taken the folder cannot be moved aside: it is not
+        // loaded, and a save leaves the other world's cameras and features alone.
+        const string feature = "10_1_10|1|1|1|0|1|0|30|1|0|Back";
+        using (var t = NetEyeTests.Start(h =>
+        {
+            Directory.CreateDirectory(DataDir(h));
+            File.WriteAllText(Path.Combine(DataDir(h), "save_id.txt"), "7|Other Crew\n");
+            File.WriteAllText(Path.Combine(DataDir(h), "cameras.txt"), line + "\n");
+            File.WriteAllText(Path.Combine(DataDir(h), "features.txt"), feature + "\n");
+            for (int i = 1; i < 1000; i++) Directory.CreateDirectory(DataDir(h) + ".old_" + i);
+        }))
+        {
+            Assert.Empty(Cams);
+            Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
+            Assert.Contains(line, File.ReadAllLines(Path.Combine(DataDir(t), "cameras.txt")));
+            Assert.Contains(feature, File.ReadAllLines(Path.Combine(DataDir(t), "features.txt")));
+        }
         using var t2 = NetEyeTests.Start(h =>
         {
             var old = Path.Combine(h.Root, "PersistentData", "Saves", "SaveGame_1", "Mods", "NetEye");
