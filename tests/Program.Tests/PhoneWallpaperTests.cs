@@ -8,6 +8,7 @@ using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -302,6 +303,21 @@ public class PhoneWallpaperTests
         t.Host.Frames(2);
         Assert.Equal("<color=#468003>Low standards.</color>", app.standardsTooltip.text);
         Assert.Equal("<color=red>Hostile</color>", app.relationshipTooltip.text);
+    }
+
+    [Fact]
+    public void Without_dark_mode_or_a_message_image_the_messages_background_keeps_the_game_sprite()
+    {
+        using var t = Start("DarkMode = false\n");
+        // The stand-in world gives the background no sprite: the next game's gets the game's own as its scene loads, before the app starts.
+        var original = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
+        SceneManager.sceneLoaded += new UnityEngine.Events.UnityAction<Scene, LoadSceneMode>((_, _) =>
+        {
+            if (Find<MessagesApp>() is { } app) app.transform.Find("Container/Background").GetComponent<Image>().sprite = original;
+        });
+        t.Host.LoadScene("Menu");
+        t.Host.LoadScene("Main");
+        Assert.Same(original, Find<MessagesApp>().transform.Find("Container/Background").GetComponent<Image>().sprite);
     }
 
     [Fact]
