@@ -379,7 +379,9 @@ public class PoliceResponseOverhaulTests
     {
         const string routes = """
             { "extraFootPatrols": [ { "name": "Harbor Loop", "startTime": 0, "endTime": 2359,
-                "waypoints": [ { "x": 40, "y": 0, "z": 40 }, { "x": 60, "y": 0, "z": 40 } ] } ] }
+                "waypoints": [ { "x": 40, "y": 0, "z": 40 }, { "x": 60, "y": 0, "z": 40 } ] },
+              { "name": "Weekend Loop", "startTime": 0, "endTime": 2359, "days": [ "sat" ],
+                "waypoints": [ { "x": -40, "y": 0, "z": 40 }, { "x": -60, "y": 0, "z": 40 } ] } ] }
             """;
         using var t = Start(beforeInit: root =>
         {
@@ -391,6 +393,10 @@ public class PoliceResponseOverhaulTests
         var route = GameObject.Find("PRO_Route_Harbor Loop").GetComponent<FootPatrolRoute>();
         Assert.Equal(1, PoliceResponseOverhaul.Ambient.AmbientLaw.CountOfficersOnRoute(route));
         Assert.Equal(1, OfficerPool.AmbientExtraCount);
+        Assert.Null(GameObject.Find("PRO_Route_Weekend Loop")); // day 0 is a Monday; this one walks on Saturdays only
+        TimeManager.Instance.ElapsedDays = 5;
+        RunUntil(t, () => GameObject.Find("PRO_Route_Weekend Loop"), 10f);
+        Assert.NotNull(GameObject.Find("PRO_Route_Weekend Loop"));
 
         var settings = LawManager.Instance.Settings;
         var vanilla = settings.Patrols[0];
