@@ -202,6 +202,25 @@ public class QuadeMexTests
     }
 
     [Fact]
+    public void A_deal_accepted_outside_the_messages_app_goes_through_the_picker_every_time()
+    {
+        using var t = Start();
+        Main.prefMode.Value = Main.DealMode.Closest;
+        var beth = Customer("Beth");
+        beth.PlayerAcceptedContract(EDealWindow.Night);
+        t.Host.Frames(4);
+        Click(t, "Park");
+        Click(t, "CONFIRM: Park", 4);
+        Assert.Equal("Park", Loc(beth));
+        beth.HandoverChosen();
+        beth.OfferedContractInfo = new Il2CppScheduleOne.Quests.ContractInfo { DeliveryLocationGUID = Guid("Church") };
+        beth.PlayerAcceptedContract(EDealWindow.Morning);
+        t.Host.Frames(4);
+        Assert.True(LocationPickerUI.IsActive);
+        Assert.Null(beth.CurrentContract);
+    }
+
+    [Fact]
     public void Picker_rows_are_clicked_starred_and_confirmed_with_the_mouse()
     {
         using var t = Start();
@@ -519,8 +538,11 @@ public class QuadeMexTests
             Tap(t, KeyCode.F1);
             Click(t, "Favorites");
             Click(t, "3");
-            Main.FavoriteLocations.Add("Motel");
+            Main.prefBannedLocations.Value = "Motel";
+            Main.FavoriteLocations.Add("Motel"); // as the picker's star does: favourite and unban
+            Main.BannedLocations.Remove("Motel");
             Main.SaveListsToPrefs();
+            Assert.Empty(Main.BannedLocations);
             cfg = File.ReadAllText(Path.Combine(t.Root, "UserData", "MelonPreferences.cfg"));
         }
         Assert.Contains("[LORVOZASmartDealLocation]", cfg);
@@ -533,6 +555,7 @@ public class QuadeMexTests
             Assert.Equal(Main.DealMode.Favorites, Main.CurrentMode);
             Assert.Equal(50, Main.MaxContractsPerLocation);
             Assert.Contains("Motel", Main.FavoriteLocations);
+            Assert.Empty(Main.BannedLocations);
         }
     }
 }
