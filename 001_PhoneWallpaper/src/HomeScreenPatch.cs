@@ -36,7 +36,7 @@ internal static class HomeScreenPatch {
   private static Button? closeButton;
   private static GameObject? console;
   private static Coroutine? delayCoroutine;
-  private const string S = "Net: <color=green>$</color>";
+  private const string NET_WORTH_PREFIX = "Net: <color=green>$</color>";
 
   [HarmonyPatch(typeof(HomeScreen), nameof(HomeScreen.Start))]
   [HarmonyPostfix]
@@ -74,7 +74,7 @@ internal static class HomeScreenPatch {
 
     // Net worth with no decimals and group separators, for example 1234567 shown as 1,234,567 in
     // the current culture.
-    SpriteLoader.SetTextMessage(PhoneText, S + $"{moneyManager.GetNetWorth():N0}");
+    SpriteLoader.SetTextMessage(PhoneText, NET_WORTH_PREFIX + $"{moneyManager.GetNetWorth():N0}");
   }
 
   [HarmonyPatch(typeof(HomeScreen), nameof(HomeScreen.Update))]

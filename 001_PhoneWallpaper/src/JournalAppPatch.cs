@@ -15,13 +15,13 @@ namespace PhoneWallpaper;
 [HarmonyPatch]
 internal static class JournalAppPatch {
   private static bool hasTriggered;
-  private const string B = "Background";
-  private const string C = "Container/";
-  private const string D = "Container/Details/";
-  private const string O = "OuterContainer/";
-  private const string T = "Container/Tasks/";
-  private const string TI = "Title";
-  private const string TXT = "Text (Legacy)";
+  private const string BACKGROUND = "Background";
+  private const string CONTAINER_PATH = "Container/";
+  private const string DETAILS_PATH = "Container/Details/";
+  private const string OUTER_CONTAINER_PATH = "OuterContainer/";
+  private const string TASKS_PATH = "Container/Tasks/";
+  private const string TITLE = "Title";
+  private const string LEGACY_TEXT = "Text (Legacy)";
 
   [HarmonyPatch(typeof(JournalApp), nameof(JournalApp.Awake))]
   [HarmonyPostfix]
@@ -64,7 +64,7 @@ internal static class JournalAppPatch {
       return;
     }
 
-    SpriteLoader.SetTextColor(t, TI, Colors._WhiteColor);
+    SpriteLoader.SetTextColor(t, TITLE, Colors._WhiteColor);
     SpriteLoader.SetTextColor(t, "Description", Colors._WhiteColor);
     SpriteLoader.SetTextColor(t, "OuterContainer/Text (Legacy)", Colors._WhiteColor);
     // The ShowOnMap label alone is set to black, and it is the only call here that passes the

@@ -21,37 +21,38 @@ internal static class MessagesAppPatch
     private static bool wasOverridden;
 
     // Constants
-    private const string B = "Background";
+    private const string BACKGROUND = "Background";
     /// <summary>
-    /// Path fragments are joined into Find paths. For example, C + D + T + B gives
+    /// Path fragments are joined into Find paths. For example, CONTAINER_PATH +
+    /// DIALOGUE_SCREEN_PATH + TOPBAR_PATH + BACKGROUND gives
     /// "Container/DialogueScreen/Topbar/Background".
     /// </summary>
-    private const string C = "Container/";
-    private const string CC = "ConversationContainers";
-    private const string CB = "CancelButton";
-    private const string COB = "ComposeButton";
-    private const string D = "DialogueScreen/";
-    private const string DE = "Debt/Container/";
-    private const string I = "IconMask";
-    private const string M = "MessagesApp";
-    private const string P = "Preview";
-    private const string S = "SenderInterface/Menu/";
-    private const string T = "Topbar/";
-    private const string TL = "/Text (Legacy)";
+    private const string CONTAINER_PATH = "Container/";
+    private const string CONVERSATION_CONTAINERS = "ConversationContainers";
+    private const string CANCEL_BUTTON = "CancelButton";
+    private const string COMPOSE_BUTTON = "ComposeButton";
+    private const string DIALOGUE_SCREEN_PATH = "DialogueScreen/";
+    private const string DEBT_CONTAINER_PATH = "Debt/Container/";
+    private const string ICON_MASK = "IconMask";
+    private const string MESSAGES_APP = "MessagesApp";
+    private const string PREVIEW = "Preview";
+    private const string SENDER_MENU_PATH = "SenderInterface/Menu/";
+    private const string TOPBAR_PATH = "Topbar/";
+    private const string LEGACY_TEXT_SUFFIX = "/Text (Legacy)";
 
-    private const string UNF = "Unfriendly";
-    private const string NEU = "Neutral";
-    private const string FRI = "Friendly";
-    private const string LOY = "Loyal";
+    private const string UNFRIENDLY = "Unfriendly";
+    private const string NEUTRAL = "Neutral";
+    private const string FRIENDLY = "Friendly";
+    private const string LOYAL = "Loyal";
 
-    private const string LS = "Low standards.";
-    private const string VLS = "Very Low standards.";
-    private const string MS = "Moderate standards.";
-    private const string HS = "High standards.";
+    private const string LOW_STANDARDS = "Low standards.";
+    private const string VERY_LOW_STANDARDS = "Very Low standards.";
+    private const string MODERATE_STANDARDS = "Moderate standards.";
+    private const string HIGH_STANDARDS = "High standards.";
 
-    private const string HOS = "Hostile";
+    private const string HOSTILE = "Hostile";
 
-    private const string MC = "<color=#6400FF>";
+    private const string PURPLE_COLOR_TAG = "<color=#6400FF>";
     private const string END = "</color>";
 
     [HarmonyPatch(typeof(MessagesApp), "Start")]
@@ -73,7 +74,7 @@ internal static class MessagesAppPatch
         var toolTip = __instance.relationshipTooltip.transform;
         if (toolTip)
         {
-            SpriteLoader.SetImageDisabled(toolTip, B);
+            SpriteLoader.SetImageDisabled(toolTip, BACKGROUND);
             AddOutLine(toolTip);
         }
 
@@ -82,20 +83,20 @@ internal static class MessagesAppPatch
         // regardless of dark mode.
         OverrideBG(instanceTransform);
 
-        SpriteLoader.SetImageDisabled(instanceTransform, C + D + T + "Background");
-        SpriteLoader.SetImageDisabled(instanceTransform, C + D + T + "IconMask");
-        SpriteLoader.SetImageDisabled(instanceTransform, C + D + T + "Debt/Container/Content/Background");
+        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "Background");
+        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "IconMask");
+        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "Debt/Container/Content/Background");
 
         // Everything below, including the SetBG fallback background, applies only in dark mode.
         if (!PhoneWallpaperConfig.DarkMode.Value) return;
-        SpriteLoader.SetTextColor(instanceTransform, C + D + T + "Debt/Container/DebtHeader", Helper.Colors._WhiteColor);
+        SpriteLoader.SetTextColor(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "Debt/Container/DebtHeader", Helper.Colors._WhiteColor);
 
         var dialogNameText = __instance.dialoguePageNameText.transform;
         if (dialogNameText)
         {
             // The Background image sits on the name text's parent.
             var bg = dialogNameText.GetParent();
-            SpriteLoader.SetImageColor(bg, B, Helper.Colors._DarkGrayColor);
+            SpriteLoader.SetImageColor(bg, BACKGROUND, Helper.Colors._DarkGrayColor);
             SpriteLoader.SetTextColor(dialogNameText, string.Empty, Helper.Colors._WhiteColor);
         }
 
@@ -146,7 +147,7 @@ internal static class MessagesAppPatch
             return;
         }
         
-        var image = t.Find(C + B).GetComponent<Image>();
+        var image = t.Find(CONTAINER_PATH + BACKGROUND).GetComponent<Image>();
         if (!image)
         {
             Logs.LogError("OverrideBG image is null!");
@@ -176,10 +177,10 @@ internal static class MessagesAppPatch
         // Offline, a plain dark gray fill replaces the downloaded image.
         if (!Helper.HasInternet())
         {
-            SpriteLoader.SetImageColor(t, C + B, Helper.Colors._DarkGrayColor);
+            SpriteLoader.SetImageColor(t, CONTAINER_PATH + BACKGROUND, Helper.Colors._DarkGrayColor);
             return;
         }
-        PhoneSettings.ChangeMSGWallpaperFromURL(t, C + B);
+        PhoneSettings.ChangeMSGWallpaperFromURL(t, CONTAINER_PATH + BACKGROUND);
     }
 
     private static void ProcessSlider(Transform entry)
@@ -214,16 +215,16 @@ internal static class MessagesAppPatch
         // Text that is not one of the known labels is left unchanged.
         switch (orgText)
         {
-            case LS:
+            case LOW_STANDARDS:
                 tip.text = "<color=#468003>" + orgText + END;
                 break;
-            case VLS:
+            case VERY_LOW_STANDARDS:
                 tip.text = "<color=#6E1102>" + orgText + END;
                 break;
-            case MS:
+            case MODERATE_STANDARDS:
                 tip.text = "<color=#04C9C6>" + orgText + END;
                 break;
-            case HS:
+            case HIGH_STANDARDS:
                 tip.text = "<color=#750273>" + orgText + END;
                 break;
         }
@@ -240,19 +241,19 @@ internal static class MessagesAppPatch
         var orgText = tip.text;
         switch (orgText)
         {
-            case HOS:
+            case HOSTILE:
                 tip.text = "<color=red>" + orgText + END;
                 break;
-            case UNF:
+            case UNFRIENDLY:
                 tip.text = "<color=orange>" + orgText + END;
                 break;
-            case NEU:
+            case NEUTRAL:
                 tip.text = "<color=#C2C2C2>" + orgText + END;
                 break;
-            case FRI:
+            case FRIENDLY:
                 tip.text = "<color=#0068FF>" + orgText + END;
                 break;
-            case LOY:
+            case LOYAL:
                 tip.text = "<color=green>" + orgText + END;
                 break;
         }
@@ -287,14 +288,14 @@ internal static class MessagesAppPatch
         }
         
         // Get Transforms on start
-        var conversationContainers = t.Find(C + D + CC);
+        var conversationContainers = t.Find(CONTAINER_PATH + DIALOGUE_SCREEN_PATH + CONVERSATION_CONTAINERS);
         if (!conversationContainers)
         {
             Logs.LogError("MessagesApp ConversationContainers is null!");
             return;
         }
 
-        var content = t.Find(C + "Home/Scroll View/Viewport/Content");
+        var content = t.Find(CONTAINER_PATH + "Home/Scroll View/Viewport/Content");
         if (!content)
         {
             Logs.LogError("MessagesApp Content is null!");
@@ -326,19 +327,19 @@ internal static class MessagesAppPatch
         
         var responses = "Responses/";
 
-        SpriteLoader.SetImageColor(t, responses + B, Helper.Colors._DarkGrayColor);
+        SpriteLoader.SetImageColor(t, responses + BACKGROUND, Helper.Colors._DarkGrayColor);
         
-        SpriteLoader.SetImageColor(t, S + B, Helper.Colors._DarkGrayColor);
-        SpriteLoader.SetImageColor(t, S + CB, Helper.Colors._CancelColor);
-        SpriteLoader.SetImageColor(t, S + COB + "/Image", Helper.Colors._DarkGrayColor);
+        SpriteLoader.SetImageColor(t, SENDER_MENU_PATH + BACKGROUND, Helper.Colors._DarkGrayColor);
+        SpriteLoader.SetImageColor(t, SENDER_MENU_PATH + CANCEL_BUTTON, Helper.Colors._CancelColor);
+        SpriteLoader.SetImageColor(t, SENDER_MENU_PATH + COMPOSE_BUTTON + "/Image", Helper.Colors._DarkGrayColor);
 
-        SpriteLoader.SetButtonHighlightColors(t, S + CB, Helper.Colors._CancelHighlightColor);
-        SpriteLoader.SetButtonHighlightColors(t, S + COB, Helper.Colors._ComposeHighlightColor);
+        SpriteLoader.SetButtonHighlightColors(t, SENDER_MENU_PATH + CANCEL_BUTTON, Helper.Colors._CancelHighlightColor);
+        SpriteLoader.SetButtonHighlightColors(t, SENDER_MENU_PATH + COMPOSE_BUTTON, Helper.Colors._ComposeHighlightColor);
 
-        SpriteLoader.SetTextColor(t, S + "SendTitle", Helper.Colors._WhiteColor);
-        SpriteLoader.SetTextColor(t, S + CB + TL, Helper.Colors._WhiteColor);
-        SpriteLoader.SetTextColor(t, S + COB + TL, Helper.Colors._GrayColor, true);
-        SpriteLoader.SetTextMessage(t, S + COB + TL, "Send Message...");
+        SpriteLoader.SetTextColor(t, SENDER_MENU_PATH + "SendTitle", Helper.Colors._WhiteColor);
+        SpriteLoader.SetTextColor(t, SENDER_MENU_PATH + CANCEL_BUTTON + LEGACY_TEXT_SUFFIX, Helper.Colors._WhiteColor);
+        SpriteLoader.SetTextColor(t, SENDER_MENU_PATH + COMPOSE_BUTTON + LEGACY_TEXT_SUFFIX, Helper.Colors._GrayColor, true);
+        SpriteLoader.SetTextMessage(t, SENDER_MENU_PATH + COMPOSE_BUTTON + LEGACY_TEXT_SUFFIX, "Send Message...");
     }
 
     private static void ApplyMain(Transform t)
@@ -349,7 +350,7 @@ internal static class MessagesAppPatch
             return;
         }
         
-        SpriteLoader.SetImageDisabled(t, I);
+        SpriteLoader.SetImageDisabled(t, ICON_MASK);
         ProcessSlider(t);
         
         // The Hide highlight depends only on ColorMode, so it applies even without dark mode.
@@ -360,7 +361,7 @@ internal static class MessagesAppPatch
         
         SpriteLoader.SetButtonHighlightColors(t, "Button", Helper.Colors._MessageHighlightColor);
         SpriteLoader.SetTextColor(t, "Name", Helper.Colors._WhiteColor);
-        SpriteLoader.SetTextColor(t, P, Helper.Colors._TextColor, true);
+        SpriteLoader.SetTextColor(t, PREVIEW, Helper.Colors._TextColor, true);
         SpriteLoader.SetTextColor(t, "Category/Label", Helper.Colors._BlackColor, true);
     }
 

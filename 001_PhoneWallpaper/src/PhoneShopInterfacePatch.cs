@@ -12,7 +12,7 @@ namespace PhoneWallpaper
     internal static class PhoneShopInterfacePatch
     {
         // Path constants to avoid magic strings
-        private const string T = "/Text (TMP)";
+        private const string TMP_TEXT_SUFFIX = "/Text (TMP)";
         private const string EMPTY = "";
 
         [HarmonyPatch(typeof(PhoneShopInterface), "Start")]
@@ -114,9 +114,9 @@ namespace PhoneWallpaper
                 var quantityTransform = entriesParent.GetChild(i).Find("Quantity");
                 if (!quantityTransform) continue;
 
-                // T builds paths like "Remove/Text (TMP)".
-                SpriteLoader.SetTextColor(quantityTransform, "Remove" + T, Helper.Colors._RedColor);
-                SpriteLoader.SetTextColor(quantityTransform, "Add" + T, Helper.Colors._GreenColor);
+                // TMP_TEXT_SUFFIX builds paths like "Remove/Text (TMP)".
+                SpriteLoader.SetTextColor(quantityTransform, "Remove" + TMP_TEXT_SUFFIX, Helper.Colors._RedColor);
+                SpriteLoader.SetTextColor(quantityTransform, "Add" + TMP_TEXT_SUFFIX, Helper.Colors._GreenColor);
             }
         }
 

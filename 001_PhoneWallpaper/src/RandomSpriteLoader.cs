@@ -18,7 +18,7 @@ namespace PhoneWallpaper
         private static bool hasFailed;
 
         // Constant strings
-        private const string A = "Attempting to download texture...";
+        private const string DOWNLOADING_MESSAGE = "Attempting to download texture...";
         private const string POST = "</color></b>";
 
         internal static void LoadWebImage(string url, Action<Texture>? onFinish, bool log)
@@ -55,7 +55,7 @@ namespace PhoneWallpaper
                 yield break;
             }
 
-            LogResult(log, false, A, $"{pre}<color=#6400FF>{A}</color></b>");
+            LogResult(log, false, DOWNLOADING_MESSAGE, $"{pre}<color=#6400FF>{DOWNLOADING_MESSAGE}</color></b>");
 
             UnityWebRequest uwr = UnityWebRequest.Get(url);
             uwr.downloadHandler = new DownloadHandlerBuffer();

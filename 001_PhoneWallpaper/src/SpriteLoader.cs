@@ -21,7 +21,7 @@ namespace PhoneWallpaper
         /// until then.
         /// </summary>
         private static readonly Dictionary<string, Sprite> _spriteCache = new Dictionary<string, Sprite>();
-        private const string F = "Failed to find ";
+        private const string FAILED_TO_FIND = "Failed to find ";
 
         internal static Sprite? LoadSprite(string fileName)
         {
@@ -67,8 +67,8 @@ namespace PhoneWallpaper
             if (fileLower.Equals($"{Helper.GetModImageOverrideFileName()}.png"))
                 return null;
 
-            Logs.LogWarning($"{F}file: {fileLower}.", 5f);
-            CustomNotification.ShowNotification($"<b>{Helper.GetModNameColored()}{Helper.GetNewLine()}<color=yellow>{F}file: '{fileLower}'.</color></b>", 0f, 7.5f);
+            Logs.LogWarning($"{FAILED_TO_FIND}file: {fileLower}.", 5f);
+            CustomNotification.ShowNotification($"<b>{Helper.GetModNameColored()}{Helper.GetNewLine()}<color=yellow>{FAILED_TO_FIND}file: '{fileLower}'.</color></b>", 0f, 7.5f);
             return null;
         }
 
