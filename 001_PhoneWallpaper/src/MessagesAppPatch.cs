@@ -83,8 +83,8 @@ internal static class MessagesAppPatch
         // regardless of dark mode.
         OverrideBG(instanceTransform);
 
-        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "Background");
-        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "IconMask");
+        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + BACKGROUND);
+        SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + ICON_MASK);
         SpriteLoader.SetImageDisabled(instanceTransform, CONTAINER_PATH + DIALOGUE_SCREEN_PATH + TOPBAR_PATH + "Debt/Container/Content/Background");
 
         // Everything below, including the SetBG fallback background, applies only in dark mode.
