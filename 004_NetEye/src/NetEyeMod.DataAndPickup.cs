@@ -183,7 +183,7 @@ namespace NetEye
             if (t < _clientNextAutosave) return;
             // Unscaled time keeps autosave running while the game is paused; writes happen at most
             // every 2 seconds.
-            _clientNextAutosave = t + 2.0f;
+            _clientNextAutosave = t + CLIENT_AUTOSAVE_SEC;
             try { WriteModData(); if (_dbg) MelonLogger.Msg("[NetEye] Client data written (change)."); }
             catch (Exception ex) { if (_dbg) MelonLogger.Warning("[NetEye] ClientAutosave: " + ex.Message); }
         }
@@ -560,7 +560,7 @@ namespace NetEye
                 }
                 // Uses the game's own destroy hold time when it is within 0.05–5 s; otherwise 0.5
                 // s.
-                float holdThr = 0.5f;
+                float holdThr = LOCAL_PICKUP_HOLD_FALLBACK;
                 try
                 {
                     float gt = Il2CppScheduleOne.Interaction.InteractionManager.timeToDestroy;
@@ -612,7 +612,7 @@ namespace NetEye
         {
             // Ray of 5 units against all layers, ignoring triggers; the nearest hit that is not
             // part of the local player counts.
-            var hits = Physics.RaycastAll(new Ray(eye.position, eye.forward), 5f, ~0, QueryTriggerInteraction.Ignore);
+            var hits = Physics.RaycastAll(new Ray(eye.position, eye.forward), LOCAL_PICKUP_RANGE, ~0, QueryTriggerInteraction.Ignore);
             if (hits == null || hits.Length == 0) return null;
             Transform first = null;
             float firstDist = float.MaxValue;

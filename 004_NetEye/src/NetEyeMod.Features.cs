@@ -48,7 +48,7 @@ public sealed partial class NetEyeMod : MelonMod
             // failure does not stop the others.
             if (now >= _featNextSlow)
             {
-                _featNextSlow = now + 0.5f;
+                _featNextSlow = now + FEAT_SLOW_INTERVAL;
                 Feat_SlowTick();
             }
         }
@@ -60,7 +60,7 @@ public sealed partial class NetEyeMod : MelonMod
         }
         if (now >= _featNextDetect)
         {
-            _featNextDetect = now + 1f;
+            _featNextDetect = now + FEAT_DETECT_INTERVAL;
             try { Feat_DetectTick(now); }
             catch (Exception e) { if (_dbg) MelonLogger.Warning(LP + "[Feat] detect: " + e.Message); }
         }
@@ -355,7 +355,7 @@ public sealed partial class NetEyeMod : MelonMod
         if (f.Length >= 11) rec.Group = CleanGroup(f[10]);
         return true;
     }
-    private static float PatrolHalf(NetEyeCamera c) => Mathf.Clamp(c.PatrolRange, 5f, 170f) * 0.5f;
+    private static float PatrolHalf(NetEyeCamera c) => Mathf.Clamp(c.PatrolRange, 5f, UiPatrolRangeMax) * 0.5f;
     private static float PhaseForPan(NetEyeCamera c, float pan)
     {
         float half = PatrolHalf(c);
@@ -557,15 +557,14 @@ public sealed partial class NetEyeMod : MelonMod
         if (head == null) return false;
         Vector3 cpos = head.position;
         Vector3 fwd = head.forward;
-        const float maxRange = 15f;
-        float maxRange2 = maxRange * maxRange;
+        float maxRange2 = FEAT_MOTION_RANGE * FEAT_MOTION_RANGE;
         // Vertical fov is clamped to 1..170 so Tan stays finite.
         float halfV = Mathf.Clamp(fov, 1f, 170f) * 0.5f * Mathf.Deg2Rad;
         float fovH = Mathf.Atan(Mathf.Tan(halfV) * Mathf.Max(aspect, UiTypingIdleRelease));
         // The view is tested as a circular cone using the wider of the vertical and horizontal
         // half-angles plus an 8 degree margin, capped at 89. With fov 70 and aspect 16/9: halfV
         // 35, fovH ≈ 51.2, limit 59.2, cosLim ≈ 0.51.
-        float cosLim = Mathf.Cos(Mathf.Min(Mathf.Max(halfV, fovH) * Mathf.Rad2Deg + 8f, 89f) * Mathf.Deg2Rad);
+        float cosLim = Mathf.Cos(Mathf.Min(Mathf.Max(halfV, fovH) * Mathf.Rad2Deg + FEAT_CONE_MARGIN, 89f) * Mathf.Deg2Rad);
         for (int i = 0; i < _featMovPos.Count; i++)
         {
             // Positions are at the feet; 1.2 lifts the test point to about chest height.
@@ -591,8 +590,7 @@ public sealed partial class NetEyeMod : MelonMod
         catch { return false; }
         // Police are found by distance to the camera root only, with no view-cone check, so a
         // camera flags officers behind it too.
-        const float range = 25f;
-        float range2 = range * range;
+        float range2 = FEAT_POLICE_RANGE * FEAT_POLICE_RANGE;
         for (int i = 0; i < _featCopPos.Count; i++)
         {
             Vector3 d = _featCopPos[i] - cpos;

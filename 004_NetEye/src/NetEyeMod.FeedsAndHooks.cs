@@ -149,7 +149,7 @@ namespace NetEye
                 if (!c.Online) { EndSnapWarm(); return; }                    // cam went offline -- drop
                 // While a warm is waiting, no other camera is considered, so at most one warm runs
                 // at a time.
-                if (now - _snapWarmStart < 0.5f) return;                     // wait for player settle
+                if (now - _snapWarmStart < SNAP_WARM_SEC) return;            // wait for player settle
                 try { c.CaptureSnapshot(); } catch { }
                 // Every CaptureSnapshot in this file is followed by RestoreSnapshotReveal.
                 RestoreSnapshotReveal();

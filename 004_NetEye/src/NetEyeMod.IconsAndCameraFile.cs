@@ -397,7 +397,7 @@ namespace NetEye
                 if (_identityWaitSince < 0f) _identityWaitSince = now;
                 // After 15 s from first seeing an empty identity, loading proceeds with the empty
                 // identity instead of waiting forever.
-                if (now - _identityWaitSince < 15f) return;
+                if (now - _identityWaitSince < IDENTITY_WAIT_SEC) return;
             }
 
             // ---- Host vs client -------------------------------------------------------------
@@ -477,7 +477,7 @@ namespace NetEye
                 _camerasLoaded = true;
                 _camerasDirty = false;
                 _loadedFromFolder = folderName;
-                _clientNextAutosave = now + 2f;
+                _clientNextAutosave = now + CLIENT_AUTOSAVE_SEC;
                 if (_dbg) MelonLogger.Msg($"{LP}Cameras path: {_camerasPath} (client={clientMode} identityOk={claimOk} exists={fileExists} fileCams={fileCamCount} loaded={_cameras.Count} ok={_camerasLoadOk}).");
                 // Notify sync once cameras are loaded into the world (host or client).
                 try { CamSync.OnCamerasReady(); }

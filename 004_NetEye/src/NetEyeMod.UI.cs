@@ -270,7 +270,7 @@ namespace NetEye
                             "bell", "No alerts yet", "Turn on motion or police alerts in a camera's EDIT screen. New events show up here.");
                 return;
             }
-            Transform list = NeKit.Column(root, "List", 0f, 58f, 1177f, 481f, out ScrollRect alSr, 6f);
+            Transform list = NeKit.Column(root, "List", 0f, 58f, 1177f, 481f, out ScrollRect alSr, UiAlertGap);
             _uiAlertsSr = alSr;
             // At most the first 60 events get rows.
             int show = Math.Min(total, 60);
@@ -373,12 +373,12 @@ namespace NetEye
             float pad = 3f;
             // Five columns and three rows: (1177 - 48) / 5 floors to 225, and (479 - 24) / 3
             // floors to 151.
-            float cellW = Mathf.Floor((1177f - gap * 4f) / 5f);
-            float cellH = Mathf.Floor((479f - gap * 2f) / 3f);
+            float cellW = Mathf.Floor((1177f - gap * 4f) / UiPhotoCols);
+            float cellH = Mathf.Floor((479f - gap * 2f) / UiPhotoRows);
             int start = _uiPhotoPage * UiPhotosPerPage;
             for (int n = 0; n < UiPhotosPerPage && start + n < total; n++) {
                 PhotoInfo p = _uiPhotos[start + n];
-                int col = n % 5, row = n / 5;
+                int col = n % UiPhotoCols, row = n / UiPhotoCols;
                 GameObject cell = NeKit.Card(_uiPhotoGrid.transform, "Photo" + NeKit.Inv(n),
                                              col * (cellW + gap), row * (cellH + gap), cellW, cellH, NeKit.T.FeedBg);
                 NeKit.Click(cell, () => UiOpenPhotoView(p), "Photo" + NeKit.Inv(n));
