@@ -50,12 +50,12 @@ public sealed partial class NetEyeMod
     private void BuildCamerasScreen(Transform root)
     {
         var camCount = _cameras.Count;
-        NeKit.TxtPx(root, "Title", "CAMERAS", 4f, 0f, 220f, CAM_ANCHOR_RADIUS, THUMB_CACHE_CAP, NeKit.T.Text, TextAlignmentOptions.Left, true, false, false, 2f);
-        NeKit.Chip(root, "Count", 190f, SNAPSHOT_LOAD_GRACE, 64f, REMOVE_RANGE, NeKit.Inv(camCount), NeKit.T.AccentText, NeKit.T.AccentSoft, 16);
+        NeKit.TxtPx(root, "Title", "CAMERAS", 4f, 0f, 220f, 50f, 24, NeKit.T.Text, TextAlignmentOptions.Left, true, false, false, 2f);
+        NeKit.Chip(root, "Count", 190f, 10f, 64f, 30f, NeKit.Inv(camCount), NeKit.T.AccentText, NeKit.T.AccentSoft, 16);
         NeKit.Btn(root, "BtnPhotos", 997f, 4f, 180f, 42f, "PHOTOS", NeKit.Kind.Ghost, () => SwitchScreen("photos"), "photo", 17);
         if (camCount == 0)
         {
-            NeKit.Empty(root, "EmptyCard", PROPERTY_CAM_RADIUS, UiAlertRowH, 937f, 419f, "camera", "No cameras yet", "Buy a camera in the Hardware Store and place it on a wall or ceiling. It shows up here.");
+            NeKit.Empty(root, "EmptyCard", 120f, 80f, 937f, 419f, "camera", "No cameras yet", "Buy a camera in the Hardware Store and place it on a wall or ceiling. It shows up here.");
             return;
         }
 
@@ -89,7 +89,7 @@ public sealed partial class NetEyeMod
         var row = NeKit.Row(col, "CamRow" + NeKit.Inv(idx), 88f, NeKit.T.Surface);
         NeKit.Click(row, () => SwitchToCamLive(idx), "CamRow" + NeKit.Inv(idx));
         var refs = new UiCamRow { Idx = idx };
-        var thumb = NeKit.Card(row.transform, "Thumb", SNAPSHOT_LOAD_GRACE, 8f, 96f, 72f, NeKit.T.FeedBg);
+        var thumb = NeKit.Card(row.transform, "Thumb", 10f, 8f, 96f, 72f, NeKit.T.FeedBg);
         refs.Thumb = thumb;
         var rawGo = NeKit.Inset(thumb.transform, "Raw", 2f, 2f, 2f, 2f);
         refs.ThumbRaw = rawGo.AddComponent<RawImage>();
@@ -102,7 +102,7 @@ public sealed partial class NetEyeMod
             refs.ThumbRaw.texture = cam.Snapshot;
         }
         catch { }
-        var thumbIco = NeKit.Px(thumb.transform, "Ico", REMOVE_RANGE, 18f, 36f, 36f);
+        var thumbIco = NeKit.Px(thumb.transform, "Ico", 30f, 18f, 36f, 36f);
         var thumbImg = thumbIco.AddComponent<Image>();
         thumbImg.sprite = NeKit.IconSprite(cam.Online ? "camera" : "power");
         thumbImg.color = NeKit.T.TextFaint;
@@ -113,7 +113,7 @@ public sealed partial class NetEyeMod
         // The name and location text fill the row width minus the 122-pixel thumbnail column and
         // 360 pixels reserved for the status chip, star and chevron.
         float textW = rightPad - 122f - 360f;
-        NeKit.TxtPx(row.transform, "Name", cam.Name ?? "", 122f, SNAPSHOT_LOAD_GRACE, textW, 36f, 22, NeKit.T.Text, TextAlignmentOptions.Left, true, false, false, 0f);
+        NeKit.TxtPx(row.transform, "Name", cam.Name ?? "", 122f, 10f, textW, 36f, 22, NeKit.T.Text, TextAlignmentOptions.Left, true, false, false, 0f);
         var flags = new List<string>();
         if (cam.Patrol)
             flags.Add("PATROL");
@@ -124,11 +124,11 @@ public sealed partial class NetEyeMod
         if (cam.NightMode == 1)
             flags.Add("NV ON");
         string subLoc = UiPlace(cam) + (flags.Count > 0 ? "   |   " + string.Join("  ", flags) : "");
-        NeKit.TxtPx(row.transform, "Loc", subLoc, 122f, 46f, textW, REMOVE_RANGE, 17, NeKit.T.TextDim, TextAlignmentOptions.Left, false, false, false, 0f);
+        NeKit.TxtPx(row.transform, "Loc", subLoc, 122f, 46f, textW, 30f, 17, NeKit.T.TextDim, TextAlignmentOptions.Left, false, false, false, 0f);
         refs.Chip = NeKit.Px(row.transform, "Status", rightPad - 340f, 26f, 130f, 36f);
         refs.ChipBg = NeKit.Img(refs.Chip, UiStatusSoft(cam), true, false);
         refs.ChipTxt = NeKit.Txt(refs.Chip.transform, "T", UiStatusText(cam), Vector2.zero, Vector2.one, 16, UiStatusColor(cam), TextAlignmentOptions.Center, true, true, false, 0f);
-        var star = NeKit.Px(row.transform, "Star" + NeKit.Inv(idx), rightPad - 190f, 16f, FEAT_ALERT_COOLDOWN, 56f);
+        var star = NeKit.Px(row.transform, "Star" + NeKit.Inv(idx), rightPad - 190f, 16f, 60f, 56f);
         NeKit.Img(star, NeKit.T.SurfaceRaised, true, true);
         var starIco = NeKit.Px(star.transform, "Ico", 16f, 14f, 28f, 28f);
         refs.Star = starIco.AddComponent<Image>();
@@ -151,7 +151,7 @@ public sealed partial class NetEyeMod
                 refs.Star.color = c.Favorite ? NeKit.T.Warning : NeKit.T.TextDim;
             }
         }, "Star" + NeKit.Inv(idx));
-        NeKit.IconImg(row.transform, "Chev", "chevron", rightPad - 70f, REMOVE_RANGE, 28f, 28f, NeKit.T.TextDim);
+        NeKit.IconImg(row.transform, "Chev", "chevron", rightPad - 70f, 30f, 28f, 28f, NeKit.T.TextDim);
         // The row is registered before the first refresh so later refresh passes include it.
         _uiCamRows.Add(refs);
         UiRefreshCamRow(refs);
@@ -201,7 +201,7 @@ public sealed partial class NetEyeMod
         var total = _cameras.Count;
         if (total == 0)
         {
-            NeKit.Empty(root, "EmptyCard", PROPERTY_CAM_RADIUS, FEAT_ALERT_COOLDOWN, 937f, 419f, "camera", "No camera to show", "Place a camera first. Its live feed appears here.");
+            NeKit.Empty(root, "EmptyCard", 120f, 60f, 937f, 419f, "camera", "No camera to show", "Place a camera first. Its live feed appears here.");
             return;
         }
 
@@ -326,12 +326,12 @@ public sealed partial class NetEyeMod
         });
         // ---- hai nút dưới ---- //
         float bw2 = 83f;
-        float bwHalf = (bw - SNAPSHOT_LOAD_GRACE) / 2f;
+        float bwHalf = (bw - 10f) / 2f;
         var saveBtn = NeKit.Btn(root, "SavePhoto", bx, 456f, bwHalf, bw2, "SAVE PHOTO", NeKit.Kind.Accent, UiSavePhoto, "photo", 18);
         _uiPhotoBg = saveBtn.GetComponent<Image>();
         _uiPhotoLbl = saveBtn.transform.Find("T_XUAIGNORE")?.gameObject;
         _uiPhotoIco = saveBtn.transform.Find("Ico")?.GetComponent<Image>();
-        NeKit.Btn(root, "EditCam", bx + bwHalf + SNAPSHOT_LOAD_GRACE, 456f, bwHalf, bw2, "EDIT", NeKit.Kind.Ghost, () => SwitchScreen("edit"), "pencil", 18);
+        NeKit.Btn(root, "EditCam", bx + bwHalf + 10f, 456f, bwHalf, bw2, "EDIT", NeKit.Kind.Ghost, () => SwitchScreen("edit"), "pencil", 18);
         UiRefreshQuick();
         UiRefreshPtz();
     }

@@ -219,7 +219,7 @@ namespace NetEye
                 _uiFilter = "";
                 SwitchScreen(screen);
             }, "FilterBtn");
-            float iconS = Mathf.Min(UiPatrolRangeMin, h * 0.45f);
+            float iconS = Mathf.Min(20f, h * 0.45f);
             string glyph = filter.StartsWith("l:", StringComparison.Ordinal) ? "pin"
                          : filter == "*fav" ? "starfill" : "list";
             NeKit.IconImg(btn.transform, "Ico", glyph,
@@ -228,13 +228,13 @@ namespace NetEye
             // A filtered view shows shown over total, e.g. "3 / 7". The unfiltered view shows the
             // total alone.
             string count = on ? NeKit.Inv(shown) + " / " + NeKit.Inv(total) : NeKit.Inv(total);
-            float countW = NeKit.TextWidth(count, UiPhotosPerPage, true, false) + 14f;
+            float countW = NeKit.TextWidth(count, 15, true, false) + 14f;
             NeKit.TxtPx(btn.transform, "Name", UiFilterLabel(filter),
-                UiPatrolRangeMin + iconS, 0f, fw - REMOVE_RANGE - iconS - countW, h,
+                20f + iconS, 0f, fw - 30f - iconS - countW, h,
                 17, on ? NeKit.T.Text : NeKit.T.TextDim, TextAlignmentOptions.Left,
                 true, true, false, 0f);
             NeKit.TxtPx(btn.transform, "Count", count,
-                fw - countW - 8f, 0f, countW, h, UiPhotosPerPage,
+                fw - countW - 8f, 0f, countW, h, 15,
                 on ? NeKit.T.AccentText : NeKit.T.TextFaint, TextAlignmentOptions.Right,
                 true, false, false, 0f);
         }
@@ -294,9 +294,9 @@ namespace NetEye
         {
             if (c.LastSnapshotTime <= 0f) return "WAITING";
             float s = Time.unscaledTime - c.LastSnapshotTime;
-            return s < FEAT_ALERT_COOLDOWN
+            return s < 60f
                 ? NeKit.Inv((int)s) + "s ago"
-                : NeKit.Inv((int)(s / FEAT_ALERT_COOLDOWN)) + " min ago";
+                : NeKit.Inv((int)(s / 60f)) + " min ago";
         }
 
         // Mark features dirty; fall back to the camera-dirty flag.
@@ -367,8 +367,8 @@ namespace NetEye
                 (W - ico) / 2f, H * 0.4f - ico / 2f, ico, ico, NeKit.T.TextFaint);
             NeKit.TxtPx(f.Offline.transform, "T", "OFFLINE",
                 0f, H * 0.4f + ico / 2f + 4f, W,
-                Math.Max(22f, REMOVE_RANGE * K),
-                (int)(UiPatrolRangeMin * K), NeKit.T.TextDim, TextAlignmentOptions.Center,
+                Math.Max(22f, 30f * K),
+                (int)(20f * K), NeKit.T.TextDim, TextAlignmentOptions.Center,
                 true, false, false, 3f);
             f.Offline.SetActive(false);
 
@@ -430,8 +430,8 @@ namespace NetEye
             float infoH = Mathf.Max(28f, 44f * K);
             var info = NeKit.Px(inner.transform, "Bottom", 0f, H - infoH, W, infoH);
             NeKit.Img(info, new Color(0f, 0f, 0f, 0.62f), false, false);
-            int infoPt = big ? 22 : Math.Max(14, (int)(UiPatrolRangeMin * K));
-            float sideX = SNAPSHOT_LOAD_GRACE;
+            int infoPt = big ? 22 : Math.Max(14, (int)(20f * K));
+            float sideX = 10f;
             // The star is drawn only at build time. A favourite change shows after the next
             // rebuild.
             if (cam.Favorite)
@@ -442,7 +442,7 @@ namespace NetEye
                 sideX += star + 6f;
             }
             float ageW = Math.Max(70f, W * 0.2f);
-            float nameW = (W - sideX - ageW - SNAPSHOT_LOAD_GRACE) * 0.58f;
+            float nameW = (W - sideX - ageW - 10f) * 0.58f;
             NeKit.TxtPx(info.transform, "Name", cam.Name ?? "", sideX, 0f, nameW, infoH,
                 infoPt, NeKit.T.Text, TextAlignmentOptions.Left, true, false, false, 0f);
             NeKit.TxtPx(info.transform, "Loc", UiPlace(cam), sideX + nameW + 6f, 0f,
@@ -450,7 +450,7 @@ namespace NetEye
                 Math.Max(14, infoPt - 3), NeKit.T.TextDim,
                 TextAlignmentOptions.Left, false, false, false, 0f);
             f.AgeTxt = NeKit.TxtPx(info.transform, "Age", f.Snapshot ? UiAge(cam) : "LIVE",
-                W - ageW - SNAPSHOT_LOAD_GRACE, 0f, ageW, infoH,
+                W - ageW - 10f, 0f, ageW, infoH,
                 Math.Max(14, infoPt - 4),
                 f.Snapshot ? NeKit.T.TextDim : NeKit.T.AccentText,
                 TextAlignmentOptions.Right, true, false, false, 0f);
@@ -590,7 +590,7 @@ namespace NetEye
             int cams = _cameras.Count;
 
             // Toolbar: count chips, LIVE toggle, filter strip and grid segment.
-            var bar = NeKit.Px(root, "TopBar", 0f, 0f, 1177f, CAM_ANCHOR_RADIUS);
+            var bar = NeKit.Px(root, "TopBar", 0f, 0f, 1177f, 50f);
             float bx = 0f;
             // The chips are sized for "88 ..." so that later count updates never need a wider
             // chip.
@@ -615,7 +615,7 @@ namespace NetEye
             int perRow = Mathf.Clamp(perRow0, 2, 4);
             float camBarR = 777f;
             NeKit.TxtPx(bar.transform, "PerRow", "GRID", camBarR - 66f,
-                0f, 58f, CAM_ANCHOR_RADIUS, 14, NeKit.T.TextDim,
+                0f, 58f, 50f, 14, NeKit.T.TextDim,
                 TextAlignmentOptions.Right, true, false, false, 1f);
             // The filter strip is skipped with no cameras, since there is nothing to filter.
             if (cams > 0)
@@ -634,7 +634,7 @@ namespace NetEye
             // Returning here leaves _uiFeeds empty, so the refresh pass has no tiles to update.
             if (cams == 0)
             {
-                NeKit.Empty(root, "EmptyCard", PROPERTY_CAM_RADIUS, UiAlertRowH,
+                NeKit.Empty(root, "EmptyCard", 120f, 80f,
                     937f, 419f,
                     "camera", "No cameras yet",
                     "Buy a camera in the Hardware Store, then hold it and place it on a wall or ceiling.");
@@ -644,10 +644,10 @@ namespace NetEye
             // Rows of perRow tiles inside a scrolling column.
             float gridH = 481f;
             var grid = NeKit.Column(root, "Grid", 0f, 58f,
-                1177f, gridH, out _, SNAPSHOT_LOAD_GRACE);
+                1177f, gridH, out _, 10f);
             // Flooring keeps tile widths whole pixels, so perRow tiles plus gaps never exceed the
             // row width.
-            float cellW = Mathf.Floor((NeKit.RowW - SNAPSHOT_LOAD_GRACE * (perRow - 1)) / perRow);
+            float cellW = Mathf.Floor((NeKit.RowW - 10f * (perRow - 1)) / perRow);
 
             // Row height: as many rows as fit the viewport at a 4:3 tile,
             // stretched to fill it exactly.
@@ -656,8 +656,8 @@ namespace NetEye
             // gap, viewH 420 and cellW 380 give a 285px 4:3 tile. 420/285 ≈ 1.47 rounds to 1 row,
             // which is then stretched to 420.
             int rowFloor = Mathf.Max(1, Mathf.RoundToInt(
-                (viewH + SNAPSHOT_LOAD_GRACE) / (cellW * 0.75f + SNAPSHOT_LOAD_GRACE)));
-            float rowH = Mathf.Floor((viewH - SNAPSHOT_LOAD_GRACE * (rowFloor - 1)) / rowFloor);
+                (viewH + 10f) / (cellW * 0.75f + 10f)));
+            float rowH = Mathf.Floor((viewH - 10f * (rowFloor - 1)) / rowFloor);
             var ordered = UiSortedIdx(true);
             int camCount = ordered.Count;
             // This rounds up, e.g. 7 cameras at 3 per row make 3 rows. The break below leaves the
@@ -674,7 +674,7 @@ namespace NetEye
                     // own camera index rather than the final one.
                     int idx = ordered[pos];
                     _uiFeeds.Add(UiBuildFeed(row.transform, $"Tile{NeKit.Inv(idx)}",
-                        idx, k * (cellW + SNAPSHOT_LOAD_GRACE), 0f, cellW, rowH, false,
+                        idx, k * (cellW + 10f), 0f, cellW, rowH, false,
                         () => SwitchToCamLive(idx)));
                 }
             }

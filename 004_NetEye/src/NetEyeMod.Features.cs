@@ -369,7 +369,7 @@ public sealed partial class NetEyeMod : MelonMod
     {
         // dt is capped so a long stall does not jump the sweep forward by a large step; a zero or
         // negative step leaves the pan unchanged.
-        float dt = Mathf.Min(Time.unscaledDeltaTime, UiTypingIdleRelease);
+        float dt = Mathf.Min(Time.unscaledDeltaTime, 0.1f);
         if (dt <= 0f) return;
         for (int i = 0; i < _cameras.Count; i++)
         {
@@ -560,7 +560,7 @@ public sealed partial class NetEyeMod : MelonMod
         float maxRange2 = FEAT_MOTION_RANGE * FEAT_MOTION_RANGE;
         // Vertical fov is clamped to 1..170 so Tan stays finite.
         float halfV = Mathf.Clamp(fov, 1f, 170f) * 0.5f * Mathf.Deg2Rad;
-        float fovH = Mathf.Atan(Mathf.Tan(halfV) * Mathf.Max(aspect, UiTypingIdleRelease));
+        float fovH = Mathf.Atan(Mathf.Tan(halfV) * Mathf.Max(aspect, 0.1f));
         // The view is tested as a circular cone using the wider of the vertical and horizontal
         // half-angles plus an 8 degree margin, capped at 89. With fov 70 and aspect 16/9: halfV
         // 35, fovH ≈ 51.2, limit 59.2, cosLim ≈ 0.51.

@@ -70,7 +70,7 @@ namespace NetEye
             if (!_panelOpen) { foreach (var c in _cameras) c.SetEnabled(false); return; }
             // The feed rate is clamped to 1..60 renders per second. At 15 fps the interval is
             // 1/15, about 0.067 s.
-            int fps = Mathf.Clamp(_prefFeedFps?.Value ?? UiPhotosPerPage, 1, 60);
+            int fps = Mathf.Clamp(_prefFeedFps?.Value ?? 15, 1, 60);
             float interval = 1f / fps;
             // Unscaled time keeps the feed cadence independent of the game's time scale.
             bool tick = Time.unscaledTime - _lastFeedRender >= interval;
@@ -400,8 +400,8 @@ namespace NetEye
             // A null or empty name becomes "Camera".
             if (string.IsNullOrEmpty(s)) return "Camera";
             foreach (char ch in Path.GetInvalidFileNameChars()) s = s.Replace(ch, '_');
-            // The name is cut to FEAT_MAX_EVENTS characters.
-            return s.Length > FEAT_MAX_EVENTS ? s.Substring(0, FEAT_MAX_EVENTS) : s;
+            // The name is cut to 40 characters.
+            return s.Length > 40 ? s.Substring(0, 40) : s;
         }
 
         private void RememberVanillaAim(NetEyeCamera c)

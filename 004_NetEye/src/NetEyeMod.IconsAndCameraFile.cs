@@ -191,8 +191,8 @@ namespace NetEye
                 // slightly above and to the right of the front, looking back at the centre.
                 Vector3 viewDir = (camFwd + Vector3.up * 0.18f + sideDir * 0.45f).normalized;
 
-                // Fit the bounding sphere within REMOVE_RANGE degree vertical FOV, pulled in slightly.
-                float fovRad = (REMOVE_RANGE * 0.5f) * Mathf.Deg2Rad;
+                // Fit the bounding sphere within a 30 degree vertical FOV, pulled in slightly.
+                float fovRad = (30f * 0.5f) * Mathf.Deg2Rad;
                 // The distance fits the sphere to half the vertical field of view: dist = 0.78 ·
                 // radius / tan(half FOV). The 0.78 factor lets the sphere overfill the frame so
                 // the box-derived sphere does not leave wide margins.
@@ -204,7 +204,7 @@ namespace NetEye
                 cam.enabled = false;       // only fires via cam.Render() below
                 cam.transform.position = camPos;
                 cam.transform.rotation = Quaternion.LookRotation(ctr - camPos, Vector3.up);
-                cam.fieldOfView = REMOVE_RANGE;
+                cam.fieldOfView = 30f;
                 cam.orthographic = false;
                 // The clip planes bracket the model's sphere. Near never drops below 0.01, which
                 // matters because the 0.78 pull-in can make dist - 2·radius negative.

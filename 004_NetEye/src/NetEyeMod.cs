@@ -303,9 +303,7 @@ namespace NetEye
                 _prefDebug         = _prefCat.CreateEntry<bool>("DebugLog", false, null, "Verbose logging");
                 _prefFeedWidth     = _prefCat.CreateEntry<int>("FeedWidth", 640, null, "RenderTexture width");
                 _prefFeedHeight    = _prefCat.CreateEntry<int>("FeedHeight", 480, null, "RenderTexture height");
-                // The FeedFps default is taken from UiPhotosPerPage (15). Resizing the gallery
-                // also changes the default frame rate that new configs get.
-                _prefFeedFps       = _prefCat.CreateEntry<int>("FeedFps", UiPhotosPerPage, null, "Live feed FPS");
+                _prefFeedFps       = _prefCat.CreateEntry<int>("FeedFps", 15, null, "Live feed FPS");
                 _prefPanStep       = _prefCat.CreateEntry<float>("PanStepDeg", 5f, null, "Pan degrees per click (1-45; lower = finer aim)");
                 _prefTiltStep      = _prefCat.CreateEntry<float>("TiltStepDeg", 5f, null, "Tilt degrees per click (1-45; lower = finer aim)");
                 // 300 s is 5 minutes between thumbnail refreshes.
