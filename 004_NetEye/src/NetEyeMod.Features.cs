@@ -623,20 +623,20 @@ public sealed partial class NetEyeMod : MelonMod
     private void RaiseEvent(NetEyeCamera c, NetEyeEventKind kind, object? who, float now)
     {
         string camName = string.IsNullOrEmpty(c.Name) ? "Camera" : c.Name;
-        string who16 = WhoName(who);
+        string whoName = WhoName(who);
         string text, toast;
         switch (kind)
         {
             case NetEyeEventKind.Police:
-                text = string.IsNullOrEmpty(who16) ? "Police nearby" : "Police nearby: " + who16;
+                text = string.IsNullOrEmpty(whoName) ? "Police nearby" : "Police nearby: " + whoName;
                 toast = "Police near " + camName;
                 break;
             case NetEyeEventKind.Player:
-                text = string.IsNullOrEmpty(who16) ? "Player in view" : who16 + " in view";
+                text = string.IsNullOrEmpty(whoName) ? "Player in view" : whoName + " in view";
                 toast = "Motion: " + camName;
                 break;
             default:
-                text = string.IsNullOrEmpty(who16) ? "Motion detected" : who16 + " in view";
+                text = string.IsNullOrEmpty(whoName) ? "Motion detected" : whoName + " in view";
                 toast = "Motion: " + camName;
                 break;
         }
