@@ -87,7 +87,7 @@ internal sealed class Overlay
         // The panel starts offscreen and slides up to y = 0 with the tween at the end of this
         // method.
         _sheetPanel.anchoredPosition = new Vector2(0, ClosedY());
-        Ui.AddShadow(_sheetPanel, SheetTopOverhang, -6f);
+        Ui.AddShadow(_sheetPanel, 16f, -6f);
         var surfaceNode = Ui.Node("Surface", _sheetPanel);
         Ui.Stretch(surfaceNode);
         Ui.Img(surfaceNode, Theme.Card, Sprites.Rounded(16), raycast: true);
@@ -210,7 +210,7 @@ internal sealed class Overlay
     }
 
     // Offscreen by exactly (height + overhang + padding) so the shadow/radius halo never shows.
-    private float ClosedY() => -(_sheetHeight + SheetTopOverhang + DropdownRowHeight);
+    private float ClosedY() => -(_sheetHeight + SheetTopOverhang + 40f);
 
     private static string SafeTitle(IAppSheet sheet)
     {
@@ -272,7 +272,7 @@ internal sealed class Overlay
         // The anchors sit at the Layer centre, so Layer-local coordinates are shifted by
         // rect.center.
         panel.anchoredPosition = new Vector2(left - r.center.x, topLocalY - r.center.y);
-        Ui.AddShadow(panel, SheetTopOverhang, 4f, 0.45f);
+        Ui.AddShadow(panel, 16f, 4f, 0.45f);
         var panelSurface = Ui.Node("Surface", panel);
         Ui.Stretch(panelSurface);
         Ui.Img(panelSurface, Theme.Popover, Sprites.Rounded(12), raycast: true);
@@ -292,7 +292,7 @@ internal sealed class Overlay
                 Il2CppTMPro.TextAlignmentOptions.Left);
             label.richText = false;
             Ui.Fill(label);
-            var check = Ui.Icon(row, "check", SheetTopOverhang, Theme.Gold);
+            var check = Ui.Icon(row, "check", 16f, Theme.Gold);
             check.enabled = chosen && check.sprite != null;
             var btn = row.gameObject.AddComponent<Button>();
             btn.targetGraphic = rowImg;
@@ -351,9 +351,9 @@ internal sealed class Overlay
         childIgnore.ignoreLayout = true;
         Ui.Img(surface, Theme.Popover, Sprites.Pill());
         Ui.AddOutline(surface, 22, Theme.Border);
-        Ui.AddShadow(_toast, SheetTopOverhang, 4f, 0.4f);
+        Ui.AddShadow(_toast, 16f, 4f, 0.4f);
 
-        _toastIcon = Ui.Icon(_toast, "check", SheetTopOverhang, Theme.Gold);
+        _toastIcon = Ui.Icon(_toast, "check", 16f, Theme.Gold);
         _toastText = Ui.Text(_toast, string.Empty, 15f, Theme.Text, false,
             Il2CppTMPro.TextAlignmentOptions.Left);
         _toastText.richText = false;
