@@ -194,12 +194,12 @@ namespace QuadeMex
                 GetOrCreateTex(PackKey(C_BG_WINDOW, RADIUS_WINDOW), C_BG_WINDOW, RADIUS_WINDOW);
                 GetOrCreateTex(PackKey(C_BG_HEADER, RADIUS_WINDOW), C_BG_HEADER, RADIUS_WINDOW);
                 GetOrCreateTex(PackKey(C_BG_SORTBAR, ROW_PAD_INNER), C_BG_SORTBAR, ROW_PAD_INNER);
-                GetOrCreateTex(PackKey(C_ROW_BG, 10f), C_ROW_BG, 10f);
-                GetOrCreateTex(PackKey(C_ROW_BG_ALT, 10f), C_ROW_BG_ALT, 10f);
-                GetOrCreateTex(PackKey(C_PILL_GREEN, 10f), C_PILL_GREEN, 10f);
-                GetOrCreateTex(PackKey(C_PILL_YELLOW, 10f), C_PILL_YELLOW, 10f);
-                GetOrCreateTex(PackKey(C_PILL_ORANGE, 10f), C_PILL_ORANGE, 10f);
-                GetOrCreateTex(PackKey(C_PILL_RED, 10f), C_PILL_RED, 10f);
+                GetOrCreateTex(PackKey(C_ROW_BG, RADIUS_ROW), C_ROW_BG, RADIUS_ROW);
+                GetOrCreateTex(PackKey(C_ROW_BG_ALT, RADIUS_ROW), C_ROW_BG_ALT, RADIUS_ROW);
+                GetOrCreateTex(PackKey(C_PILL_GREEN, RADIUS_PILL), C_PILL_GREEN, RADIUS_PILL);
+                GetOrCreateTex(PackKey(C_PILL_YELLOW, RADIUS_PILL), C_PILL_YELLOW, RADIUS_PILL);
+                GetOrCreateTex(PackKey(C_PILL_ORANGE, RADIUS_PILL), C_PILL_ORANGE, RADIUS_PILL);
+                GetOrCreateTex(PackKey(C_PILL_RED, RADIUS_PILL), C_PILL_RED, RADIUS_PILL);
                 // Кольца focus frame
                 BuildRingTex(9f, 1.5f, new Color(0.30f, 0.85f, 0.40f, 0.95f));
                 BuildRingTex(10f, 1.5f, new Color(0.30f, 0.85f, 0.40f, 0.95f));

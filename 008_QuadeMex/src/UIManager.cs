@@ -2315,7 +2315,7 @@ namespace QuadeMex
             Rect clipRect = GUILayoutUtility.GetRect(GUIContent.none, GUIStyle.none,
                 GUILayout.ExpandWidth(true), GUILayout.Height(availH));
             // 12 px on the right are left free for DrawInnerScrollIndicator's track.
-            float csInW = Mathf.Max(1f, clipRect.width - 12f);
+            float csInW = Mathf.Max(1f, clipRect.width - INNER_SCROLL_RESERVE);
 
             Event cse = Event.current;
             // Wheel scrolling past the top or bottom of the inner list is passed to the outer view
@@ -2403,7 +2403,7 @@ namespace QuadeMex
             float availH = Mathf.Clamp(totalH, rowH, Mathf.Min(200f, _windowRect.height - 580f));
             var favHClip = GUILayoutUtility.GetRect(GUIContent.none, GUIStyle.none,
                 GUILayout.ExpandWidth(true), GUILayout.Height(availH));
-            float favInW = Mathf.Max(1f, favHClip.width - 12f);
+            float favInW = Mathf.Max(1f, favHClip.width - INNER_SCROLL_RESERVE);
             _favoritesScrollPos = GUI.BeginScrollView(favHClip, _favoritesScrollPos,
                 new Rect(0, 0, favInW, totalH), false, false,
                 GUIStyle.none, GUIStyle.none);
@@ -2573,7 +2573,7 @@ namespace QuadeMex
             float availH = Mathf.Clamp(totalH, rowH, Mathf.Min(350f, _windowRect.height - 300f));
             var editClip = GUILayoutUtility.GetRect(GUIContent.none, GUIStyle.none,
                 GUILayout.ExpandWidth(true), GUILayout.Height(availH));
-            float editInW = Mathf.Max(1f, editClip.width - 12f);
+            float editInW = Mathf.Max(1f, editClip.width - INNER_SCROLL_RESERVE);
             _favoritesScrollPos = GUI.BeginScrollView(editClip, _favoritesScrollPos,
                 new Rect(0, 0, editInW, totalH), false, false,
                 GUIStyle.none, GUIStyle.none);
@@ -2633,7 +2633,7 @@ namespace QuadeMex
             float availH = Mathf.Clamp(totalH, rowH, Mathf.Min(350f, _windowRect.height - 260f));
             var banClip = GUILayoutUtility.GetRect(GUIContent.none, GUIStyle.none,
                 GUILayout.ExpandWidth(true), GUILayout.Height(availH));
-            float banInW = Mathf.Max(1f, banClip.width - 12f);
+            float banInW = Mathf.Max(1f, banClip.width - INNER_SCROLL_RESERVE);
             _bannedScrollPos = GUI.BeginScrollView(banClip, _bannedScrollPos,
                 new Rect(0, 0, banInW, totalH), false, false,
                 GUIStyle.none, GUIStyle.none);
@@ -2683,7 +2683,7 @@ namespace QuadeMex
                 float availStatH = Mathf.Clamp(totalStatH, statRowH, Mathf.Min(290f, _windowRect.height - 400f));
                 var statClip = GUILayoutUtility.GetRect(GUIContent.none, GUIStyle.none,
                     GUILayout.ExpandWidth(true), GUILayout.Height(availStatH));
-                float stInW = Mathf.Max(1f, statClip.width - 12f);
+                float stInW = Mathf.Max(1f, statClip.width - INNER_SCROLL_RESERVE);
                 _statsScrollPos = GUI.BeginScrollView(statClip, _statsScrollPos,
                     new Rect(0, 0, stInW, totalStatH), false, false,
                     GUIStyle.none, GUIStyle.none);
@@ -2812,7 +2812,7 @@ namespace QuadeMex
             GUILayout.FlexibleSpace();
             // Opacity is stored as a fraction but stepped in percent, from 30 to 100 in steps of
             // 5.
-            DrawStepper(Mathf.RoundToInt(_windowAlpha * 100f), Mathf.RoundToInt(30f), 100, 5,
+            DrawStepper(Mathf.RoundToInt(_windowAlpha * 100f), Mathf.RoundToInt(MIN_WINDOW_ALPHA * 100f), 100, 5,
                 Mathf.Round(120f * Mathf.Max(1f, _fontScale)), nv => { _windowAlpha = nv / 100f; Main.prefWindowAlpha.Value = _windowAlpha; ScheduleSave(); });
             GUILayout.EndHorizontal();
 
