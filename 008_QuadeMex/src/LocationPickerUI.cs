@@ -190,10 +190,10 @@ namespace QuadeMex
             try {
                 // These color/radius pairs must match what the draw code passes, or prewarming
                 // builds textures nobody looks up. The sort bar uses C_BG_SORTBAR with
-                // ROW_PAD_INNER, and the rows use radius 10 (RADIUS_ROW).
+                // radius 12, and the rows use radius 10 (RADIUS_ROW).
                 GetOrCreateTex(PackKey(C_BG_WINDOW, RADIUS_WINDOW), C_BG_WINDOW, RADIUS_WINDOW);
                 GetOrCreateTex(PackKey(C_BG_HEADER, RADIUS_WINDOW), C_BG_HEADER, RADIUS_WINDOW);
-                GetOrCreateTex(PackKey(C_BG_SORTBAR, ROW_PAD_INNER), C_BG_SORTBAR, ROW_PAD_INNER);
+                GetOrCreateTex(PackKey(C_BG_SORTBAR, 12f), C_BG_SORTBAR, 12f);
                 GetOrCreateTex(PackKey(C_ROW_BG, RADIUS_ROW), C_ROW_BG, RADIUS_ROW);
                 GetOrCreateTex(PackKey(C_ROW_BG_ALT, RADIUS_ROW), C_ROW_BG_ALT, RADIUS_ROW);
                 GetOrCreateTex(PackKey(C_PILL_GREEN, RADIUS_PILL), C_PILL_GREEN, RADIUS_PILL);
@@ -938,7 +938,7 @@ namespace QuadeMex
             // drifts from what is drawn. Example: with a popup height of 600, 600 − 66 − 34 − 90 −
             // 40 − 18 = 352 px, about 7.3 rows. The focused row is kept 24 px inside either edge,
             // and the result is clamped to the content height.
-            try { float filterH = (_searchVisible || !string.IsNullOrEmpty(_searchInput)) ? 30f : 0f; float visibleH = POP_H - HDR_H - SORT_BAR_H - FOOTER_H - PAD * 2f - DIST_UNIT_W - filterH; if (visibleH <= 0) return; float focusTop = _gamepadFocusIndex * ROW_H; float viewTop = _scrollPos.y; float viewBottom = _scrollPos.y + visibleH; float margin = ROW_PAD_INNER * 2f; if (focusTop < viewTop + margin) _scrollPos.y = Mathf.Max(0, focusTop - margin); else if (focusTop + ROW_H > viewBottom - margin) _scrollPos.y = focusTop + ROW_H - visibleH + margin; float contentH = _cachedSortedList.Count * ROW_H; _scrollPos.y = Mathf.Clamp(_scrollPos.y, 0, Mathf.Max(0, contentH - visibleH)); }
+            try { float filterH = (_searchVisible || !string.IsNullOrEmpty(_searchInput)) ? 30f : 0f; float visibleH = POP_H - HDR_H - SORT_BAR_H - FOOTER_H - PAD * 2f - 18f - filterH; if (visibleH <= 0) return; float focusTop = _gamepadFocusIndex * ROW_H; float viewTop = _scrollPos.y; float viewBottom = _scrollPos.y + visibleH; float margin = ROW_PAD_INNER * 2f; if (focusTop < viewTop + margin) _scrollPos.y = Mathf.Max(0, focusTop - margin); else if (focusTop + ROW_H > viewBottom - margin) _scrollPos.y = focusTop + ROW_H - visibleH + margin; float contentH = _cachedSortedList.Count * ROW_H; _scrollPos.y = Mathf.Clamp(_scrollPos.y, 0, Mathf.Max(0, contentH - visibleH)); }
             catch { }
         }
 
@@ -1112,7 +1112,7 @@ namespace QuadeMex
             float listY = sortY + SORT_BAR_H + 10f + filterH;
             // Keep this in sync with EnsureGamepadFocusVisible. The filter row, when shown, takes
             // 30 px from the list.
-            float listH = POP_H - HDR_H - SORT_BAR_H - FOOTER_H - PAD * 2f - DIST_UNIT_W - filterH;
+            float listH = POP_H - HDR_H - SORT_BAR_H - FOOTER_H - PAD * 2f - 18f - filterH;
             DrawLocationList(popX + PAD, listY, POP_W - PAD * 2, listH, locSorted, e);
             float footerTop = popY + POP_H - FOOTER_H - PAD;
             DrawFooter(popX + PAD, footerTop, POP_W - PAD * 2);
@@ -1127,7 +1127,7 @@ namespace QuadeMex
             GUI.color = C_BG_HEADER; GUI.Box(new Rect(popX, popY + HDR_H - RADIUS_WINDOW, POP_W, RADIUS_WINDOW), GUIContent.none, _styleFlatBg); GUI.color = Color.white;
             GUI.color = C_BORDER; GUI.Box(new Rect(popX + PAD, popY + HDR_H, POP_W - PAD * 2, 1f), GUIContent.none, _styleFlatBg); GUI.color = Color.white;
 
-            float closeSize = NUM_W;
+            float closeSize = 28f;
             float fixedCenterWidth = closeSize + 4f;
             Rect closeRect = new Rect(popX + POP_W - PAD - closeSize, popY + (HDR_H - closeSize) * 0.5f, closeSize, closeSize);
             bool closeHover = e != null && e.isMouse && closeRect.Contains(e.mousePosition);
@@ -1157,8 +1157,8 @@ namespace QuadeMex
             }
             else
             {
-                float titleLineH = FAV_BTN_W;
-                float subLineH = DIST_UNIT_W;
+                float titleLineH = 26f;
+                float subLineH = 18f;
                 float gap = 2f;
                 float totalBlockH = titleLineH + gap + subLineH;
                 float startY = (HDR_H - totalBlockH) * 0.5f;
@@ -1185,7 +1185,7 @@ namespace QuadeMex
             if (w < 280f) searchBtnW = Mathf.Max(PAD, w * 0.18f);
             sortW = w - searchBtnW - 6f;
             float searchX = x + sortW + 6f;
-            DrawRoundedRectFast(new Rect(x - 4, y - 3, sortW + 8, 40), C_BG_SORTBAR, ROW_PAD_INNER);
+            DrawRoundedRectFast(new Rect(x - 4, y - 3, sortW + 8, 40), C_BG_SORTBAR, 12f);
             float btnGap = 4f; float btnW = (sortW - btnGap * 3f) / 4f;
             for (int i = 0; i < 4; i++)
             {
@@ -1230,7 +1230,7 @@ namespace QuadeMex
         // ---- FILTER ROW ----
         private static void DrawFilterRow(float x, float y, float w, Event e)
         {
-            float filterRowW = w; float clearSize = FAV_BTN_W;
+            float filterRowW = w; float clearSize = 26f;
             var filterBarR = new Rect(x, y, filterRowW, clearSize);
             DrawRoundedRectFast(filterBarR, new Color(0f, 0f, 0f, 0.25f), RADIUS_BTN);
             if (e != null && e.type == EventType.MouseDown && e.button == 0 && filterBarR.Contains(e.mousePosition)) { _searchHasFocus = true; e.Use(); }
@@ -1274,7 +1274,7 @@ namespace QuadeMex
             }
             // Text field zone ends before the clear button so the text
             // never sits in the clear-button hit area.
-            var textR = new Rect(filterBarR.x + 8f, filterBarR.y, filterBarR.width - RADIUS_WINDOW - clearZoneW, clearSize);
+            var textR = new Rect(filterBarR.x + 8f, filterBarR.y, filterBarR.width - 16f - clearZoneW, clearSize);
             string displayText = _searchInput;
             // The cursor is shown for the first half of each second, blinking at 0.5 s on and off.
             if (_searchHasFocus && ((int)(Time.realtimeSinceStartup * 2f)) % 2 == 0) displayText += "|"; // quick cursor blink
@@ -1307,7 +1307,7 @@ namespace QuadeMex
             float innerW = w - 10f;
             var screenListR = new Rect(x, y, innerW, h);
             _listScreenRect = screenListR;
-            DrawRoundedRectFast(screenListR, new Color(0f, 0f, 0f, 0.12f), ROW_PAD_INNER);
+            DrawRoundedRectFast(screenListR, new Color(0f, 0f, 0f, 0.12f), 12f);
             if (sorted.Count == 0)
             {
                 string msg = string.IsNullOrEmpty(_searchFilter) ? "No locations available" : "No match for \"" + _searchFilter + "\"";
@@ -1397,7 +1397,7 @@ namespace QuadeMex
             // 2) Distance number
             GUI.Label(new Rect(distNumX, r.y + (r.height - FAV_BTN_W) * 0.5f, DIST_NUM_W, FAV_BTN_W), row.DistanceStr, _styleDistBig);
             // 3) Unit "m"
-            GUI.Label(new Rect(distUnitX, r.y + (r.height - RADIUS_WINDOW) * 0.5f + 4f, RADIUS_WINDOW, RADIUS_WINDOW), "m", _styleDistUnit);
+            GUI.Label(new Rect(distUnitX, r.y + (r.height - 16f) * 0.5f + 4f, 16f, 16f), "m", _styleDistUnit);
             // 4) Location name
             GUIStyle nameStyle = row.IsFull ? _styleLocNameFull : (row.IsFav ? _styleLocNameFav : _styleLocName);
             GUI.Label(new Rect(nameX, r.y, nameW, r.height), row.DisplayName, nameStyle);
@@ -1428,11 +1428,11 @@ namespace QuadeMex
         // ---- SCROLL IND ----
         private static void DrawScrollIndicator(Rect area, float contentH, float viewH)
         {
-            float indX = area.x + area.width - 6f; float indH = viewH - RADIUS_WINDOW;
+            float indX = area.x + area.width - 6f; float indH = viewH - 16f;
             Rect trackR = new Rect(indX, area.y + 8f, 2f, indH);
             // Thumb height is proportional to the visible share, with a minimum of 28 px. Example:
             // content 960, view 352 gives track 336, thumb ≈ 123 px, and 608 px of scroll range.
-            float thumbH = Mathf.Max(NUM_W, indH * (viewH / contentH));
+            float thumbH = Mathf.Max(28f, indH * (viewH / contentH));
             float maxScroll = Mathf.Max(1f, contentH - viewH);
             float thumbY = trackR.y + (_scrollPos.y / maxScroll) * (indH - thumbH);
             DrawRoundedRectFast(new Rect(trackR.x, thumbY, 2f, thumbH), new Color(1, 1, 1, 0.18f), 1f);
@@ -1473,7 +1473,7 @@ namespace QuadeMex
             if (gpConnected) { if (canConfirm) _sbHint.Append("Selected: ").Append(_selectedLocation).Append("  ·  A / Enter · B / Esc  ·  Dpad/Stick · LB/RB sort"); else _sbHint.Append("Dpad/Stick · A select · B cancel  ·  LB/RB sort"); }
             else { if (canConfirm) _sbHint.Append("Selected: ").Append(_selectedLocation).Append("  ·  Enter to confirm · Esc to cancel"); else _sbHint.Append("Click a location to select · Enter to confirm · Esc to cancel"); }
             string hintText = TruncateWithEllipsis(_sbHint.ToString(), _styleHint, w);
-            GUI.Label(new Rect(x, y + btnH + 22f, w, RADIUS_WINDOW), hintText, _styleHint);
+            GUI.Label(new Rect(x, y + btnH + 22f, w, 16f), hintText, _styleHint);
         }
 
         // ---- GUISTYLE CACHE RESET ----
