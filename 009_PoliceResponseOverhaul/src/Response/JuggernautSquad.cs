@@ -40,9 +40,9 @@ namespace PoliceResponseOverhaul.Response
         /// <summary>One RPG operator per full juggernaut wave.</summary>
         public static bool ClaimRpgSlot()
         {
-            // Only a wave that has reached the full SquadSize of 4 gets an RPG, and only once
+            // Only a wave that has reached the full MaxJuggernauts of 4 gets an RPG, and only once
             // until BeginWaveOutfit clears the claim.
-            if (WaveSize < SquadSize || _rpgClaimedThisWave) return false;
+            if (WaveSize < MaxJuggernauts || _rpgClaimedThisWave) return false;
             _rpgClaimedThisWave = true;
             return true;
         }
@@ -68,7 +68,7 @@ namespace PoliceResponseOverhaul.Response
             // Below 6 stars the kill still drops the officer from Live but does not grow the wave.
             if (HeatTracker.Stars < 6) return;
             // Each counted kill adds one, capped at 4: 1 → 2 → 3 → 4, then it stays at 4.
-            WaveSize = Mathf.Min(SquadSize, WaveSize + 1);
+            WaveSize = Mathf.Min(MaxJuggernauts, WaveSize + 1);
         }
 
         /// <summary>
@@ -79,6 +79,6 @@ namespace PoliceResponseOverhaul.Response
         /// <summary>
         /// Keeps the count within 1..4 even if WaveSize were out of range.
         /// </summary>
-        public static int JuggernautsThisWave() => Mathf.Clamp(WaveSize, 1, SquadSize);
+        public static int JuggernautsThisWave() => Mathf.Clamp(WaveSize, 1, MaxJuggernauts);
     }
 }
