@@ -100,10 +100,10 @@ internal sealed class SpaceCadetPinballGame : IArcadeGame, IDisposable
 
         var leftPressed = Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.Z);
         var rightPressed = Input.GetKey(KeyCode.RightArrow) || Input.GetKey(KeyCode.Slash) || Input.GetKey(KeyCode.X);
-        // The left flipper rests at Left (22) degrees and rises to 67. The right flipper rests at
+        // The left flipper rests at 22 degrees and rises to 67. The right flipper rests at
         // 158 and rises to 113. At 540 degrees per second, the 45-degree swing takes about 0.083
         // s.
-        _leftFlipperAngle = Mathf.MoveTowards(_leftFlipperAngle, leftPressed ? 67f : Left, deltaTime * 540f);
+        _leftFlipperAngle = Mathf.MoveTowards(_leftFlipperAngle, leftPressed ? 67f : 22f, deltaTime * 540f);
         _rightFlipperAngle = Mathf.MoveTowards(_rightFlipperAngle, rightPressed ? 113f : 158f, deltaTime * 540f);
 
         if (_waitingToLaunch)
@@ -157,7 +157,7 @@ internal sealed class SpaceCadetPinballGame : IArcadeGame, IDisposable
         _multiplier = 1;
         _targetsLit = 0;
         _gameOver = false;
-        _leftFlipperAngle = Left;
+        _leftFlipperAngle = 22f;
         _rightFlipperAngle = 158f;
         Array.Clear(_bumperCooldowns, 0, _bumperCooldowns.Length);
         Array.Clear(_targetCooldowns, 0, _targetCooldowns.Length);

@@ -47,7 +47,7 @@ internal sealed class ArcadeExitInteractionService
         // qualify.
         if (IsLookingAt(_location.BackExitMarker, player, 1.55f))
             _target = ExitTarget.BackDoor;
-        else if (IsLookingAt(_location.ExitMarker, player, 1.15f))
+        else if (IsLookingAt(_location.ExitMarker, player, Constants.ExitInteractionDistance))
             _target = ExitTarget.Entrance;
 
         if (!Input.GetKeyDown(KeyCode.E))

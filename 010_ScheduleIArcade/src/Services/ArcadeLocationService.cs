@@ -1,6 +1,7 @@
 using System;
 using MelonLoader;
 using UnityEngine;
+using ScheduleIArcade.Utils;
 
 namespace ScheduleIArcade.Services;
 
@@ -68,15 +69,15 @@ internal sealed class ArcadeLocationService : IDisposable
             _entryAnchorPrepared = false;
             SpawnMarker = FindDeepChild(
                 RoomInstance.transform,
-                "ARCADE_SPAWN"
+                Constants.SpawnMarkerName
             );
             ExitMarker = FindDeepChild(
                 RoomInstance.transform,
-                "ARCADE_EXIT"
+                Constants.ExitMarkerName
             );
             BackExitMarker = FindDeepChild(
                 RoomInstance.transform,
-                "ARCADE_BACK_EXIT"
+                Constants.BackExitMarkerName
             );
 
             // A room without a spawn or exit marker cannot be entered or left, so it is destroyed
@@ -120,7 +121,7 @@ internal sealed class ArcadeLocationService : IDisposable
                     ExitMarker = exit;
                     BackExitMarker = FindDeepChild(
                         root.transform,
-                        "ARCADE_BACK_EXIT"
+                        Constants.BackExitMarkerName
                     );
                     UsingRawScene = true;
                     UsingProceduralFallback = false;
@@ -240,12 +241,12 @@ internal sealed class ArcadeLocationService : IDisposable
             // The spawn marker sits 0.45 m further in than the exit marker. The exit marker is 0.5
             // m inside the south wall's inner face at z -5.75.
             SpawnMarker = CreateMarker(
-                "ARCADE_SPAWN",
+                Constants.SpawnMarkerName,
                 holder.transform,
                 new Vector3(0f, 1.25f, -4.8f)
             );
             ExitMarker = CreateMarker(
-                "ARCADE_EXIT",
+                Constants.ExitMarkerName,
                 holder.transform,
                 new Vector3(0f, 1.25f, -5.25f)
             );

@@ -39,7 +39,7 @@ namespace ScheduleIArcade.Services
             if (Physics.Raycast(
                     new Ray(camera.transform.position, camera.transform.forward),
                     out RaycastHit hit,
-                    2.35f,
+                    Constants.InteractionDistance,
                     ~(1 << 2),
                     QueryTriggerInteraction.Collide))
             {
@@ -78,7 +78,7 @@ namespace ScheduleIArcade.Services
                 if (!cabinet.Root.activeInHierarchy) continue;
                 var to = CabinetRegistryService.GetStandingInteractionFocus(cabinet) - camera.transform.position;
                 float distance = to.magnitude;
-                if (distance < 0.05f || distance > 2.35f) continue;
+                if (distance < 0.05f || distance > Constants.InteractionDistance) continue;
                 float dot = Vector3.Dot(camera.transform.forward.normalized, to / distance);
                 if (dot <= best) continue;
                 candidate = cabinet;
