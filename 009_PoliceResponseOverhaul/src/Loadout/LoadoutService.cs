@@ -425,7 +425,7 @@ namespace PoliceResponseOverhaul.Loadout
             // Otherwise the juggernaut gets the heavy weapon, or the first rifle when the add-on
             // is absent.
             if (MoreGunsAvailable &&
-                JuggernautSquad.WaveSize >= 4 &&
+                JuggernautSquad.WaveSize >= JuggernautSquad.MaxJuggernauts &&
                 FindWeapon("rpg") != null &&
                 JuggernautSquad.ClaimRpgSlot())
                 return AvatarPath(FirstId(ModConfig.RpgIds.Value, "rpg"));
