@@ -470,7 +470,7 @@ namespace QuadeMex
             prefClosestRandomPoolSize.OnEntryValueChanged.Subscribe((oldVal, newVal) => ClosestRandomPoolSize = Mathf.Clamp(newVal, 2, 10));
             prefShowCursor.OnEntryValueChanged.Subscribe((oldVal, newVal) => { ShowCursor = newVal; UIManager.OnShowCursorChanged(); });
             prefDebugMode.OnEntryValueChanged.Subscribe((oldVal, newVal) => debugMode = newVal);
-            prefWindowAlpha.OnEntryValueChanged.Subscribe((oldVal, newVal) => UIManager.WindowAlpha = Mathf.Clamp(newVal, 0.3f, 1.0f));
+            prefWindowAlpha.OnEntryValueChanged.Subscribe((oldVal, newVal) => UIManager.WindowAlpha = Mathf.Clamp(newVal, UIManager.MIN_WINDOW_ALPHA, 1.0f));
             prefPopupWidth.OnEntryValueChanged.Subscribe((oldVal, newVal) => PopupWidth = Mathf.Clamp(newVal, 300f, 900f));
             prefPopupHeight.OnEntryValueChanged.Subscribe((oldVal, newVal) => PopupHeight = Mathf.Clamp(newVal, 400f, 1200f));
             prefUsePopupMode.OnEntryValueChanged.Subscribe((oldVal, newVal) => UsePopupMode = newVal);
@@ -496,7 +496,7 @@ namespace QuadeMex
             ClosestRandomPoolSize = Mathf.Clamp(prefClosestRandomPoolSize.Value, 2, 10);
             ShowCursor = prefShowCursor.Value;
             debugMode = prefDebugMode.Value;
-            UIManager.WindowAlpha = Mathf.Clamp(prefWindowAlpha.Value, 0.3f, 1.0f);
+            UIManager.WindowAlpha = Mathf.Clamp(prefWindowAlpha.Value, UIManager.MIN_WINDOW_ALPHA, 1.0f);
             UIManager.FontScale = Mathf.Clamp(prefUIFontScale.Value, 0.8f, 1.6f);
             PopupWidth = Mathf.Clamp(prefPopupWidth.Value, 300f, 900f);
             PopupHeight = Mathf.Clamp(prefPopupHeight.Value, 400f, 1200f);
