@@ -117,14 +117,12 @@ internal sealed class ArcadeSessionService : IDisposable
                 LastStartFailure = "MACHINE COULD NOT START — NO CHARGE";
 
             MelonLogger.Error($"Failed to start cabinet {cabinet.Id}: {exception}");
+            // A game already made active ends through Stop, which also frees the cabinet and
+            // restores its screen. Stop on a partly started game may throw; it is ignored.
             if (_activeGame == game)
             {
-                _tvView.Exit();
-                RestoreOriginalScreen();
-                cabinet.IsOccupied = false;
-                _activeGame = null;
-                _activeCabinet = null;
-                _screenMaterial = null;
+                try { Stop(); } catch { }
+                return false;
             }
             // Stop on a partly started game may throw. It is ignored so Dispose still runs.
             try { game.Stop(); } catch { }
