@@ -206,7 +206,9 @@ public static partial class BodyArmor
         if (ModConfig.AmbientMoreGuns.Value && LoadoutService.MoreGunsAvailable)
             return;
 
-        if (armored && StableRoll(officer) >= 25)
+        // The armored band 0 to 11 is read as a percentage: rolls 3 to 11, three in four armored
+        // officers, also carry the vanilla shotgun.
+        if (armored && StableRoll(officer) >= 3)
             LoadoutService.GiveVanillaShotgun(officer);
     }
 
