@@ -33,6 +33,7 @@ namespace PoliceResponseOverhaul.Loadout
         private static readonly Dictionary<int, AvatarWeapon> OriginalGuns = new Dictionary<int, AvatarWeapon>();
         private static readonly Dictionary<int, float> OriginalHealth = new Dictionary<int, float>();
         private static readonly Dictionary<int, float> OriginalGiveUp = new Dictionary<int, float>();
+        private static readonly Dictionary<int, float> OriginalSpeed = new Dictionary<int, float>();
         private static readonly Dictionary<int, string> AssignedWeapons = new Dictionary<int, string>();
 
         /// <summary>Per-officer gun clones handed to pursuit.</summary>
@@ -52,6 +53,7 @@ namespace PoliceResponseOverhaul.Loadout
             OriginalGuns.Clear();
             OriginalHealth.Clear();
             OriginalGiveUp.Clear();
+            OriginalSpeed.Clear();
             AssignedWeapons.Clear();
             foreach (var t in OfficerGunTemplates.Values)
             {
@@ -246,6 +248,8 @@ namespace PoliceResponseOverhaul.Loadout
 
             if (combat != null && !OriginalGiveUp.ContainsKey(id))
                 OriginalGiveUp[id] = combat.GiveUpRange;
+            if (combat != null && !OriginalSpeed.ContainsKey(id))
+                OriginalSpeed[id] = combat.DefaultMovementSpeed;
             // Cache spawn baseline before inflating MaxHealth so rebroadcast/reapply never compounds HP.
             if (health != null && !OriginalHealth.ContainsKey(id) && TryReadBaselineHealth(health, out var healthBaseline))
                 OriginalHealth[id] = healthBaseline;
@@ -289,11 +293,11 @@ namespace PoliceResponseOverhaul.Loadout
                                      HeatTracker.Stars >= 4
                     ? 9999f
                     : Mathf.Max(combat.GiveUpRange, 40f);
-                // Enforcers move 10% slower and all others 5% faster, relative to the current
-                // speed.
+                // Enforcers move 10% slower and all others 5% faster, relative to the speed
+                // cached at the first Assign, so a reassign never compounds it.
                 combat.DefaultMovementSpeed = archetype == OfficerArchetype.Enforcer
-                    ? combat.DefaultMovementSpeed * 0.9f
-                    : combat.DefaultMovementSpeed * 1.05f;
+                    ? OriginalSpeed[id] * 0.9f
+                    : OriginalSpeed[id] * 1.05f;
             }
 
             // A missing budget is replaced with a fresh one of 99, 99. Only budgets supplied by
@@ -339,6 +343,8 @@ namespace PoliceResponseOverhaul.Loadout
 
             if (combat != null && OriginalGiveUp.TryGetValue(id, out var range))
                 combat.GiveUpRange = range;
+            if (combat != null && OriginalSpeed.TryGetValue(id, out var speed))
+                combat.DefaultMovementSpeed = speed;
             if (health != null && OriginalHealth.TryGetValue(id, out var originalHealth))
             {
                 GameAccess.Set(health, "MaxHealth", originalHealth);
@@ -363,6 +369,7 @@ namespace PoliceResponseOverhaul.Loadout
             OriginalGuns.Remove(id);
             OriginalHealth.Remove(id);
             OriginalGiveUp.Remove(id);
+            OriginalSpeed.Remove(id);
             AssignedWeapons.Remove(id);
         }
 
@@ -422,7 +429,7 @@ namespace PoliceResponseOverhaul.Loadout
         private static string JuggernautWeapon()
         {
             // An RPG requires a wave of at least four, a catalog entry and a claimed slot.
-            // Otherwise the juggernaut gets the heavy weapon, or the first rifle when the add-on
+            // Otherwise the juggernaut gets the heavy weapon, or the vanilla shotgun when the add-on
             // is absent.
             if (MoreGunsAvailable &&
                 JuggernautSquad.WaveSize >= JuggernautSquad.MaxJuggernauts &&
@@ -431,7 +438,7 @@ namespace PoliceResponseOverhaul.Loadout
                 return AvatarPath(FirstId(ModConfig.RpgIds.Value, "rpg"));
             return MoreGunsAvailable
                 ? AvatarPath(FirstId(ModConfig.HeavyIds.Value, "minigun"))
-                : AvatarPath(FirstId(ModConfig.RifleIds.Value, "ak47")) ?? VanillaShotgunPath();
+                : VanillaShotgunPath();
         }
 
         private static string RollWeapon(
