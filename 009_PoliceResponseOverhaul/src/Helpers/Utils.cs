@@ -126,12 +126,12 @@ public static class Utils
         MelonCoroutines.Start(routine);
     }
 
-    ///<summary>Wait until an object is not null. Useful for waiting for an object to be created.</summary>
-    public static IEnumerator WaitForNotNull(object obj, float timeout = float.NaN, Action onTimeout = null,
+    ///<summary>Wait until the object that obj returns is not null. Useful for waiting for an object to be created.</summary>
+    public static IEnumerator WaitForNotNull(Func<object> obj, float timeout = float.NaN, Action onTimeout = null,
         Action onFinish = null)
     {
         var startTime = Time.time;
-        while (obj == null)
+        while (obj() == null)
         {
             // A NaN timeout waits forever. Scaled Time.time is used, so a zero time scale stops
             // the timeout.
