@@ -214,10 +214,12 @@ public class PoliceResponseOverhaulTests
 
         LoadoutService.Assign(officer, OfficerArchetype.Elite, ResponsePersonality.Standard, HeatTier.Calm);
         Assert.Equal(220f, health.MaxHealth, 3);
-        OfficerPool.Release(officer); // leased again in a later wave: the same health, not compounded
+        OfficerPool.Release(officer); // leased again in a later wave: the same health and speed, not compounded
         Assert.Equal(100f, health.MaxHealth, 3);
+        Assert.Equal(1f, officer.PursuitBehaviour.DefaultMovementSpeed, 3);
         LoadoutService.Assign(officer, OfficerArchetype.Elite, ResponsePersonality.Standard, HeatTier.Calm);
         Assert.Equal(220f, health.MaxHealth, 3);
+        Assert.Equal(1.05f, officer.PursuitBehaviour.DefaultMovementSpeed, 3);
         var paths = new HashSet<string>();
         for (int i = 0; i < 30; i++)
         {
@@ -241,6 +243,9 @@ public class PoliceResponseOverhaulTests
         }
         Assert.Contains("Avatar/Equippables/PumpShotgun", paths);
         Assert.Subset(new HashSet<string> { "Avatar/Equippables/PumpShotgun", "Avatar/Equippables/M1911" }, paths);
+
+        LoadoutService.Assign(officer, OfficerArchetype.Elite, ResponsePersonality.Juggernaut, HeatTier.Manhunt, LoadoutTheme.Rifles, juggernaut: true);
+        Assert.Equal("Avatar/Equippables/PumpShotgun", officer.PursuitBehaviour.currentWeapon?.AssetPath);
     }
 
     [Fact]
@@ -329,6 +334,13 @@ public class PoliceResponseOverhaulTests
         Assert.Equal(80f, health.Health);
         BodyArmor.EquipOfficer(officer, false);
         Assert.Empty(officer.Avatar.BodyLayers);
+
+        // A street officer whose stable roll is 4 (ObjectId 12) is armored and carries the shotgun.
+        typeof(Il2CppFishNet.Object.NetworkObject).GetField("<ObjectId>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(officer.NetworkObject, 12);
+        officer.Activate();
+        Assert.True(BodyArmor.OfficerHasArmor(officer));
+        Assert.Equal("Avatar/Equippables/PumpShotgun", officer.PursuitBehaviour.currentWeapon?.AssetPath);
     }
 
     [Fact]
